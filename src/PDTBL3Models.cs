@@ -70,7 +70,7 @@ namespace SYNORA
     /// </summary>
     public enum SqlTransactionHandling
     {
-        Start = 0,
+        StartNow = 0,
 
         StartForLaterUse = 1,
 

@@ -1,0 +1,53 @@
+#!/usr/bin/env bash
+# Stand-in for the SQL Server that SYNORA runs on: a throwaway MariaDB server (Debian's mariadb-server) in
+# sql_mode=MSSQL with the schema of src/Database/*.sql loaded in name order. Runs the command it is given with
+# SYNORA_CONNECTION_STRING exported, then stops the server, also when the command fails.
+# Usage: stubs/db.sh COMMAND [ARGS...]      (SYNORA_DB_PORT picks another port than 3306)
+set -euo pipefail
+root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
+port="${SYNORA_DB_PORT:-3306}"
+
+if ! command -v mariadbd >/dev/null 2>&1; then
+    sudo=""; [ "$(id -u)" -ne 0 ] && sudo="sudo"
+    $sudo apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq mariadb-server mariadb-client >/dev/null
+fi
+PATH="$PATH:/usr/sbin"
+
+dir="$(mktemp -d)"
+sock="$dir/mysqld.sock"
+user_args=(); [ "$(id -u)" -eq 0 ] && user_args=(--user=root)
+mariadb-install-db --no-defaults "${user_args[@]}" --auth-root-authentication-method=normal --datadir="$dir/data" >"$dir/install.log" 2>&1
+
+mariadbd --no-defaults "${user_args[@]}" --datadir="$dir/data" --socket="$sock" --pid-file="$dir/mariadbd.pid" \
+    --port="$port" --bind-address=127.0.0.1 --lower_case_table_names=1 --sql_mode=MSSQL \
+    --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci --skip-log-bin \
+    --log-error="$dir/error.log" &
+server=$!
+stop() {
+    kill "$server" 2>/dev/null || true
+    wait "$server" 2>/dev/null || true
+    rm -rf "$dir"
+}
+trap stop EXIT
+
+for _ in $(seq 1 60); do
+    mariadb -uroot --socket="$sock" -e "SELECT 1" >/dev/null 2>&1 && break
+    sleep 0.5
+done
+
+password="synora"
+mariadb -uroot --socket="$sock" <<SQL
+CREATE DATABASE dbo;
+CREATE USER 'synora'@'localhost' IDENTIFIED BY '$password';
+CREATE USER 'synora'@'127.0.0.1' IDENTIFIED BY '$password';
+GRANT ALL ON *.* TO 'synora'@'localhost';
+GRANT ALL ON *.* TO 'synora'@'127.0.0.1';
+SQL
+for f in "$root"/src/Database/*.sql; do
+    mariadb -uroot --socket="$sock" dbo <"$f" || { echo "db.sh: loading $f failed" >&2; exit 1; }
+done
+
+server_name="localhost"; [ "$port" != 3306 ] && server_name="localhost,$port"
+export SYNORA_CONNECTION_STRING="Server=$server_name;Database=dbo;User ID=synora;Password=$password"
+"$@"

@@ -1,5 +1,9 @@
-// Replaces the maker's manual-downtime manager (PDT.BL.AXS.Managers.MdtCeaseManager), which can't be had.
+// Replaces the maker's manual-downtime manager (PDT.BL.AXS.Managers.MdtCeaseManager), which can't be had:
+// opens and ends manual downtime (pause/cease) occasions with parameterised SQL.
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using PDT.BL.Common.DB;
 
 namespace PDT.BL.AXS.Managers
 {
@@ -20,8 +24,22 @@ namespace PDT.BL.AXS.Managers
         public DateTime StartTime { get; set; }
         public int DtTypeId { get; set; }
 
-        public void StopMdt() => throw new NotImplementedException();
+        List<SqlParameter> Parameters() => new List<SqlParameter>
+        {
+            new SqlParameter("ProdplaceId", ProdplaceId), new SqlParameter("StartTime", StartTime), new SqlParameter("DtTypeId", DtTypeId)
+        };
 
-        public int StartMdt() => throw new NotImplementedException();
+        /// <summary>Ends, at StartTime, the open manual downtime of the type on the place.</summary>
+        public void StopMdt() => new DatabaseClient().ExecuteNonQuery(new SqlText(
+            "UPDATE DowntimeOccasion o JOIN DTType_DTOccasion c ON c.DTOccasion_Id = o.DTOccasion_Id " +
+            "SET o.EndTime = @StartTime, o.Updated = @StartTime " +
+            "WHERE o.ProdPlace_Id = @ProdplaceId AND c.DTType_Id = @DtTypeId AND o.IsMDT = 1 AND o.EndTime IS NULL"), Parameters());
+
+        /// <summary>Opens a manual downtime of the type on the place at StartTime, coded with the type; returns its id.</summary>
+        public int StartMdt() => new DatabaseClient().GetValue<int>(
+            "INSERT INTO DowntimeOccasion (ProdPlace_Id, BeginTime, Updated, Flag, IsMDT, Color) " +
+            "SELECT @ProdplaceId, @StartTime, @StartTime, 1, 1, Color FROM DowntimeType WHERE DTType_Id = @DtTypeId; " +
+            "INSERT INTO DTType_DTOccasion (DTOccasion_Id, DTType_Id) VALUES (LAST_INSERT_ID(), @DtTypeId); " +
+            "SELECT LAST_INSERT_ID()", Parameters(), System.Data.CommandType.Text);
     }
 }

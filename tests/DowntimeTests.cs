@@ -1,0 +1,376 @@
+using System;
+using System.Data;
+using System.Linq;
+using ExternalConnections.ApiPro;
+using NodaTime;
+using PDT.BL.Common.Classes;
+using Xunit;
+using P = SYNORA.DowntimeTypeController.DTTypeParameters;
+
+namespace SYNORA.Tests
+{
+    public class DowntimeTests
+    {
+        static readonly DateTime T0 = new DateTime(2026, 3, 2, 8, 0, 0);
+
+        /// <summary>A site, department, station (with a maintenance id) and production place.</summary>
+        static (int Dep, int Os, int Pp) Place(string externalId = "4711")
+        {
+            var site = Db.Insert("INSERT INTO Sites (Name, TimeZoneId) VALUES (@n, 'UTC')", "n", Db.Name("site"));
+            var dep = Db.Insert("INSERT INTO Department (Name, Site_Id) VALUES (@n, @s)", "n", Db.Name("dep"), "s", site);
+            var os = Db.Insert("INSERT INTO OperatorStation (Name, Department_Id, MaintSysExternalID) VALUES (@n, @d, @e)",
+                "n", Db.Name("os"), "d", dep, "e", externalId);
+            return (dep, os, Db.Insert("INSERT INTO ProdPlace (Name, OperatorStation_Id) VALUES (@n, @o)", "n", Db.Name("pp"), "o", os));
+        }
+
+        static int Group(int lossType = 1, bool production = false) =>
+            Db.Insert("INSERT INTO DTTypeGroup (DTTypeGroupName, LossType_Id, isProduction) VALUES (@n, @l, @p)",
+                "n", Db.Name("grp"), "l", lossType, "p", production);
+
+        static int Type(int group = 0, int parent = 0, bool terminal = true, string barcode = null, string notes = null) =>
+            Db.Insert("INSERT INTO DowntimeType (DTTypeName, DTTypeGroup_Id, Parent, TerminalPoint, Barcode, Notes, EquipmentDT, Color) " +
+                "VALUES (@n, NULLIF(@g, 0), @p, @t, @b, @notes, 2, 99)",
+                "n", Db.Name("type"), "g", group, "p", parent, "t", terminal, "b", barcode, "notes", notes);
+
+        static int Dto(int pp, DateTime begin, DateTime? end, int type = 0)
+        {
+            var id = Db.Insert("INSERT INTO DowntimeOccasion (ProdPlace_Id, BeginTime, EndTime, Updated, Flag) VALUES (@p, @b, @e, @b, @f)",
+                "p", pp, "b", begin, "e", end, "f", type > 0 ? 1 : 0);
+            if (type > 0) Db.Exec("INSERT INTO DTType_DTOccasion VALUES (@o, @t)", "o", id, "t", type);
+            return id;
+        }
+
+        static string Name(int type) => Db.Value<string>("SELECT DTTypeName FROM DowntimeType WHERE DTType_Id = @t", "t", type);
+
+        static int? TypeOf(int dto) => Db.Value<int?>("SELECT DTType_Id FROM DTType_DTOccasion WHERE DTOccasion_Id = @o", "o", dto);
+
+        static int[] Ids(DataTable dt, string column = "DTType_Id") => dt.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[column])).ToArray();
+
+        [Fact]
+        public void DowntimeTypes_AreInsertedUpdatedAndDeleted()
+        {
+            var (dep, _, pp) = Place();
+            var group = Group();
+            var name = Db.Name("stop");
+            var id = DowntimeTypeController.InsertDTType(new P { DTTypeName = name, DTTypeGroup_Id = group, ERPCode = "", TerminalPoint = true, EquipmentDT = 1, MustHaveNote = true });
+            var row = Db.Table("SELECT * FROM DowntimeType WHERE DTType_Id = @i", "i", id).Rows[0];
+            Assert.Equal(name, row["DTTypeName"]);
+            Assert.Equal(DBNull.Value, row["ERPCode"]);
+            Assert.Equal(id, DTOController.GetIdByName(name));
+            Assert.True(DTOController.GetDTOMustHaveNote(id));
+
+            Assert.True(DowntimeTypeController.UpdateDTType(new P { DTType_Id = id, DTTypeName = name + "x", DTTypeGroup_Id = group, ERPCode = "E1", TerminalPoint = true }));
+            Assert.Equal("E1", Db.Value<string>("SELECT ERPCode FROM DowntimeType WHERE DTType_Id = @i", "i", id));
+            Assert.False(DTOController.GetDTOMustHaveNote(id));
+            Assert.False(DowntimeTypeController.UpdateDTType(new P { DTType_Id = -1, DTTypeName = "none" }));
+            Assert.Equal(0, DTOController.GetIdByName(Db.Name("none")));
+
+            var dep2 = Db.Insert("INSERT INTO Department (Name, Site_Id) SELECT @n, Site_Id FROM Department WHERE Department_Id = @d", "n", Db.Name("dep"), "d", dep);
+            Assert.True(DowntimeTypeController.DowntimeType_DepartmentsInsert(id, $"{dep},{dep2}"));
+            Assert.Equal(new[] { dep, dep2 }, Ids(Db.Table("SELECT Department_Id FROM DTType_Department WHERE DTType_Id = @i ORDER BY 1", "i", id), "Department_Id"));
+
+            // Deleting for one department only detaches it; the last department takes the type with it.
+            Assert.True(DowntimeTypeController.DeletDTType(id, dep.ToString()));
+            Assert.Equal(name + "x", Name(id));
+            Assert.True(DowntimeTypeController.DeletDTType(id, dep2.ToString()));
+            Assert.Null(Name(id));
+
+            // A type that codes an occasion can't go: the failure is reported as false.
+            var used = Type();
+            Dto(pp, T0, T0.AddMinutes(5), used);
+            Assert.False(DowntimeTypeController.DeletDTType(used, null));
+            Assert.NotNull(Name(used));
+        }
+
+        [Fact]
+        public void DowntimeTypes_AreListed()
+        {
+            var (dep, os, pp) = Place();
+            var group = Group(lossType: 1);
+            var production = Group(lossType: 2, production: true);
+            var category = Type(group, terminal: false);
+            var child = Type(group, parent: category, barcode: Db.Name("bc"));
+            var other = Type(production);
+            var inactive = Type(group);
+            Db.Exec("UPDATE DowntimeType SET Active = 0 WHERE DTType_Id = @i", "i", inactive);
+            foreach (var t in new[] { category, child, other, inactive })
+                DowntimeTypeController.DowntimeType_DepartmentsInsert(t, dep.ToString());
+            DowntimeTypeController.ConnectDttypeToPP(child, pp.ToString(), 3);
+            DowntimeTypeController.ConnectDttypeToPP(other, pp.ToString(), 1);
+
+            Assert.Equal(new[] { child }, Ids(DowntimeTypeController.GetAll(prodPlaceId: pp)));
+            Assert.Equal(new[] { child }, Ids(DowntimeTypeController.GetAll(os.ToString())));
+            Assert.Equal(new[] { category, child }, Ids(DowntimeTypeController.GetAll(Departments: dep.ToString())).OrderBy(i => i));
+            Assert.Equal(new[] { category, child, other }, Ids(DowntimeTypeController.GetAllWithAllGroupsNotLocalized(dep.ToString())).OrderBy(i => i));
+            var all = DowntimeTypeController.GetTotallyAll();
+            Assert.Contains(inactive, Ids(all));
+            Assert.Equal(0, Convert.ToInt32(all.Rows[0]["TerminalPoint"])); // categories first
+            Assert.Equal(new[] { child, other }, Ids(DowntimeTypeController.GetAllForDDL(prodPlaceId: pp)).OrderBy(i => i));
+            Assert.Equal(new[] { other }, Ids(DowntimeTypeController.GetAllForDDLNotLocalized(OperatorStationId: os, DTTypeGroup_id: production)));
+            Assert.Contains(child, Ids(DowntimeTypeController.GetWithLossType1()));
+            Assert.DoesNotContain(other, Ids(DowntimeTypeController.GetWithLossType1()));
+
+            Assert.Equal(new[] { category }, Ids(DowntimeTypeController.GetCategories(dep.ToString())));
+            var sub = Type(group, parent: category, terminal: false);
+            DowntimeTypeController.DowntimeType_DepartmentsInsert(sub, dep.ToString());
+            Assert.Empty(DowntimeTypeController.GetCategoriesWithoutChilds(dep.ToString(), category).Rows);
+            Assert.Equal(new[] { category }, Ids(DowntimeTypeController.GetCategoriesWithoutChilds(dep.ToString(), sub)));
+
+            Assert.Equal(new[] { other, child }, Ids(DowntimeTypeController.GetByProdplace(pp, "en")));
+            Assert.Equal(new[] { category, other }, Ids(DowntimeTypeController.GetDtTypesByPp(pp, 0, "en")));
+            Assert.Equal(new[] { sub, child }, Ids(DowntimeTypeController.GetDtTypesByPp(pp, category, "en")));
+            Assert.Equal(new[] { child }, Ids(DowntimeTypeController.GetDtTypesByFilter(pp, Name(child).Substring(5, 6), "en")));
+            var barcode = Db.Value<string>("SELECT Barcode FROM DowntimeType WHERE DTType_Id = @i", "i", child);
+            Assert.Equal(new[] { child }, Ids(DowntimeTypeController.GetDtTypeByBarcode(pp, barcode)));
+            Assert.Empty(Ids(DowntimeTypeController.GetDtTypeByBarcode(Place().Pp, barcode)));
+
+            var user = Db.Insert("INSERT INTO Users (UserName) VALUES (@n)", "n", Db.Name("u"));
+            for (int i = 0; i < 3; i++) Dto(pp, T0.AddHours(i), T0.AddHours(i).AddMinutes(1), other);
+            Dto(pp, T0.AddHours(5), T0.AddHours(5).AddMinutes(1), child);
+            Db.Exec("UPDATE DowntimeOccasion SET CodedBy = @u WHERE ProdPlace_Id = @p AND BeginTime = @b", "u", user, "p", pp, "b", T0.AddHours(5));
+            Assert.Equal(new[] { other, child }, Ids(DowntimeTypeController.Get5MostCommonDTTypes(pp, "en")));
+            Assert.Equal(new[] { child }, Ids(DowntimeTypeController.Get5MostCommonDTTypes(pp, "en", user)));
+        }
+
+        [Fact]
+        public void DowntimeTypes_ConnectToProductionPlaces()
+        {
+            var (_, _, pp1) = Place();
+            var pp2 = Place().Pp;
+            var pp3 = Place().Pp;
+            var type = Type();
+            DowntimeTypeController.ConnectDttypeToPP(type, $"{pp1},{pp2}", 4);
+            Assert.Equal(new[] { pp1, pp2 }, Ids(DowntimeTypeController.GetProductPlacesByDtType(type), "ProdPlace_Id").OrderBy(i => i));
+            DowntimeTypeController.UpdatedConnectionDttypeToPP(type, pp3.ToString(), 7, pp1.ToString());
+            Assert.Equal(new[] { pp2, pp3 }, Ids(DowntimeTypeController.GetProductPlacesByDtType(type), "ProdPlace_Id").OrderBy(i => i));
+            DowntimeTypeController.UpdatedConnectionDttypeToPP(type, null, 2, null);
+            Assert.Equal(new[] { 2, 2 }, Ids(Db.Table("SELECT SortOrderNo FROM DTType_ProdPlace WHERE DTType_Id = @t", "t", type), "SortOrderNo"));
+        }
+
+        [Fact]
+        public void DowntimeTypesAndGroups_AreLocalized()
+        {
+            var pp = Place().Pp;
+            var group = Group();
+            var type = Type(group);
+            DowntimeTypeController.ConnectDttypeToPP(type, pp.ToString(), 0);
+            Db.Exec("INSERT INTO EntityTranslation VALUES ('DowntimeType', @i, 'de', 'Stillstand'), ('DTTypeGroup', @g, 'de', 'Gruppe')", "i", type, "g", group);
+            Assert.Equal("Stillstand", DowntimeTypeController.GetByProdplace(pp, "de").Rows[0]["DTTypeName"]);
+            Assert.Equal(Name(type), DowntimeTypeController.GetByProdplace(pp, "fr").Rows[0]["DTTypeName"]);
+            var dt = DowntimeTypeController.LocalizeDTTypes(DowntimeTypeController.GetByProdplace(pp, ""), "de", "DTTypeName DESC");
+            Assert.Equal("Stillstand", dt.DefaultView[0]["DTTypeName"]);
+
+            var groups = DowntimeTypeController.GetAllGroups("de", true);
+            Assert.Equal("Gruppe", groups.Select($"DTTypeGroup_Id = {group}")[0]["DTTypeGroupName"]);
+            var template = groups.Rows[groups.Rows.Count - 1];
+            Assert.Equal(-1, template["DTTypeGroup_Id"]);
+            Assert.Equal(2, template["LossType_Id"]);
+            Assert.Equal("cName", DowntimeTypeController.GetAllGroupsNotLocalized(true).Select("DTTypeGroup_Id = -1")[0]["DTTypeGroupName"]);
+            Assert.Empty(DowntimeTypeController.GetAllGroupsNotLocalized().Select("DTTypeGroup_Id = -1"));
+        }
+
+        [Fact]
+        public void Groups_AndLossTypes_AreMaintained()
+        {
+            int id = 0, replacement = Group();
+            var name = Db.Name("grp");
+            Assert.Equal(0, DowntimeTypeController.InsertDTTypeGroup(ref id, name, "d", 5, 2));
+            Assert.Equal(name, DowntimeTypeController.GetDTTypeGroupsNotLocalized().Select($"DTTypeGroup_Id = {id}")[0]["DTTypeGroupName"]);
+            var ex = Record.Exception(() => DowntimeTypeController.InsertDTTypeGroup(ref id, name, "d", 5, 99)); // no loss type 99
+            Assert.NotNull(ex);
+
+            Assert.Equal(0, DowntimeTypeController.UpdateDTTypeGroup(id, name + "x", "d2", 6, 3));
+            var row = DowntimeTypeController.GetAllGroupsNotLocalized().Select($"DTTypeGroup_Id = {id}")[0];
+            Assert.Equal((name + "x", "d2", 3, "cLossTypeQuality"), (row["DTTypeGroupName"], row["DTTypeGrDescription"], row["LossType_Id"], row["LossTypeDescription"]));
+            Assert.Equal(1, DowntimeTypeController.UpdateDTTypeGroup(-1, "n", "d", 0, 1));
+
+            var type = Type(id);
+            Assert.Equal(id, DowntimeTypeController.GetDTTypeGroupByDTType_Id(type));
+            Assert.Equal(0, DowntimeTypeController.DeleteDTTypeGroup(id, replacement));
+            Assert.Equal(replacement, DowntimeTypeController.GetDTTypeGroupByDTType_Id(type));
+            Assert.Empty(DowntimeTypeController.GetDTTypeGroupsNotLocalized().Select($"DTTypeGroup_Id = {id}"));
+            Assert.Equal(0, DowntimeTypeController.DeleteDTTypeGroup(replacement));
+            Assert.Equal(0, DowntimeTypeController.GetDTTypeGroupByDTType_Id(type));
+
+            var loss = DowntimeTypeController.GetLosstype();
+            Assert.Equal(new[] { 1, 2, 3 }, Ids(loss, "LossType_Id"));
+            var color = (int)loss.Rows[1]["Color"];
+            Assert.True(DowntimeTypeController.SaveLosstypeColor(2, 1234));
+            Assert.Equal(1234, DowntimeTypeController.GetLosstype().Rows[1]["Color"]);
+            DowntimeTypeController.SaveLosstypeColor(2, color);
+        }
+
+        [Fact]
+        public void Occasions_AreCodedReadAndDeleted()
+        {
+            var (_, os, pp) = Place();
+            var type = Type(Group());
+            var dto = Dto(pp, T0, T0.AddMinutes(10));
+            Assert.Equal(1, DTOController.GetUncodedDTOsCount(os.ToString()));
+            Assert.Equal(T0, DTOController.GetDTOByID(dto, "en").Updated);
+
+            Assert.Equal(dto, DTOController.CodeDTO(dto, type, pp, "n", "i", T0, null, T0, 0, 7, T0.AddDays(1)));
+            var e = DTOController.GetDTOByID(dto, "en");
+            Assert.Equal((type, (short)1, "n", "i", T0.AddMinutes(10), T0.AddDays(1), true, 600d),
+                (e.DTType_Id, e.Flag, e.Notes, e.Improvements, e.EndTime, e.Updated, e.IsEquipmentDT, e.DowntimeTimeSeconds));
+            Assert.Equal(0, DTOController.GetUncodedDTOsCount(os.ToString()));
+            // Someone else changed it since: refused.
+            Assert.Equal(-1, DTOController.CodeDTO(dto, 0, pp, "x", "x", T0, null, T0, 0, 7, T0.AddDays(2)));
+            Assert.Equal(type, TypeOf(dto));
+
+            var hist = DTOController.SaveHistoricalDTO(0, type, pp, "h", null, T0.AddHours(1), T0.AddHours(2), null, 3, 0, T0.AddDays(1));
+            Assert.Equal((pp, "h", 3), (DTOController.GetDTOByID(hist, "en").Prodplace_Id, DTOController.GetDTOByID(hist, "en").Notes,
+                Db.Value<int>("SELECT CodedBy FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", hist)));
+            Assert.Null(DTOController.GetDTOByID(0, "en"));
+            Assert.Null(DTOController.GetDTOByID(int.MaxValue, "en"));
+
+            // Overlaps: the start is moved by 1 s, so an occasion that only touches does not count.
+            Assert.False(DTOController.CheckDTOOverlapping(pp, T0.AddMinutes(10), T0.AddMinutes(20), 0, T0));
+            Assert.True(DTOController.CheckDTOOverlapping(pp, T0.AddMinutes(5), T0.AddMinutes(20), 0, T0));
+            Assert.False(DTOController.CheckDTOOverlapping(pp, T0.AddMinutes(5), T0.AddMinutes(20), dto, T0));
+            Assert.True(DTOController.CheckDTOOverlapping(pp, T0.AddMinutes(30), null, 0, T0.AddHours(3)));
+
+            var open = Dto(pp, T0.AddHours(3), null);
+            var ongoing = DTOController.GetOngoingDTOccasionsForOS(os);
+            Assert.Equal(new[] { open }, Ids(ongoing, "DTOccasion_Id"));
+            Assert.Equal(DBNull.Value, ongoing.Rows[0]["DTType_Id"]);
+
+            var graph = new DataTable();
+            graph.Load(DTOController.GetDtoForTimeGraph(T0, T0.AddHours(4), os.ToString(), 0));
+            Assert.Equal(new[] { open, hist, dto }, Ids(graph, "DTOccasion_Id"));
+            Assert.Equal(T0.AddHours(4), graph.Rows[0]["EndTime"]);
+            graph = new DataTable();
+            graph.Load(DTOController.GetDtoForTimeGraph(T0, T0.AddHours(4), os.ToString(), 1));
+            Assert.Equal(new[] { open }, Ids(graph, "DTOccasion_Id"));
+
+            Assert.Equal(0, DTOController.DeleteDTO(dto, T0));
+            Assert.Equal(1, DTOController.DeleteDTO(dto, T0.AddDays(1)));
+            Assert.Null(DTOController.GetDTOByID(dto, "en"));
+        }
+
+        [Fact]
+        public void Occasions_AreDividedAndMerged()
+        {
+            var pp = Place().Pp;
+            int t1 = Type(), t2 = Type(), id2 = 0, id3 = 0;
+            var dto = Dto(pp, T0, T0.AddMinutes(10), t1);
+            var zone = DateTimeZone.Utc;
+            ZonedDateTime Z(DateTime d) => LocalDateTime.FromDateTime(d).InZoneStrictly(zone);
+
+            Assert.True(DTOController.DivideDTO(dto, Z(T0.AddMinutes(4)), Z(T0.AddDays(1)), t1, t2, "a", "b", null, "i", ref id2, ref id3, "", 5));
+            Assert.Null(DTOController.GetDTOByID(dto, "en"));
+            var (a, b) = (DTOController.GetDTOByID(id2, "en"), DTOController.GetDTOByID(id3, "en"));
+            Assert.Equal((T0, T0.AddMinutes(4), t1, "a"), (a.BeginTime, a.EndTime.Value, a.DTType_Id.Value, a.Notes));
+            Assert.Equal((T0.AddMinutes(4), T0.AddMinutes(10), t2, "i"), (b.BeginTime, b.EndTime.Value, b.DTType_Id.Value, b.Improvements));
+            Assert.ThrowsAny<Exception>(() => DTOController.DivideDTO(id2, Z(T0.AddMinutes(5)), Z(T0), 0, 0, "", "", "", "", ref id2, ref id3, "", 5));
+
+            // Without a break time an ongoing occasion is divided at now; an uncoded part stays uncoded.
+            var open = Dto(pp, T0.AddHours(1), null);
+            int o2 = 0, o3 = 0;
+            DTOController.DivideDTO(open, null, Z(T0.AddHours(2)), 0, t2, "", "", "", "", ref o2, ref o3, "ORD-1", 5);
+            Assert.Equal((T0.AddHours(2), (short)0), (DTOController.GetDTOByID(o2, "en").EndTime.Value, DTOController.GetDTOByID(o2, "en").Flag));
+            Assert.Equal((T0.AddHours(2), null, "ORD-1"), (DTOController.GetDTOByID(o3, "en").BeginTime, DTOController.GetDTOByID(o3, "en").EndTime,
+                Db.Value<string>("SELECT Order_No FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", o3)));
+
+            // Production time: the hour minus its 10 minutes of downtime (in seconds).
+            Assert.Equal(3000, DTOController.GetProdTimeForMerge(pp, T0, T0.AddHours(1)));
+            var merged = DTOController.MergeDtos($"{id3},{id2}", pp, true, 5, "m", "mi", T0.AddDays(2), true);
+            Assert.Equal(id2, merged);
+            var m = DTOController.GetDTOByID(merged, "en");
+            Assert.Equal((T0, T0.AddMinutes(10), t1, "m"), (m.BeginTime, m.EndTime.Value, m.DTType_Id.Value, m.Notes));
+            Assert.Null(DTOController.GetDTOByID(id3, "en"));
+            Assert.Equal(o2, DTOController.MergeDtos($"{o2},{o3}", pp, false, 5, null, null, T0.AddDays(2), false));
+            Assert.Null(DTOController.GetDTOByID(o2, "en").EndTime);
+            Assert.Null(TypeOf(o2));
+        }
+
+        [Fact]
+        public void ManualDowntime_StartsAndStops_AndDelayTimeIsRead()
+        {
+            var pp = Place().Pp;
+            var type = Type(notes: "planned cleaning");
+            DTOController.DtoPauseCeaseStartStop(pp, T0, false, type);
+            Assert.True(DTOController.IsOngoingPlannedDTO(pp.ToString()));
+            var dto = (int)DTOController.GetOngoingDTOccasionsForOS(Db.Value<int>("SELECT OperatorStation_Id FROM ProdPlace WHERE ProdPlace_Id = @p", "p", pp)).Rows[0]["DTOccasion_Id"];
+            Assert.Equal(("planned cleaning", type), (DTOController.GetDTOByID(dto, "en").Notes, DTOController.GetDTOByID(dto, "en").DTType_Id.Value));
+            DTOController.DtoPauseCeaseStartStop(pp, T0.AddMinutes(30), true, type);
+            Assert.Equal(T0.AddMinutes(30), DTOController.GetDTOByID(dto, "en").EndTime);
+            Assert.False(DTOController.IsOngoingPlannedDTO(pp.ToString()));
+            DTOController.DtoPauseCeaseStartStop(pp, T0, false, 0);
+            Assert.Equal(1, Db.Value<int>("SELECT COUNT(*) FROM DowntimeOccasion WHERE ProdPlace_Id = @p", "p", pp));
+
+            Assert.Equal(0f, DTOController.GetDelayTime(pp));
+            var module = Db.Insert("INSERT INTO AXS_Module (ModuleType) VALUES ('1.DOWNTIME_MODULE')");
+            Db.Exec("INSERT INTO AXS_Module_Configuration VALUES (@m, '1.PRODPLACE_ID', @p), (@m, '5.SHORT_STOP_THRESHOLD', '10'), " +
+                "(@m, '21.ALARM_START_THRESHOLD', '30'), (@m, '3.PULSE_CHANNEL_ID', '2')", "m", module, "p", pp.ToString());
+            Assert.Equal(10f, DTOController.GetDelayTime(pp)); // a pulse channel and no alarm channel: the short-stop threshold
+            Db.Exec("INSERT INTO AXS_Module_Configuration VALUES (@m, '7.ALARM_1_CHANNEL_ID', '1')", "m", module);
+            Assert.Equal(30f, DTOController.GetDelayTime(pp));
+        }
+
+        static void SetSetting(SettingSubject subject, string value)
+        {
+            var manager = SettingsManager.GetSettingsManager();
+            SettingsController.SettingValue_Save(manager.CurrentPresetId, (int)subject, value);
+            manager.RefreshSettings();
+        }
+
+        [Fact]
+        public void Announcement_GoesToApiPro()
+        {
+            var manager = SettingsManager.GetSettingsManager();
+            var (system, url) = (manager[SettingSubject.MAINTENANCE_EXTSYSTEM]?.StringValue, manager[SettingSubject.APIPRO_LISTENER_URL]?.StringValue);
+            using var server = new ApiProServer();
+            try
+            {
+                SetSetting(SettingSubject.MAINTENANCE_EXTSYSTEM, "ApiPro");
+                SetSetting(SettingSubject.APIPRO_LISTENER_URL, server.Url);
+                var (_, _, pp) = Place("MX-9");
+                var user = Db.Insert("INSERT INTO Users (UserName) VALUES (@n)", "n", Db.Name("u"));
+                var type = Type(Group());
+                var dto = Dto(pp, T0, T0.AddMinutes(2), type);
+                DTOController.ExternalSystemAnnouncement(dto, user, "en");
+                Assert.True(DTOController.DtoIsExportedToApiPro(dto, out var workOrder));
+                Assert.Equal($"WO-MX-9-{dto}", workOrder);
+                Assert.Equal((Name(type), 120, true), (server.LastOccasion.DowntimeTypeName, server.LastOccasion.DowntimeTimeInSeconds, server.LastOccasion.IsEquipmentDT));
+                Assert.Equal(1, Db.Value<int>("SELECT ExportStatus FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", dto));
+
+                // Refused: an uncoded occasion has no type for a work order.
+                var uncoded = Dto(pp, T0.AddHours(1), T0.AddHours(2));
+                var ex = Assert.Throws<ApiProConnectionException>(() => DTOController.ExternalSystemAnnouncement(uncoded, user, "en"));
+                Assert.False(DTOController.DtoIsExportedToApiPro(uncoded, out var failure));
+                Assert.Equal("Fail: " + ex.Message, failure);
+                Assert.Equal(0, Db.Value<int>("SELECT ExportStatus FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", uncoded));
+                Assert.Throws<Exception>(() => DTOController.ExternalSystemAnnouncement(0, user, "en"));
+
+                // Another system: nothing is sent, the flag is set.
+                SetSetting(SettingSubject.MAINTENANCE_EXTSYSTEM, "None");
+                var quiet = Dto(pp, T0.AddHours(3), T0.AddHours(4), type);
+                DTOController.ExternalSystemAnnouncement(quiet, user, "en");
+                Assert.False(DTOController.DtoIsExportedToApiPro(quiet, out var none));
+                Assert.Null(none);
+                Assert.Equal(1, Db.Value<int>("SELECT ExportStatus FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", quiet));
+                Assert.Equal(uncoded, server.LastOccasion.DowntimeOcassion_Id);
+            }
+            finally
+            {
+                SetSetting(SettingSubject.MAINTENANCE_EXTSYSTEM, system);
+                SetSetting(SettingSubject.APIPRO_LISTENER_URL, url);
+            }
+        }
+
+        [Fact]
+        public void MaintenanceSystemFactory_BuildsTheNamedSystem()
+        {
+            // The SQL-based systems connect to an external SQL Server on construction, which fails here:
+            // the stack shows which class the factory built.
+            var dto = Dto(Place().Pp, T0, T0.AddMinutes(1));
+            foreach (var (name, cls) in new[] { ("SolvilioMM", nameof(ms_SolvilioMM)), ("Rejus", nameof(ms_Rejus)), ("Aretics", nameof(ms_AreticsT7)) })
+            {
+                var ex = Record.Exception(() => MaintenanceSystem.MaintenanceSystemFactory.Get(name, 1, "n", dto, 0));
+                Assert.Contains(cls + "..ctor", ex.StackTrace);
+            }
+            Assert.Null(MaintenanceSystem.MaintenanceSystemFactory.Get("ApiPro", 1, "n", dto, 0));
+        }
+    }
+}

@@ -98,3 +98,122 @@ CREATE TABLE SystemInfo (
   CustomerLogo LONGBLOB NULL,
   CONSTRAINT CK_SystemInfo_One CHECK (SystemInfo_Id = 1)
 );
+
+-- Seed rows: one preset, the setting subjects the code reads (ids of the SettingSubject enum), their tree,
+-- valid values and texts (en-US), and the system information row.
+INSERT INTO SettingPreset (SettingPreset_Id, Created, User_Id) VALUES (1, '2024-01-15 08:00:00', NULL);
+
+INSERT INTO SettingSubject (SettingSubject_Id, SettingSubjectName, SettingType) VALUES
+  (1, 'cSETUseOldLogger', 'Boolean'),
+  (2, 'cSETScrapUnit', 'Text'),
+  (3, 'cSETTimeUnitCriteria', 'Variant'),
+  (4, 'cSETMaintenanceExtSystem', 'Text'),
+  (5, 'cSETApiProListenerUrl', 'Text'),
+  (514, 'cSETMaintenanceConnString', 'ConnString'),
+  (1038, 'cSETMailUserName', 'Text'),
+  (1039, 'cSETMailPassword', 'Text');
+
+INSERT INTO SettingValue (SettingPreset_Id, SettingSubject_Id, SettingValue) VALUES
+  (1, 1, 'false'), (1, 2, 'pcs'), (1, 3, '1|min|60'), (1, 4, 'None'), (1, 5, ''), (1, 514, ''),
+  (1, 1038, NULL), (1, 1039, NULL);
+
+INSERT INTO SettingValidValue (SettingSubject_Id, SettingValidValue, IsDefault, SortOrderNo) VALUES
+  (1, 'true', 0, 1), (1, 'false', 1, 2),
+  (2, 'pcs', 1, 1), (2, 'kg', 0, 2), (2, 'm', 0, 3),
+  (3, '1|min|60', 1, 1), (3, '2|h|3600', 0, 2), (3, '3|s|1', 0, 3),
+  (4, 'None', 1, 1), (4, 'ApiPro', 0, 2), (4, 'SolvilioMM', 0, 3), (4, 'Rejus', 0, 4), (4, 'Aretics', 0, 5);
+
+INSERT INTO SettingTree (Id, Name, ParentId, IsCategory, CategorySortNo, SettingSortNo, SettingSubject_Id) VALUES
+  ('C1', 'cSETCatGeneral', '', 1, 1, NULL, NULL),
+  ('1', 'cSETUseOldLogger', 'C1', 0, 1, 1, 1),
+  ('2', 'cSETScrapUnit', 'C1', 0, 1, 2, 2),
+  ('3', 'cSETTimeUnitCriteria', 'C1', 0, 1, 3, 3),
+  ('C2', 'cSETCatMaintenance', '', 1, 2, NULL, NULL),
+  ('4', 'cSETMaintenanceExtSystem', 'C2', 0, 2, 1, 4),
+  ('5', 'cSETApiProListenerUrl', 'C2', 0, 2, 2, 5),
+  ('514', 'cSETMaintenanceConnString', 'C2', 0, 2, 3, 514),
+  ('C3', 'cSETCatMail', '', 1, 3, NULL, NULL),
+  ('1038', 'cSETMailUserName', 'C3', 0, 3, 1, 1038),
+  ('1039', 'cSETMailPassword', 'C3', 0, 3, 2, 1039);
+
+INSERT INTO Texts (Culture, TextKey, Text) VALUES
+  ('en-US', 'cSETCatGeneral', 'General'),
+  ('en-US', 'cSETCatGeneral_Desc', 'General settings'),
+  ('en-US', 'cSETUseOldLogger', 'Use old logger'),
+  ('en-US', 'cSETUseOldLogger_Desc', 'Write the log in the old format'),
+  ('en-US', 'cSETScrapUnit', 'Scrap unit'),
+  ('en-US', 'cSETScrapUnit_Desc', 'Unit of scrap amounts that have none of their own'),
+  ('en-US', 'cSETTimeUnitCriteria', 'Time unit'),
+  ('en-US', 'cSETTimeUnitCriteria_Desc', 'Unit of cycle and changeover times'),
+  ('en-US', 'cSETCatMaintenance', 'Maintenance'),
+  ('en-US', 'cSETCatMaintenance_Desc', 'External maintenance system'),
+  ('en-US', 'cSETMaintenanceExtSystem', 'Maintenance system'),
+  ('en-US', 'cSETMaintenanceExtSystem_Desc', 'External system that receives problem announcements'),
+  ('en-US', 'cSETApiProListenerUrl', 'ApiPro listener URL'),
+  ('en-US', 'cSETApiProListenerUrl_Desc', 'Address the downtime occasions are posted to'),
+  ('en-US', 'cSETMaintenanceConnString', 'Maintenance connection string'),
+  ('en-US', 'cSETMaintenanceConnString_Desc', 'Connection string of the external maintenance database'),
+  ('en-US', 'cSETCatMail', 'E-mail'),
+  ('en-US', 'cSETCatMail_Desc', 'Outgoing mail'),
+  ('en-US', 'cSETMailUserName', 'Mail user name'),
+  ('en-US', 'cSETMailUserName_Desc', 'User name of the SMTP account'),
+  ('en-US', 'cSETMailPassword', 'Mail password'),
+  ('en-US', 'cSETMailPassword_Desc', 'Password of the SMTP account'),
+  ('en-US', 'cQuantity', 'Quantity');
+
+INSERT INTO SystemInfo (SystemInfo_Id, CompanyName, TenantId, InstallationDate) VALUES
+  (1, 'SYNORA Demo AB', '6f1c2a7e-3b44-4d2a-9c1e-5a8b7d0e4f21', '2024-01-15 08:00:00');
+
+DELIMITER //
+
+CREATE PROCEDURE spAX_Std_SettingPreset_Get()
+BEGIN
+  SELECT p.SettingPreset_Id, p.Created, p.User_Id, u.UserName
+  FROM SettingPreset p LEFT JOIN Users u ON u.User_Id = p.User_Id
+  ORDER BY p.SettingPreset_Id;
+END //
+
+-- The new preset becomes current (highest id) and starts as a copy of the previous current preset's values.
+CREATE PROCEDURE spAX_Std_SettingPreset_Add(p_Created DATETIME(3), p_User_Id INT)
+BEGIN
+  DECLARE v_prev INT;
+  DECLARE v_new INT;
+  SELECT MAX(SettingPreset_Id) INTO v_prev FROM SettingPreset;
+  INSERT INTO SettingPreset (Created, User_Id) VALUES (IFNULL(p_Created, NOW(3)), p_User_Id);
+  SET v_new = LAST_INSERT_ID();
+  INSERT INTO SettingValue (SettingPreset_Id, SettingSubject_Id, SettingValue)
+    SELECT v_new, SettingSubject_Id, SettingValue FROM SettingValue WHERE SettingPreset_Id = v_prev;
+END //
+
+-- Every subject, with its value in the preset (NULL when it has none there).
+CREATE PROCEDURE spAX_Std_SettingValue_Get(p_SettingPreset_ID INT)
+BEGIN
+  SELECT s.SettingSubject_Id, s.SettingSubjectName, s.SettingType, v.SettingValue,
+         s.SettingMinValue, s.SettingMaxValue, s.GroupedUnderSettingId
+  FROM SettingSubject s
+  LEFT JOIN SettingValue v ON v.SettingSubject_Id = s.SettingSubject_Id AND v.SettingPreset_Id = p_SettingPreset_ID
+  ORDER BY s.SettingSubject_Id;
+END //
+
+CREATE PROCEDURE spAX_Std_SettingValue_Save(p_SettingPreset_ID INT, p_SettingSubject_ID INT, p_SettingValue TEXT)
+BEGIN
+  INSERT INTO SettingValue (SettingPreset_Id, SettingSubject_Id, SettingValue)
+  VALUES (p_SettingPreset_ID, p_SettingSubject_ID, p_SettingValue)
+  ON DUPLICATE KEY UPDATE SettingValue = p_SettingValue;
+END //
+
+CREATE PROCEDURE spAX_Std_SettingTree_Get()
+BEGIN
+  SELECT Id, Name, ParentId, IsCategory, CategorySortNo, SettingSortNo
+  FROM SettingTree
+  ORDER BY CategorySortNo, IsCategory DESC, SettingSortNo;
+END //
+
+CREATE PROCEDURE spAX_Std_SettingValidValue_Get()
+BEGIN
+  SELECT SettingSubject_Id, SettingValidValue, IsDefault
+  FROM SettingValidValue
+  ORDER BY SettingSubject_Id, SortOrderNo, SettingValidValue_Id;
+END //
+
+DELIMITER ;

@@ -235,13 +235,13 @@ namespace SYNORA
             get
             {
                 if (Type != SettingTypeEnum.Group_CSFields)
-                    throw new ArgumentException(string.Format("This setting has another type ({0}) than treated (SettingTypeEnum.DateValue)", Type));
+                    throw new ArgumentException(string.Format("This setting has another type ({0}) than treated (SettingTypeEnum.Group_CSFields)", Type));
                 return csGroupValue;
             }
             set
             {
                 if (Type != SettingTypeEnum.Group_CSFields)
-                    throw new ArgumentException(string.Format("This setting has another type ({0}) than treated (SettingTypeEnum.DateValue)", Type));
+                    throw new ArgumentException(string.Format("This setting has another type ({0}) than treated (SettingTypeEnum.Group_CSFields)", Type));
                 csGroupValue = value;
             }
         }

@@ -22,7 +22,7 @@ mariadb-install-db --no-defaults "${user_args[@]}" --auth-root-authentication-me
 mariadbd --no-defaults "${user_args[@]}" --datadir="$dir/data" --socket="$sock" --pid-file="$dir/mariadbd.pid" \
     --port="$port" --bind-address=127.0.0.1 --lower_case_table_names=1 --sql_mode=MSSQL \
     --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci --skip-log-bin \
-    --log-error="$dir/error.log" &
+    --log-error="$dir/error.log" 2>"$dir/stderr.log" &
 server=$!
 stop() {
     kill "$server" 2>/dev/null || true
@@ -35,6 +35,7 @@ for _ in $(seq 1 60); do
     mariadb -uroot --socket="$sock" -e "SELECT 1" >/dev/null 2>&1 && break
     sleep 0.5
 done
+mariadb -uroot --socket="$sock" -e "SELECT 1" >/dev/null 2>&1 || { cat "$dir"/*.log >&2; exit 1; }
 
 password="synora"
 mariadb -uroot --socket="$sock" <<SQL

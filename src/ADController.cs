@@ -683,7 +683,7 @@ namespace SYNORA
         }
         public static void SetLastUpdatedToNow()
         {
-            UserSettingsManager.SetValue("AdLastUpdate", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss"));
+            UserSettingsManager.SetValue("AdLastUpdate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         }
     }
 }

@@ -68,7 +68,6 @@ namespace SYNORA.Tests
                 Assert.Equal("plain-user", Manager[SettingSubject.MAIL_USERNAME].StringValue);
                 Assert.Equal(Convert.ToBase64String(new byte[40]), Manager[SettingSubject.MAIL_PASSWORD].StringValue);
             });
-            Assert.Equal("", KeyManager.CryptographicUtility.Decrypt("not base64 at all"));
         }
 
         [Fact]

@@ -58,15 +58,15 @@ namespace SYNORA.Tests
                 SettingsController.SettingValue_Save(id, 1038, KeyManager.CryptographicUtility.Encrypt("smtp-user"));
                 SettingsController.SettingValue_Save(id, 1039, KeyManager.CryptographicUtility.Encrypt("secret"));
                 Manager.RefreshSettings();
-                Assert.Equal("smtp-user", Manager[SettingSubject.MAIL_USERNAME].StringValue);
-                Assert.Equal("********", Manager[SettingSubject.MAIL_PASSWORD].StringValue);
+                Assert.Equal("smtp-user", Manager[(SettingSubject)1038].StringValue);
+                Assert.Equal("********", Manager[(SettingSubject)1039].StringValue);
                 Assert.Equal("pcs", Manager[SettingSubject.ScrapUnit].StringValue);   // copied from the previous preset
 
                 SettingsController.SettingValue_Save(id, 1038, "plain-user");
                 SettingsController.SettingValue_Save(id, 1039, Convert.ToBase64String(new byte[40]));
                 Manager.RefreshSettings();
-                Assert.Equal("plain-user", Manager[SettingSubject.MAIL_USERNAME].StringValue);
-                Assert.Equal(Convert.ToBase64String(new byte[40]), Manager[SettingSubject.MAIL_PASSWORD].StringValue);
+                Assert.Equal("plain-user", Manager[(SettingSubject)1038].StringValue);
+                Assert.Equal(Convert.ToBase64String(new byte[40]), Manager[(SettingSubject)1039].StringValue);
             });
         }
 
@@ -194,12 +194,22 @@ namespace SYNORA.Tests
             Assert.False(ActiveDirectoryUpdateController.IsLastUpdatedValid());
             Assert.True((DateTime.Now - ActiveDirectoryUpdateController.GetLastUpdated()).Duration() < TimeSpan.FromMinutes(1));
 
-            ActiveDirectoryUpdateController.SetLastUpdatedToNow();
-            Assert.True(ActiveDirectoryUpdateController.IsLastUpdatedValid());
-            // 24-hour clock: an afternoon update does not read back 12 hours early
-            Assert.True((DateTime.Now - ActiveDirectoryUpdateController.GetLastUpdated()).Duration() < TimeSpan.FromMinutes(1));
-            Assert.Matches(@"^\d{4}-\d\d-\d\d " + DateTime.Now.ToString("HH"),
-                PDT.Data.Managers.UserSettingsManager.GetValue("AdLastUpdate"));
+            // 24-hour clock: an afternoon update does not read back 12 hours early (local time set to mid-afternoon)
+            var offset = 15 - DateTime.UtcNow.Hour > 14 ? 13 - DateTime.UtcNow.Hour : 15 - DateTime.UtcNow.Hour;
+            Environment.SetEnvironmentVariable("TZ", offset == 0 ? "Etc/GMT" : offset > 0 ? $"Etc/GMT-{offset}" : $"Etc/GMT+{-offset}");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.InRange(DateTime.Now.Hour, 13, 23);
+                ActiveDirectoryUpdateController.SetLastUpdatedToNow();
+                Assert.True(ActiveDirectoryUpdateController.IsLastUpdatedValid());
+                Assert.True((DateTime.Now - ActiveDirectoryUpdateController.GetLastUpdated()).Duration() < TimeSpan.FromMinutes(1));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

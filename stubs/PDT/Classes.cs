@@ -16,10 +16,7 @@ namespace PDT.BL.Common.Classes
         ScrapUnit = 2,
         Time_Unit_Criteria = 3,
         MAINTENANCE_EXTSYSTEM = 4,
-        APIPRO_LISTENER_URL = 5,
-        MAINTENANCE_CONNSTRING = 514,
-        MAIL_USERNAME = 1038,
-        MAIL_PASSWORD = 1039
+        APIPRO_LISTENER_URL = 5
     }
 
     public enum SettingTypeEnum

@@ -84,7 +84,7 @@ namespace SYNORA.Tests
             Assert.Equal(Sorted(a, b), Sorted(Ids(TeamController.GetTeamNames(), "Team_Id", $"OperatorStation_Id = {os}")));
             Assert.Equal(new[] { a }, Ids(TeamController.GetAllActive($"{os},{other}"), "Team_Id"));
 
-            LogbookController.InsertNote(Mon, "t", "s", TeamAction.AllTeams, $"{os}", true);
+            // a is in a calendar: the foreign key error is logged and Delete gives false.
             var log = AxLog.Logger("PDTLog", true).FilePath;
             long before = File.Exists(log) ? new FileInfo(log).Length : 0;
             Assert.False(TeamController.Delete(a));

@@ -13,6 +13,9 @@ CREATE TABLE Team (
   Active BOOLEAN NOT NULL DEFAULT 1
 );
 
+-- Calendar events name teams (WeekSetEvent comes before Team): a team in a calendar can't be deleted.
+ALTER TABLE WeekSetEvent ADD CONSTRAINT FK_WeekSetEvent_Team FOREIGN KEY (Team_Id) REFERENCES Team (Team_Id);
+
 -- The calendar a station switches to once StartDate has come.
 CREATE TABLE OperatorStation_NextCalendar (
   OperatorStation_Id INT NOT NULL PRIMARY KEY,
@@ -139,7 +142,7 @@ BEGIN
   SELECT CAST(ROW_COUNT() AS INT) AS Updated;
 END //
 
--- A team still named by a temporary calendar or a logbook note can't be deleted (foreign key error).
+-- A team still named by a calendar, a temporary calendar or a logbook note can't be deleted (foreign key error).
 CREATE PROCEDURE spAX_Std_Team_Delete(p_Team_Id INT, OUT p_ReturnValue INT)
 BEGIN
   DELETE FROM Team WHERE Team_Id = p_Team_Id;

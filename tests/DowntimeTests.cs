@@ -5,6 +5,8 @@ using ExternalConnections.ApiPro;
 using NodaTime;
 using PDT.BL.Common.Classes;
 using Xunit;
+using DT = SYNORA.DowntimeTypeController;
+using DC = SYNORA.DTOController;
 using P = SYNORA.DowntimeTypeController.DTTypeParameters;
 
 namespace SYNORA.Tests
@@ -40,9 +42,15 @@ namespace SYNORA.Tests
             return id;
         }
 
-        static string Name(int type) => Db.Value<string>("SELECT DTTypeName FROM DowntimeType WHERE DTType_Id = @t", "t", type);
+        static T TCol<T>(string column, int type) => Db.Value<T>($"SELECT {column} FROM DowntimeType WHERE DTType_Id = @t", "t", type);
+
+        static string Name(int type) => TCol<string>("DTTypeName", type);
 
         static int? TypeOf(int dto) => Db.Value<int?>("SELECT DTType_Id FROM DTType_DTOccasion WHERE DTOccasion_Id = @o", "o", dto);
+
+        static SplitDtoEntity Get(int dto) => DC.GetDTOByID(dto, "en");
+
+        static T Col<T>(string column, int dto) => Db.Value<T>($"SELECT {column} FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", dto);
 
         static int[] Ids(DataTable dt, string column = "DTType_Id") => dt.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[column])).ToArray();
 
@@ -52,121 +60,107 @@ namespace SYNORA.Tests
             var (dep, _, pp) = Place();
             var group = Group();
             var name = Db.Name("stop");
-            var id = DowntimeTypeController.InsertDTType(new P { DTTypeName = name, DTTypeGroup_Id = group, ERPCode = "", TerminalPoint = true, EquipmentDT = 1, MustHaveNote = true });
-            var row = Db.Table("SELECT * FROM DowntimeType WHERE DTType_Id = @i", "i", id).Rows[0];
-            Assert.Equal(name, row["DTTypeName"]);
-            Assert.Equal(DBNull.Value, row["ERPCode"]);
-            Assert.Equal(id, DTOController.GetIdByName(name));
-            Assert.True(DTOController.GetDTOMustHaveNote(id));
+            var id = DT.InsertDTType(new P { DTTypeName = name, DTTypeGroup_Id = group, ERPCode = "", TerminalPoint = true, EquipmentDT = 1, MustHaveNote = true });
+            Assert.Equal((name, null), (Name(id), TCol<string>("ERPCode", id)));
+            Assert.Equal(id, DC.GetIdByName(name));
+            Assert.True(DC.GetDTOMustHaveNote(id));
 
-            Assert.True(DowntimeTypeController.UpdateDTType(new P { DTType_Id = id, DTTypeName = name + "x", DTTypeGroup_Id = group, ERPCode = "E1", TerminalPoint = true }));
-            Assert.Equal("E1", Db.Value<string>("SELECT ERPCode FROM DowntimeType WHERE DTType_Id = @i", "i", id));
-            Assert.False(DTOController.GetDTOMustHaveNote(id));
-            Assert.False(DowntimeTypeController.UpdateDTType(new P { DTType_Id = -1, DTTypeName = "none" }));
-            Assert.Equal(0, DTOController.GetIdByName(Db.Name("none")));
+            Assert.True(DT.UpdateDTType(new P { DTType_Id = id, DTTypeName = name + "x", DTTypeGroup_Id = group, ERPCode = "E1", TerminalPoint = true }));
+            Assert.Equal("E1", TCol<string>("ERPCode", id));
+            Assert.False(DC.GetDTOMustHaveNote(id));
+            Assert.False(DT.UpdateDTType(new P { DTType_Id = -1, DTTypeName = "none" }));
+            Assert.Equal(0, DC.GetIdByName(Db.Name("none")));
 
             var dep2 = Db.Insert("INSERT INTO Department (Name, Site_Id) SELECT @n, Site_Id FROM Department WHERE Department_Id = @d", "n", Db.Name("dep"), "d", dep);
-            Assert.True(DowntimeTypeController.DowntimeType_DepartmentsInsert(id, $"{dep},{dep2}"));
+            Assert.True(DT.DowntimeType_DepartmentsInsert(id, $"{dep},{dep2}"));
             Assert.Equal(new[] { dep, dep2 }, Ids(Db.Table("SELECT Department_Id FROM DTType_Department WHERE DTType_Id = @i ORDER BY 1", "i", id), "Department_Id"));
 
             // Deleting for one department only detaches it; the last department takes the type with it.
-            Assert.True(DowntimeTypeController.DeletDTType(id, dep.ToString()));
+            Assert.True(DT.DeletDTType(id, dep.ToString()));
             Assert.Equal(name + "x", Name(id));
-            Assert.True(DowntimeTypeController.DeletDTType(id, dep2.ToString()));
+            Assert.True(DT.DeletDTType(id, dep2.ToString()));
             Assert.Null(Name(id));
 
             // A type that codes an occasion can't go: the failure is reported as false.
             var used = Type();
             Dto(pp, T0, T0.AddMinutes(5), used);
-            Assert.False(DowntimeTypeController.DeletDTType(used, null));
+            Assert.False(DT.DeletDTType(used, null));
             Assert.NotNull(Name(used));
         }
 
         [Fact]
-        public void DowntimeTypes_AreListed()
+        public void DowntimeTypes_AreListed_AndConnectedToPlaces()
         {
             var (dep, os, pp) = Place();
             var group = Group(lossType: 1);
             var production = Group(lossType: 2, production: true);
             var category = Type(group, terminal: false);
-            var child = Type(group, parent: category, barcode: Db.Name("bc"));
+            var barcode = Db.Name("bc");
+            var child = Type(group, parent: category, barcode: barcode);
             var other = Type(production);
             var inactive = Type(group);
             Db.Exec("UPDATE DowntimeType SET Active = 0 WHERE DTType_Id = @i", "i", inactive);
             foreach (var t in new[] { category, child, other, inactive })
-                DowntimeTypeController.DowntimeType_DepartmentsInsert(t, dep.ToString());
-            DowntimeTypeController.ConnectDttypeToPP(child, pp.ToString(), 3);
-            DowntimeTypeController.ConnectDttypeToPP(other, pp.ToString(), 1);
+                DT.DowntimeType_DepartmentsInsert(t, dep.ToString());
+            DT.ConnectDttypeToPP(child, pp.ToString(), 3);
+            DT.ConnectDttypeToPP(other, pp.ToString(), 1);
 
-            Assert.Equal(new[] { child }, Ids(DowntimeTypeController.GetAll(prodPlaceId: pp)));
-            Assert.Equal(new[] { child }, Ids(DowntimeTypeController.GetAll(os.ToString())));
-            Assert.Equal(new[] { category, child }, Ids(DowntimeTypeController.GetAll(Departments: dep.ToString())).OrderBy(i => i));
-            Assert.Equal(new[] { category, child, other }, Ids(DowntimeTypeController.GetAllWithAllGroupsNotLocalized(dep.ToString())).OrderBy(i => i));
-            var all = DowntimeTypeController.GetTotallyAll();
+            Assert.Equal(new[] { child }, Ids(DT.GetAll(prodPlaceId: pp)));
+            Assert.Equal(new[] { child }, Ids(DT.GetAll(os.ToString())));
+            Assert.Equal(new[] { category, child }, Ids(DT.GetAll(Departments: dep.ToString())).OrderBy(i => i));
+            Assert.Equal(new[] { category, child, other }, Ids(DT.GetAllWithAllGroupsNotLocalized(dep.ToString())).OrderBy(i => i));
+            var all = DT.GetTotallyAll();
             Assert.Contains(inactive, Ids(all));
             Assert.Equal(0, Convert.ToInt32(all.Rows[0]["TerminalPoint"])); // categories first
-            Assert.Equal(new[] { child, other }, Ids(DowntimeTypeController.GetAllForDDL(prodPlaceId: pp)).OrderBy(i => i));
-            Assert.Equal(new[] { other }, Ids(DowntimeTypeController.GetAllForDDLNotLocalized(OperatorStationId: os, DTTypeGroup_id: production)));
-            Assert.Contains(child, Ids(DowntimeTypeController.GetWithLossType1()));
-            Assert.DoesNotContain(other, Ids(DowntimeTypeController.GetWithLossType1()));
+            Assert.Equal(new[] { child, other }, Ids(DT.GetAllForDDL(prodPlaceId: pp)).OrderBy(i => i));
+            Assert.Equal(new[] { other }, Ids(DT.GetAllForDDLNotLocalized(OperatorStationId: os, DTTypeGroup_id: production)));
+            var loss1 = Ids(DT.GetWithLossType1());
+            Assert.True(loss1.Contains(child) && !loss1.Contains(other));
 
-            Assert.Equal(new[] { category }, Ids(DowntimeTypeController.GetCategories(dep.ToString())));
+            Assert.Equal(new[] { category }, Ids(DT.GetCategories(dep.ToString())));
             var sub = Type(group, parent: category, terminal: false);
-            DowntimeTypeController.DowntimeType_DepartmentsInsert(sub, dep.ToString());
-            Assert.Empty(DowntimeTypeController.GetCategoriesWithoutChilds(dep.ToString(), category).Rows);
-            Assert.Equal(new[] { category }, Ids(DowntimeTypeController.GetCategoriesWithoutChilds(dep.ToString(), sub)));
+            DT.DowntimeType_DepartmentsInsert(sub, dep.ToString());
+            Assert.Empty(DT.GetCategoriesWithoutChilds(dep.ToString(), category).Rows);
+            Assert.Equal(new[] { category }, Ids(DT.GetCategoriesWithoutChilds(dep.ToString(), sub)));
 
-            Assert.Equal(new[] { other, child }, Ids(DowntimeTypeController.GetByProdplace(pp, "en")));
-            Assert.Equal(new[] { category, other }, Ids(DowntimeTypeController.GetDtTypesByPp(pp, 0, "en")));
-            Assert.Equal(new[] { sub, child }, Ids(DowntimeTypeController.GetDtTypesByPp(pp, category, "en")));
-            Assert.Equal(new[] { child }, Ids(DowntimeTypeController.GetDtTypesByFilter(pp, Name(child).Substring(5, 6), "en")));
-            var barcode = Db.Value<string>("SELECT Barcode FROM DowntimeType WHERE DTType_Id = @i", "i", child);
-            Assert.Equal(new[] { child }, Ids(DowntimeTypeController.GetDtTypeByBarcode(pp, barcode)));
-            Assert.Empty(Ids(DowntimeTypeController.GetDtTypeByBarcode(Place().Pp, barcode)));
+            Assert.Equal(new[] { other, child }, Ids(DT.GetByProdplace(pp, "en")));
+            Assert.Equal(new[] { category, other }, Ids(DT.GetDtTypesByPp(pp, 0, "en")));
+            Assert.Equal(new[] { sub, child }, Ids(DT.GetDtTypesByPp(pp, category, "en")));
+            Assert.Equal(new[] { child }, Ids(DT.GetDtTypesByFilter(pp, Name(child).Substring(5, 6), "en")));
+            Assert.Equal(new[] { child }, Ids(DT.GetDtTypeByBarcode(pp, barcode)));
+            Assert.Empty(Ids(DT.GetDtTypeByBarcode(Place().Pp, barcode)));
 
-            var user = Db.Insert("INSERT INTO Users (UserName) VALUES (@n)", "n", Db.Name("u"));
             for (int i = 0; i < 3; i++) Dto(pp, T0.AddHours(i), T0.AddHours(i).AddMinutes(1), other);
-            Dto(pp, T0.AddHours(5), T0.AddHours(5).AddMinutes(1), child);
-            Db.Exec("UPDATE DowntimeOccasion SET CodedBy = @u WHERE ProdPlace_Id = @p AND BeginTime = @b", "u", user, "p", pp, "b", T0.AddHours(5));
-            Assert.Equal(new[] { other, child }, Ids(DowntimeTypeController.Get5MostCommonDTTypes(pp, "en")));
-            Assert.Equal(new[] { child }, Ids(DowntimeTypeController.Get5MostCommonDTTypes(pp, "en", user)));
-        }
+            Db.Exec("UPDATE DowntimeOccasion SET CodedBy = 42 WHERE DTOccasion_Id = @o", "o", Dto(pp, T0.AddHours(5), null, child));
+            Assert.Equal(new[] { other, child }, Ids(DT.Get5MostCommonDTTypes(pp, "en")));
+            Assert.Equal(new[] { child }, Ids(DT.Get5MostCommonDTTypes(pp, "en", 42)));
 
-        [Fact]
-        public void DowntimeTypes_ConnectToProductionPlaces()
-        {
-            var (_, _, pp1) = Place();
-            var pp2 = Place().Pp;
-            var pp3 = Place().Pp;
-            var type = Type();
-            DowntimeTypeController.ConnectDttypeToPP(type, $"{pp1},{pp2}", 4);
-            Assert.Equal(new[] { pp1, pp2 }, Ids(DowntimeTypeController.GetProductPlacesByDtType(type), "ProdPlace_Id").OrderBy(i => i));
-            DowntimeTypeController.UpdatedConnectionDttypeToPP(type, pp3.ToString(), 7, pp1.ToString());
-            Assert.Equal(new[] { pp2, pp3 }, Ids(DowntimeTypeController.GetProductPlacesByDtType(type), "ProdPlace_Id").OrderBy(i => i));
-            DowntimeTypeController.UpdatedConnectionDttypeToPP(type, null, 2, null);
-            Assert.Equal(new[] { 2, 2 }, Ids(Db.Table("SELECT SortOrderNo FROM DTType_ProdPlace WHERE DTType_Id = @t", "t", type), "SortOrderNo"));
+            int pp2 = Place().Pp, pp3 = Place().Pp;
+            DT.ConnectDttypeToPP(child, $"{pp2},{pp3}", 4);
+            Assert.Equal(new[] { pp, pp2, pp3 }, Ids(DT.GetProductPlacesByDtType(child), "ProdPlace_Id").OrderBy(i => i));
+            DT.UpdatedConnectionDttypeToPP(child, null, 7, pp2.ToString());
+            Assert.Equal(new[] { pp, pp3 }, Ids(DT.GetProductPlacesByDtType(child), "ProdPlace_Id").OrderBy(i => i));
+            DT.UpdatedConnectionDttypeToPP(child, pp2.ToString(), 2, null);
+            Assert.Equal(new[] { 2, 2, 2 }, Ids(Db.Table("SELECT SortOrderNo FROM DTType_ProdPlace WHERE DTType_Id = @t", "t", child), "SortOrderNo"));
         }
 
         [Fact]
         public void DowntimeTypesAndGroups_AreLocalized()
         {
-            var pp = Place().Pp;
-            var group = Group();
-            var type = Type(group);
-            DowntimeTypeController.ConnectDttypeToPP(type, pp.ToString(), 0);
+            int pp = Place().Pp, group = Group(), type = Type(group);
+            DT.ConnectDttypeToPP(type, pp.ToString(), 0);
             Db.Exec("INSERT INTO EntityTranslation VALUES ('DowntimeType', @i, 'de', 'Stillstand'), ('DTTypeGroup', @g, 'de', 'Gruppe')", "i", type, "g", group);
-            Assert.Equal("Stillstand", DowntimeTypeController.GetByProdplace(pp, "de").Rows[0]["DTTypeName"]);
-            Assert.Equal(Name(type), DowntimeTypeController.GetByProdplace(pp, "fr").Rows[0]["DTTypeName"]);
-            var dt = DowntimeTypeController.LocalizeDTTypes(DowntimeTypeController.GetByProdplace(pp, ""), "de", "DTTypeName DESC");
+            Assert.Equal("Stillstand", DT.GetByProdplace(pp, "de").Rows[0]["DTTypeName"]);
+            Assert.Equal(Name(type), DT.GetByProdplace(pp, "fr").Rows[0]["DTTypeName"]);
+            var dt = DT.LocalizeDTTypes(DT.GetByProdplace(pp, ""), "de", "DTTypeName DESC");
             Assert.Equal("Stillstand", dt.DefaultView[0]["DTTypeName"]);
 
-            var groups = DowntimeTypeController.GetAllGroups("de", true);
+            var groups = DT.GetAllGroups("de", true);
             Assert.Equal("Gruppe", groups.Select($"DTTypeGroup_Id = {group}")[0]["DTTypeGroupName"]);
             var template = groups.Rows[groups.Rows.Count - 1];
-            Assert.Equal(-1, template["DTTypeGroup_Id"]);
-            Assert.Equal(2, template["LossType_Id"]);
-            Assert.Equal("cName", DowntimeTypeController.GetAllGroupsNotLocalized(true).Select("DTTypeGroup_Id = -1")[0]["DTTypeGroupName"]);
-            Assert.Empty(DowntimeTypeController.GetAllGroupsNotLocalized().Select("DTTypeGroup_Id = -1"));
+            Assert.Equal((-1, 2), (template["DTTypeGroup_Id"], template["LossType_Id"]));
+            Assert.Equal("cName", DT.GetAllGroupsNotLocalized(true).Select("DTTypeGroup_Id = -1")[0]["DTTypeGroupName"]);
+            Assert.Empty(DT.GetAllGroupsNotLocalized().Select("DTTypeGroup_Id = -1"));
         }
 
         [Fact]
@@ -174,30 +168,29 @@ namespace SYNORA.Tests
         {
             int id = 0, replacement = Group();
             var name = Db.Name("grp");
-            Assert.Equal(0, DowntimeTypeController.InsertDTTypeGroup(ref id, name, "d", 5, 2));
-            Assert.Equal(name, DowntimeTypeController.GetDTTypeGroupsNotLocalized().Select($"DTTypeGroup_Id = {id}")[0]["DTTypeGroupName"]);
-            var ex = Record.Exception(() => DowntimeTypeController.InsertDTTypeGroup(ref id, name, "d", 5, 99)); // no loss type 99
-            Assert.NotNull(ex);
+            Assert.Equal(0, DT.InsertDTTypeGroup(ref id, name, "d", 5, 2));
+            Assert.Equal(name, DT.GetDTTypeGroupsNotLocalized().Select($"DTTypeGroup_Id = {id}")[0]["DTTypeGroupName"]);
+            Assert.ThrowsAny<Exception>(() => DT.InsertDTTypeGroup(ref id, name, "d", 5, 99)); // no loss type 99
 
-            Assert.Equal(0, DowntimeTypeController.UpdateDTTypeGroup(id, name + "x", "d2", 6, 3));
-            var row = DowntimeTypeController.GetAllGroupsNotLocalized().Select($"DTTypeGroup_Id = {id}")[0];
-            Assert.Equal((name + "x", "d2", 3, "cLossTypeQuality"), (row["DTTypeGroupName"], row["DTTypeGrDescription"], row["LossType_Id"], row["LossTypeDescription"]));
-            Assert.Equal(1, DowntimeTypeController.UpdateDTTypeGroup(-1, "n", "d", 0, 1));
+            Assert.Equal(0, DT.UpdateDTTypeGroup(id, name + "x", "d2", 6, 3));
+            var row = DT.GetAllGroupsNotLocalized().Select($"DTTypeGroup_Id = {id}")[0];
+            Assert.Equal((name + "x", "d2", "cLossTypeQuality"), (row["DTTypeGroupName"], row["DTTypeGrDescription"], row["LossTypeDescription"]));
+            Assert.Equal(1, DT.UpdateDTTypeGroup(-1, "n", "d", 0, 1));
 
             var type = Type(id);
-            Assert.Equal(id, DowntimeTypeController.GetDTTypeGroupByDTType_Id(type));
-            Assert.Equal(0, DowntimeTypeController.DeleteDTTypeGroup(id, replacement));
-            Assert.Equal(replacement, DowntimeTypeController.GetDTTypeGroupByDTType_Id(type));
-            Assert.Empty(DowntimeTypeController.GetDTTypeGroupsNotLocalized().Select($"DTTypeGroup_Id = {id}"));
-            Assert.Equal(0, DowntimeTypeController.DeleteDTTypeGroup(replacement));
-            Assert.Equal(0, DowntimeTypeController.GetDTTypeGroupByDTType_Id(type));
+            Assert.Equal(id, DT.GetDTTypeGroupByDTType_Id(type));
+            Assert.Equal(0, DT.DeleteDTTypeGroup(id, replacement));
+            Assert.Equal(replacement, DT.GetDTTypeGroupByDTType_Id(type));
+            Assert.Empty(DT.GetDTTypeGroupsNotLocalized().Select($"DTTypeGroup_Id = {id}"));
+            Assert.Equal(0, DT.DeleteDTTypeGroup(replacement));
+            Assert.Equal(0, DT.GetDTTypeGroupByDTType_Id(type));
 
-            var loss = DowntimeTypeController.GetLosstype();
+            var loss = DT.GetLosstype();
             Assert.Equal(new[] { 1, 2, 3 }, Ids(loss, "LossType_Id"));
             var color = (int)loss.Rows[1]["Color"];
-            Assert.True(DowntimeTypeController.SaveLosstypeColor(2, 1234));
-            Assert.Equal(1234, DowntimeTypeController.GetLosstype().Rows[1]["Color"]);
-            DowntimeTypeController.SaveLosstypeColor(2, color);
+            Assert.True(DT.SaveLosstypeColor(2, 1234));
+            Assert.Equal(1234, DT.GetLosstype().Rows[1]["Color"]);
+            DT.SaveLosstypeColor(2, color);
         }
 
         [Fact]
@@ -206,46 +199,42 @@ namespace SYNORA.Tests
             var (_, os, pp) = Place();
             var type = Type(Group());
             var dto = Dto(pp, T0, T0.AddMinutes(10));
-            Assert.Equal(1, DTOController.GetUncodedDTOsCount(os.ToString()));
-            Assert.Equal(T0, DTOController.GetDTOByID(dto, "en").Updated);
+            Assert.Equal(1, DC.GetUncodedDTOsCount(os.ToString()));
+            Assert.Equal(T0, Get(dto).Updated);
 
-            Assert.Equal(dto, DTOController.CodeDTO(dto, type, pp, "n", "i", T0, null, T0, 0, 7, T0.AddDays(1)));
-            var e = DTOController.GetDTOByID(dto, "en");
+            Assert.Equal(dto, DC.CodeDTO(dto, type, pp, "n", "i", T0, null, T0, 0, 7, T0.AddDays(1)));
+            var e = Get(dto);
             Assert.Equal((type, (short)1, "n", "i", T0.AddMinutes(10), T0.AddDays(1), true, 600d),
                 (e.DTType_Id, e.Flag, e.Notes, e.Improvements, e.EndTime, e.Updated, e.IsEquipmentDT, e.DowntimeTimeSeconds));
-            Assert.Equal(0, DTOController.GetUncodedDTOsCount(os.ToString()));
+            Assert.Equal(0, DC.GetUncodedDTOsCount(os.ToString()));
             // Someone else changed it since: refused.
-            Assert.Equal(-1, DTOController.CodeDTO(dto, 0, pp, "x", "x", T0, null, T0, 0, 7, T0.AddDays(2)));
+            Assert.Equal(-1, DC.CodeDTO(dto, 0, pp, "x", "x", T0, null, T0, 0, 7, T0.AddDays(2)));
             Assert.Equal(type, TypeOf(dto));
 
-            var hist = DTOController.SaveHistoricalDTO(0, type, pp, "h", null, T0.AddHours(1), T0.AddHours(2), null, 3, 0, T0.AddDays(1));
-            Assert.Equal((pp, "h", 3), (DTOController.GetDTOByID(hist, "en").Prodplace_Id, DTOController.GetDTOByID(hist, "en").Notes,
-                Db.Value<int>("SELECT CodedBy FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", hist)));
-            Assert.Null(DTOController.GetDTOByID(0, "en"));
-            Assert.Null(DTOController.GetDTOByID(int.MaxValue, "en"));
+            var hist = DC.SaveHistoricalDTO(0, type, pp, "h", null, T0.AddHours(1), T0.AddHours(2), null, 3, 0, T0.AddDays(1));
+            Assert.Equal((pp, "h", 3), (Get(hist).Prodplace_Id, Get(hist).Notes, Col<int>("CodedBy", hist)));
+            Assert.Null(Get(0));
+            Assert.Null(Get(int.MaxValue));
 
             // Overlaps: the start is moved by 1 s, so an occasion that only touches does not count.
-            Assert.False(DTOController.CheckDTOOverlapping(pp, T0.AddMinutes(10), T0.AddMinutes(20), 0, T0));
-            Assert.True(DTOController.CheckDTOOverlapping(pp, T0.AddMinutes(5), T0.AddMinutes(20), 0, T0));
-            Assert.False(DTOController.CheckDTOOverlapping(pp, T0.AddMinutes(5), T0.AddMinutes(20), dto, T0));
-            Assert.True(DTOController.CheckDTOOverlapping(pp, T0.AddMinutes(30), null, 0, T0.AddHours(3)));
+            Assert.False(DC.CheckDTOOverlapping(pp, T0.AddMinutes(10), T0.AddMinutes(20), 0, T0));
+            Assert.True(DC.CheckDTOOverlapping(pp, T0.AddMinutes(5), T0.AddMinutes(20), 0, T0));
+            Assert.False(DC.CheckDTOOverlapping(pp, T0.AddMinutes(5), T0.AddMinutes(20), dto, T0));
+            Assert.True(DC.CheckDTOOverlapping(pp, T0.AddMinutes(30), null, 0, T0.AddHours(3)));
 
             var open = Dto(pp, T0.AddHours(3), null);
-            var ongoing = DTOController.GetOngoingDTOccasionsForOS(os);
+            var ongoing = DC.GetOngoingDTOccasionsForOS(os);
             Assert.Equal(new[] { open }, Ids(ongoing, "DTOccasion_Id"));
             Assert.Equal(DBNull.Value, ongoing.Rows[0]["DTType_Id"]);
 
-            var graph = new DataTable();
-            graph.Load(DTOController.GetDtoForTimeGraph(T0, T0.AddHours(4), os.ToString(), 0));
-            Assert.Equal(new[] { open, hist, dto }, Ids(graph, "DTOccasion_Id"));
-            Assert.Equal(T0.AddHours(4), graph.Rows[0]["EndTime"]);
-            graph = new DataTable();
-            graph.Load(DTOController.GetDtoForTimeGraph(T0, T0.AddHours(4), os.ToString(), 1));
-            Assert.Equal(new[] { open }, Ids(graph, "DTOccasion_Id"));
+            DataTable Graph(int count) { var t = new DataTable(); t.Load(DC.GetDtoForTimeGraph(T0, T0.AddHours(4), os.ToString(), count)); return t; }
+            Assert.Equal(new[] { open, hist, dto }, Ids(Graph(0), "DTOccasion_Id"));
+            Assert.Equal(T0.AddHours(4), Graph(0).Rows[0]["EndTime"]); // ongoing: drawn to the end
+            Assert.Equal(new[] { open }, Ids(Graph(1), "DTOccasion_Id"));
 
-            Assert.Equal(0, DTOController.DeleteDTO(dto, T0));
-            Assert.Equal(1, DTOController.DeleteDTO(dto, T0.AddDays(1)));
-            Assert.Null(DTOController.GetDTOByID(dto, "en"));
+            Assert.Equal(0, DC.DeleteDTO(dto, T0));
+            Assert.Equal(1, DC.DeleteDTO(dto, T0.AddDays(1)));
+            Assert.Null(Get(dto));
         }
 
         [Fact]
@@ -254,58 +243,55 @@ namespace SYNORA.Tests
             var pp = Place().Pp;
             int t1 = Type(), t2 = Type(), id2 = 0, id3 = 0;
             var dto = Dto(pp, T0, T0.AddMinutes(10), t1);
-            var zone = DateTimeZone.Utc;
-            ZonedDateTime Z(DateTime d) => LocalDateTime.FromDateTime(d).InZoneStrictly(zone);
+            ZonedDateTime Z(DateTime d) => LocalDateTime.FromDateTime(d).InUtc();
 
-            Assert.True(DTOController.DivideDTO(dto, Z(T0.AddMinutes(4)), Z(T0.AddDays(1)), t1, t2, "a", "b", null, "i", ref id2, ref id3, "", 5));
-            Assert.Null(DTOController.GetDTOByID(dto, "en"));
-            var (a, b) = (DTOController.GetDTOByID(id2, "en"), DTOController.GetDTOByID(id3, "en"));
+            Assert.True(DC.DivideDTO(dto, Z(T0.AddMinutes(4)), Z(T0.AddDays(1)), t1, t2, "a", "b", null, "i", ref id2, ref id3, "", 5));
+            Assert.Null(Get(dto));
+            var (a, b) = (Get(id2), Get(id3));
             Assert.Equal((T0, T0.AddMinutes(4), t1, "a"), (a.BeginTime, a.EndTime.Value, a.DTType_Id.Value, a.Notes));
             Assert.Equal((T0.AddMinutes(4), T0.AddMinutes(10), t2, "i"), (b.BeginTime, b.EndTime.Value, b.DTType_Id.Value, b.Improvements));
-            Assert.ThrowsAny<Exception>(() => DTOController.DivideDTO(id2, Z(T0.AddMinutes(5)), Z(T0), 0, 0, "", "", "", "", ref id2, ref id3, "", 5));
+            Assert.ThrowsAny<Exception>(() => DC.DivideDTO(id2, Z(T0.AddMinutes(5)), Z(T0), 0, 0, "", "", "", "", ref id2, ref id3, "", 5));
 
             // Without a break time an ongoing occasion is divided at now; an uncoded part stays uncoded.
             var open = Dto(pp, T0.AddHours(1), null);
             int o2 = 0, o3 = 0;
-            DTOController.DivideDTO(open, null, Z(T0.AddHours(2)), 0, t2, "", "", "", "", ref o2, ref o3, "ORD-1", 5);
-            Assert.Equal((T0.AddHours(2), (short)0), (DTOController.GetDTOByID(o2, "en").EndTime.Value, DTOController.GetDTOByID(o2, "en").Flag));
-            Assert.Equal((T0.AddHours(2), null, "ORD-1"), (DTOController.GetDTOByID(o3, "en").BeginTime, DTOController.GetDTOByID(o3, "en").EndTime,
-                Db.Value<string>("SELECT Order_No FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", o3)));
+            DC.DivideDTO(open, null, Z(T0.AddHours(2)), 0, t2, "", "", "", "", ref o2, ref o3, "ORD-1", 5);
+            Assert.Equal((T0.AddHours(2), (short)0), (Get(o2).EndTime.Value, Get(o2).Flag));
+            Assert.Equal((T0.AddHours(2), null, "ORD-1"), (Get(o3).BeginTime, Get(o3).EndTime, Col<string>("Order_No", o3)));
 
             // Production time: the hour minus its 10 minutes of downtime (in seconds).
-            Assert.Equal(3000, DTOController.GetProdTimeForMerge(pp, T0, T0.AddHours(1)));
-            var merged = DTOController.MergeDtos($"{id3},{id2}", pp, true, 5, "m", "mi", T0.AddDays(2), true);
-            Assert.Equal(id2, merged);
-            var m = DTOController.GetDTOByID(merged, "en");
+            Assert.Equal(3000, DC.GetProdTimeForMerge(pp, T0, T0.AddHours(1)));
+            Assert.Equal(id2, DC.MergeDtos($"{id3},{id2}", pp, true, 5, "m", "mi", T0.AddDays(2), true));
+            var m = Get(id2);
             Assert.Equal((T0, T0.AddMinutes(10), t1, "m"), (m.BeginTime, m.EndTime.Value, m.DTType_Id.Value, m.Notes));
-            Assert.Null(DTOController.GetDTOByID(id3, "en"));
-            Assert.Equal(o2, DTOController.MergeDtos($"{o2},{o3}", pp, false, 5, null, null, T0.AddDays(2), false));
-            Assert.Null(DTOController.GetDTOByID(o2, "en").EndTime);
+            Assert.Null(Get(id3));
+            Assert.Equal(o2, DC.MergeDtos($"{o2},{o3}", pp, false, 5, null, null, T0.AddDays(2), false));
+            Assert.Null(Get(o2).EndTime);
             Assert.Null(TypeOf(o2));
         }
 
         [Fact]
         public void ManualDowntime_StartsAndStops_AndDelayTimeIsRead()
         {
-            var pp = Place().Pp;
+            var (_, os, pp) = Place();
             var type = Type(notes: "planned cleaning");
-            DTOController.DtoPauseCeaseStartStop(pp, T0, false, type);
-            Assert.True(DTOController.IsOngoingPlannedDTO(pp.ToString()));
-            var dto = (int)DTOController.GetOngoingDTOccasionsForOS(Db.Value<int>("SELECT OperatorStation_Id FROM ProdPlace WHERE ProdPlace_Id = @p", "p", pp)).Rows[0]["DTOccasion_Id"];
-            Assert.Equal(("planned cleaning", type), (DTOController.GetDTOByID(dto, "en").Notes, DTOController.GetDTOByID(dto, "en").DTType_Id.Value));
-            DTOController.DtoPauseCeaseStartStop(pp, T0.AddMinutes(30), true, type);
-            Assert.Equal(T0.AddMinutes(30), DTOController.GetDTOByID(dto, "en").EndTime);
-            Assert.False(DTOController.IsOngoingPlannedDTO(pp.ToString()));
-            DTOController.DtoPauseCeaseStartStop(pp, T0, false, 0);
+            DC.DtoPauseCeaseStartStop(pp, T0, false, type);
+            Assert.True(DC.IsOngoingPlannedDTO(pp.ToString()));
+            var dto = (int)DC.GetOngoingDTOccasionsForOS(os).Rows[0]["DTOccasion_Id"];
+            Assert.Equal(("planned cleaning", type), (Get(dto).Notes, Get(dto).DTType_Id.Value));
+            DC.DtoPauseCeaseStartStop(pp, T0.AddMinutes(30), true, type);
+            Assert.Equal(T0.AddMinutes(30), Get(dto).EndTime);
+            Assert.False(DC.IsOngoingPlannedDTO(pp.ToString()));
+            DC.DtoPauseCeaseStartStop(pp, T0, false, 0);
             Assert.Equal(1, Db.Value<int>("SELECT COUNT(*) FROM DowntimeOccasion WHERE ProdPlace_Id = @p", "p", pp));
 
-            Assert.Equal(0f, DTOController.GetDelayTime(pp));
+            Assert.Equal(0f, DC.GetDelayTime(pp));
             var module = Db.Insert("INSERT INTO AXS_Module (ModuleType) VALUES ('1.DOWNTIME_MODULE')");
             Db.Exec("INSERT INTO AXS_Module_Configuration VALUES (@m, '1.PRODPLACE_ID', @p), (@m, '5.SHORT_STOP_THRESHOLD', '10'), " +
                 "(@m, '21.ALARM_START_THRESHOLD', '30'), (@m, '3.PULSE_CHANNEL_ID', '2')", "m", module, "p", pp.ToString());
-            Assert.Equal(10f, DTOController.GetDelayTime(pp)); // a pulse channel and no alarm channel: the short-stop threshold
+            Assert.Equal(10f, DC.GetDelayTime(pp)); // a pulse channel and no alarm channel: the short-stop threshold
             Db.Exec("INSERT INTO AXS_Module_Configuration VALUES (@m, '7.ALARM_1_CHANNEL_ID', '1')", "m", module);
-            Assert.Equal(30f, DTOController.GetDelayTime(pp));
+            Assert.Equal(30f, DC.GetDelayTime(pp));
         }
 
         static void SetSetting(SettingSubject subject, string value)
@@ -329,27 +315,27 @@ namespace SYNORA.Tests
                 var user = Db.Insert("INSERT INTO Users (UserName) VALUES (@n)", "n", Db.Name("u"));
                 var type = Type(Group());
                 var dto = Dto(pp, T0, T0.AddMinutes(2), type);
-                DTOController.ExternalSystemAnnouncement(dto, user, "en");
-                Assert.True(DTOController.DtoIsExportedToApiPro(dto, out var workOrder));
+                DC.ExternalSystemAnnouncement(dto, user, "en");
+                Assert.True(DC.DtoIsExportedToApiPro(dto, out var workOrder));
                 Assert.Equal($"WO-MX-9-{dto}", workOrder);
                 Assert.Equal((Name(type), 120, true), (server.LastOccasion.DowntimeTypeName, server.LastOccasion.DowntimeTimeInSeconds, server.LastOccasion.IsEquipmentDT));
-                Assert.Equal(1, Db.Value<int>("SELECT ExportStatus FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", dto));
+                Assert.Equal(1, Col<int>("ExportStatus", dto));
 
                 // Refused: an uncoded occasion has no type for a work order.
                 var uncoded = Dto(pp, T0.AddHours(1), T0.AddHours(2));
-                var ex = Assert.Throws<ApiProConnectionException>(() => DTOController.ExternalSystemAnnouncement(uncoded, user, "en"));
-                Assert.False(DTOController.DtoIsExportedToApiPro(uncoded, out var failure));
+                var ex = Assert.Throws<ApiProConnectionException>(() => DC.ExternalSystemAnnouncement(uncoded, user, "en"));
+                Assert.False(DC.DtoIsExportedToApiPro(uncoded, out var failure));
                 Assert.Equal("Fail: " + ex.Message, failure);
-                Assert.Equal(0, Db.Value<int>("SELECT ExportStatus FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", uncoded));
-                Assert.Throws<Exception>(() => DTOController.ExternalSystemAnnouncement(0, user, "en"));
+                Assert.Equal(0, Col<int>("ExportStatus", uncoded));
+                Assert.Throws<Exception>(() => DC.ExternalSystemAnnouncement(0, user, "en"));
 
                 // Another system: nothing is sent, the flag is set.
                 SetSetting(SettingSubject.MAINTENANCE_EXTSYSTEM, "None");
                 var quiet = Dto(pp, T0.AddHours(3), T0.AddHours(4), type);
-                DTOController.ExternalSystemAnnouncement(quiet, user, "en");
-                Assert.False(DTOController.DtoIsExportedToApiPro(quiet, out var none));
+                DC.ExternalSystemAnnouncement(quiet, user, "en");
+                Assert.False(DC.DtoIsExportedToApiPro(quiet, out var none));
                 Assert.Null(none);
-                Assert.Equal(1, Db.Value<int>("SELECT ExportStatus FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", quiet));
+                Assert.Equal(1, Col<int>("ExportStatus", quiet));
                 Assert.Equal(uncoded, server.LastOccasion.DowntimeOcassion_Id);
             }
             finally

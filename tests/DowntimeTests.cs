@@ -328,6 +328,8 @@ namespace SYNORA.Tests
                 Assert.Equal("Fail: " + ex.Message, failure);
                 Assert.Equal(0, Col<int>("ExportStatus", uncoded));
                 Assert.Throws<Exception>(() => DC.ExternalSystemAnnouncement(0, user, "en"));
+                SetSetting(SettingSubject.APIPRO_LISTENER_URL, "http://127.0.0.1:1/"); // nobody listens
+                Assert.Throws<ApiProConnectionException>(() => DC.ExternalSystemAnnouncement(dto, user, "en"));
 
                 // Another system: nothing is sent, the flag is set.
                 SetSetting(SettingSubject.MAINTENANCE_EXTSYSTEM, "None");

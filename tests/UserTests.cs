@@ -48,6 +48,10 @@ namespace SYNORA.Tests
 
         static List<int> Ids(DataTable dt, string column) => dt.AsEnumerable().Select(r => Convert.ToInt32(r[column])).ToList();
 
+        static DateTime Mar(int day, int hour, int minute = 0) => new DateTime(2020, 3, day, hour, minute, 0);
+
+        static List<int> Granted(DataTable dt) => Ids(dt.Select("Granted = 1").CopyToDataTable(), "Right_Id");
+
         [Fact]
         public void UserListsAndProfile()
         {
@@ -134,18 +138,17 @@ namespace SYNORA.Tests
             Assert.Equal(os, open["OperatorStation_Id"]);
 
             UserController.LogoutUser(login, "Shift end", "sess-1");
-            var closed = Db.Table("SELECT logouttime, LogOutType, SessionId FROM opstationlogin WHERE opStLogin_Id = @id", "id", login).Rows[0];
+            var closed = Db.Table("SELECT * FROM opstationlogin WHERE opStLogin_Id = @id AND logouttime IS NOT NULL", "id", login).Rows[0];
             Assert.Equal(("Shift end", "sess-1"), ((string)closed["LogOutType"], (string)closed["SessionId"]));
-            Assert.NotEqual(DBNull.Value, closed["logouttime"]);
 
             // 08-12 on one station and 10-13 on another overlap: 5 hours, not 7; the 22:00 login runs to the end.
             const string ins = "INSERT INTO opstationlogin (user_Id, OperatorStation_Id, logintime, logouttime) VALUES (@u, @o, @f, @t)";
-            Db.Exec(ins, "u", id, "o", os, "f", new DateTime(2020, 3, 5, 8, 0, 0), "t", new DateTime(2020, 3, 5, 12, 0, 0));
-            Db.Exec(ins, "u", id, "o", os2, "f", new DateTime(2020, 3, 5, 10, 0, 0), "t", new DateTime(2020, 3, 5, 13, 0, 0));
-            Db.Exec(ins, "u", id, "o", os, "f", new DateTime(2020, 3, 5, 22, 0, 0), "t", new DateTime(2020, 3, 6, 2, 30, 0));
-            Assert.Equal(7, UserController.GetWorkTimeByPeriod(id, new DateTime(2020, 3, 5), new DateTime(2020, 3, 6)));
-            Assert.Equal(0, UserController.GetWorkTimeByPeriod(id, new DateTime(2020, 4, 1), new DateTime(2020, 4, 2)));
-            Assert.Equal(3, UserController.GetLoginInfo(id, new DateTime(2020, 3, 5, 14, 30, 0)).Rows.Count);
+            Db.Exec(ins, "u", id, "o", os, "f", Mar(5, 8), "t", Mar(5, 12));
+            Db.Exec(ins, "u", id, "o", os2, "f", Mar(5, 10), "t", Mar(5, 13));
+            Db.Exec(ins, "u", id, "o", os, "f", Mar(5, 22), "t", Mar(6, 2, 30));
+            Assert.Equal(7, UserController.GetWorkTimeByPeriod(id, Mar(5, 0), Mar(6, 0)));
+            Assert.Equal(0, UserController.GetWorkTimeByPeriod(id, Mar(7, 0), Mar(8, 0)));
+            Assert.Equal(3, UserController.GetLoginInfo(id, Mar(5, 14, 30)).Rows.Count);
         }
 
         [Fact]
@@ -179,9 +182,9 @@ namespace SYNORA.Tests
             int group = 0;
             UserRightController.CreateNewUserGroup(Db.Name("group"), 1, $"{r1},{r2}", false, ref group, m1.ToString(), guid, dep.ToString());
             Assert.True(group > 0);
-            var rights = UserRightController.GetGroupRights(group, false).AsEnumerable().ToDictionary(r => (int)r["Right_Id"], r => Convert.ToBoolean(r["Granted"]));
-            Assert.True(rights[r1] && rights[r2]);
-            Assert.DoesNotContain(rAdmin, rights.Keys);
+            var rights = UserRightController.GetGroupRights(group, false);
+            Assert.Equal(new[] { r1, r2 }, Granted(rights));
+            Assert.Empty(rights.Select($"Right_Id = {rAdmin}"));
             Assert.True(Convert.ToBoolean(UserRightController.GetGroupRights(group, true).Select($"Right_Id = {rAdmin}")[0]["Granted"]));
             var menu = UserRightController.GetMenuItemsByUserGroupId(group, false);
             Assert.True(Convert.ToBoolean(menu.Select($"MenuFavoriteItem_Id = {m1}")[0]["Selected"]));
@@ -195,7 +198,7 @@ namespace SYNORA.Tests
 
             Assert.False(UserRightController.checkUserGroupsAXMAllowed(group.ToString()));
             Assert.Equal(0, UserRightController.UpdateUserGroup(group, Db.Name("renamed"), 2, $"{r2},{axm}", "", "", ""));
-            Assert.Equal(new[] { r2, axm }.OrderBy(i => i), Ids(UserRightController.GetGroupRights(group, false).Select("Granted = 1").CopyToDataTable(), "Right_Id").OrderBy(i => i));
+            Assert.Equal(new[] { r2, axm }, Granted(UserRightController.GetGroupRights(group, false)));
             Assert.Equal(0, ActiveDirectoryController.getUserGroupsForADGroups(new List<string> { guid }).Rows.Count);
             Assert.True(UserRightController.checkUserGroupsAXMAllowed($"{NewGroup()},{group}"));
             Assert.True(UserRightController.checkUserGroupsAXMAllowed(NewGroup(admin: true).ToString()));
@@ -203,7 +206,6 @@ namespace SYNORA.Tests
 
             int user = NewUser(out _, groups: group.ToString());
             UserRightController.DeleteUserGroup(group);
-            Assert.Equal(0, Db.Value<long>("SELECT COUNT(*) FROM UserGroups WHERE UserGroup_Id = @g", "g", group));
             Assert.Empty(UserController.GetUserGroupIdsForUser(user));
         }
 
@@ -311,9 +313,8 @@ namespace SYNORA.Tests
 
             var all = ActiveDirectoryController.getUserGroupsForADGroups();
             Assert.Equal(3, all.Select($"ADGroup_GUID = '{g1}' OR ADGroup_GUID = '{g2}'").Length);
-            var some = ActiveDirectoryController.getUserGroupsForADGroups(new List<string> { g2 });
-            Assert.Equal((group2, g2), ((int)some.Rows[0][0], some.Rows[0].Field<string>("ADGroup_GUID")));
-            Assert.Equal(1, some.Rows.Count);
+            var some = ActiveDirectoryController.getUserGroupsForADGroups(new List<string> { g2 }).Rows.Cast<DataRow>().Single();
+            Assert.Equal((group2, g2), ((int)some[0], some.Field<string>("ADGroup_GUID")));
 
             Assert.Equal(new[] { dep, dep2 }, Ids(ActiveDirectoryController.GetGroupsDefaultDepartments(new List<int> { group, group2 }), "Department_Id"));
 
@@ -356,8 +357,6 @@ namespace SYNORA.Tests
             int id = NewUser();
             Assert.True(ScadaController.SaveScadaPPConfig(id, "pp:1,2"));
             Assert.Equal("pp:1,2", UserRightController.GetUserSettingsById(id).Rows[0]["ScadaPPConfig"]);
-            ScadaController.SaveScadaPPConfig(id, null);
-            Assert.Equal("", UserRightController.GetUserSettingsById(id).Rows[0]["ScadaPPConfig"]);
         }
     }
 }

@@ -21,10 +21,10 @@ namespace SYNORA.Tests
 
         static int NewUser() => NewUser(out _);
 
-        static int NewGroup(bool admin = false, string rights = "")
+        static int NewGroup(bool admin = false)
         {
             int id = 0;
-            UserRightController.CreateNewUserGroup(Db.Name("group"), 255, rights, admin, ref id);
+            UserRightController.CreateNewUserGroup(Db.Name("group"), 255, "", admin, ref id);
             return id;
         }
 

@@ -325,9 +325,12 @@ BEGIN
   END WHILE;
 END //
 
--- Removes the department's connections; a department that still has stations is refused by its key.
+-- Removes the department's connections; a department that still has stations is refused by its
+-- key, and then nothing is removed.
 CREATE PROCEDURE spDepartmentDelete(p_Department_Id INT)
 BEGIN
+  DECLARE EXIT HANDLER FOR SQLEXCEPTION BEGIN ROLLBACK; RESIGNAL; END;
+  START TRANSACTION;
   DELETE FROM Users_Departments WHERE Department_Id = p_Department_Id;
   DELETE FROM UserGroup_DefaultDepartment WHERE Department_Id = p_Department_Id;
   DELETE FROM DTType_Department WHERE Department_Id = p_Department_Id;
@@ -336,6 +339,7 @@ BEGIN
   DELETE FROM CustomReport_Department WHERE Department_Id = p_Department_Id;
   DELETE FROM ReportTemplate_Department WHERE Department_Id = p_Department_Id;
   DELETE FROM Department WHERE Department_Id = p_Department_Id;
+  COMMIT;
 END //
 
 CREATE PROCEDURE spGetDepartments(p_DepsStr TEXT)
@@ -458,9 +462,9 @@ CREATE PROCEDURE spAX_Std_GetOsesByDepartmentIdAndUserId(p_userId INT, p_depId T
 BEGIN
   SELECT os.OperatorStation_Id, os.Name, os.SortOrderNo, os.Department_Id,
     IF(EXISTS (SELECT 1 FROM Users_Departments ud WHERE ud.User_Id = p_userId AND ud.Department_Id = os.Department_Id), 1, 0) AS UserHasPermissions
-  FROM OperatorStation os
+  FROM OperatorStation os JOIN Department d ON d.Department_Id = os.Department_Id
   WHERE p_depId IS NULL OR FIND_IN_SET(os.Department_Id, REPLACE(p_depId, ' ', ''))
-  ORDER BY os.SortOrderNo, os.Name;
+  ORDER BY d.SortOrderNo, d.Name, os.SortOrderNo, os.Name;
 END //
 
 CREATE PROCEDURE OperatorStation_GetAll(p_LoggedinOS TEXT, p_ProdPlaceId INT, p_DepartmentId TEXT)
@@ -546,40 +550,45 @@ BEGIN
   SELECT COUNT(*) AS Updated FROM OperatorStation WHERE OperatorStation_Id = p_OperatorStation_Id;
 END //
 
--- A station that still has production places or orders is refused by its keys.
+-- A station that still has production places or orders is refused by its keys (nothing removed).
 CREATE PROCEDURE spOperatorStationDelete(p_OperatorStation_Id INT)
 BEGIN
+  DECLARE EXIT HANDLER FOR SQLEXCEPTION BEGIN ROLLBACK; RESIGNAL; END;
+  START TRANSACTION;
   DELETE FROM ScrapType_OperatorStation WHERE OperatorStation_Id = p_OperatorStation_Id;
   DELETE FROM OperatorStation WHERE OperatorStation_Id = p_OperatorStation_Id;
+  COMMIT;
 END //
 
 -- The logged-in stations, each with its running order (NULLs when none).
 CREATE PROCEDURE spAX_Std_OperatorStationGetWithPresentOrder(p_LogedInOs TEXT)
 BEGIN
   SELECT os.OperatorStation_Id, os.Name, os.MultipleOrders, o.Order_Id, o.Order_No, o.ProductNo, o.StartTime
-  FROM OperatorStation os
+  FROM OperatorStation os JOIN Department d ON d.Department_Id = os.Department_Id
   LEFT JOIN Orders o ON o.OperatorStation_Id = os.OperatorStation_Id AND o.Active = 1 AND o.Completed = 0
   WHERE FIND_IN_SET(os.OperatorStation_Id, REPLACE(p_LogedInOs, ' ', ''))
-  ORDER BY os.SortOrderNo, os.Name, o.StartTime;
+  ORDER BY d.SortOrderNo, d.Name, os.SortOrderNo, os.Name, o.StartTime;
 END //
 
 -- Stations of the user's departments (of the listed ones, when a list is given).
 CREATE PROCEDURE spAX_Std_OperatorStation_GetByUser(p_userId INT, p_depId TEXT)
 BEGIN
   SELECT os.OperatorStation_Id, os.Name, os.Department_Id, os.SortOrderNo
-  FROM OperatorStation os JOIN Users_Departments ud ON ud.Department_Id = os.Department_Id AND ud.User_Id = p_userId
+  FROM OperatorStation os JOIN Department d ON d.Department_Id = os.Department_Id
+  JOIN Users_Departments ud ON ud.Department_Id = os.Department_Id AND ud.User_Id = p_userId
   WHERE p_depId IS NULL OR FIND_IN_SET(os.Department_Id, REPLACE(p_depId, ' ', ''))
-  ORDER BY os.SortOrderNo, os.Name;
+  ORDER BY d.SortOrderNo, d.Name, os.SortOrderNo, os.Name;
 END //
 
 -- The logged-in stations that have orders not yet completed, with their number.
 CREATE PROCEDURE spAX_STD_OperatorStation_GetByPlannedOrders(p_LoggedInOS TEXT)
 BEGIN
   SELECT os.OperatorStation_Id, os.Name, COUNT(*) AS OrderCount
-  FROM OperatorStation os JOIN Orders o ON o.OperatorStation_Id = os.OperatorStation_Id AND o.Completed = 0
+  FROM OperatorStation os JOIN Department d ON d.Department_Id = os.Department_Id
+  JOIN Orders o ON o.OperatorStation_Id = os.OperatorStation_Id AND o.Completed = 0
   WHERE FIND_IN_SET(os.OperatorStation_Id, REPLACE(p_LoggedInOS, ' ', ''))
-  GROUP BY os.OperatorStation_Id, os.Name, os.SortOrderNo
-  ORDER BY os.SortOrderNo, os.Name;
+  GROUP BY os.OperatorStation_Id, os.Name, d.SortOrderNo, d.Name, os.SortOrderNo
+  ORDER BY d.SortOrderNo, d.Name, os.SortOrderNo, os.Name;
 END //
 
 CREATE PROCEDURE spAx_Std_SaveLoggedInOS(p_LoggedInOS VARCHAR(1000), p_LastLoggedInDp VARCHAR(1000), p_LastLoggedInSite VARCHAR(1000),
@@ -594,17 +603,17 @@ END //
 -- a user is given and of the listed departments when a list is given.
 CREATE PROCEDURE spAX_Std_GetOSUnionPP(p_User_id INT, p_DepartmentIds TEXT)
 BEGIN
-  SELECT u.* FROM (
+  SELECT u.* FROM Department d JOIN (
     SELECT 'OS' AS Type, os.OperatorStation_Id AS Id, os.Name, os.OperatorStation_Id, CAST(NULL AS INT) AS ProdPlace_Id,
       os.Department_Id, os.SortOrderNo, 0 AS SubOrder
     FROM OperatorStation os
     UNION ALL
     SELECT 'PP', pp.ProdPlace_Id, pp.Name, pp.OperatorStation_Id, pp.ProdPlace_Id, os.Department_Id, os.SortOrderNo, pp.ShowOrder + 1
     FROM ProdPlace pp JOIN OperatorStation os ON os.OperatorStation_Id = pp.OperatorStation_Id
-  ) u
+  ) u ON u.Department_Id = d.Department_Id
   WHERE (p_User_id IS NULL OR u.Department_Id IN (SELECT Department_Id FROM Users_Departments WHERE User_Id = p_User_id))
     AND (p_DepartmentIds IS NULL OR FIND_IN_SET(u.Department_Id, REPLACE(p_DepartmentIds, ' ', '')))
-  ORDER BY u.SortOrderNo, u.OperatorStation_Id, u.SubOrder, u.Name;
+  ORDER BY d.SortOrderNo, d.Name, u.SortOrderNo, u.OperatorStation_Id, u.SubOrder, u.Name;
 END //
 
 CREATE PROCEDURE sp_Ax_Std_GetOSIdByPPId(p_ProdPlace_Id INT)
@@ -641,21 +650,23 @@ CREATE PROCEDURE ProdPlace_GetAll(p_LoggedinOS TEXT, p_OperatorStation_Id INT, p
 BEGIN
   SELECT pp.*, os.Name AS OperatorStationName, os.Department_Id
   FROM ProdPlace pp JOIN OperatorStation os ON os.OperatorStation_Id = pp.OperatorStation_Id
+  JOIN Department d ON d.Department_Id = os.Department_Id
   WHERE (p_LoggedinOS IS NULL OR FIND_IN_SET(pp.OperatorStation_Id, REPLACE(p_LoggedinOS, ' ', '')))
     AND (p_OperatorStation_Id IS NULL OR pp.OperatorStation_Id = p_OperatorStation_Id)
     AND (p_DepartmentId IS NULL OR os.Department_Id = p_DepartmentId)
-  ORDER BY os.SortOrderNo, os.Name, pp.ShowOrder, pp.Name;
+  ORDER BY d.SortOrderNo, d.Name, os.SortOrderNo, os.Name, pp.ShowOrder, pp.Name;
 END //
 
 CREATE PROCEDURE ProdPlace_GetAllForDDL(p_LoggedinOS TEXT, p_OperatorStation_Id INT, p_MultipleOrders INT, p_DepartmentId TEXT)
 BEGIN
   SELECT pp.ProdPlace_Id, pp.Name, pp.OperatorStation_Id
   FROM ProdPlace pp JOIN OperatorStation os ON os.OperatorStation_Id = pp.OperatorStation_Id
+  JOIN Department d ON d.Department_Id = os.Department_Id
   WHERE (p_LoggedinOS IS NULL OR FIND_IN_SET(pp.OperatorStation_Id, REPLACE(p_LoggedinOS, ' ', '')))
     AND (p_OperatorStation_Id IS NULL OR pp.OperatorStation_Id = p_OperatorStation_Id)
     AND (p_MultipleOrders IS NULL OR os.MultipleOrders = p_MultipleOrders)
     AND (p_DepartmentId IS NULL OR FIND_IN_SET(os.Department_Id, REPLACE(p_DepartmentId, ' ', '')))
-  ORDER BY os.SortOrderNo, os.Name, pp.ShowOrder, pp.Name;
+  ORDER BY d.SortOrderNo, d.Name, os.SortOrderNo, os.Name, pp.ShowOrder, pp.Name;
 END //
 
 CREATE PROCEDURE GetProdPlaceByID(p_Id INT)
@@ -737,12 +748,15 @@ BEGIN
   SELECT COUNT(*) AS Updated FROM ProdPlace WHERE ProdPlace_Id = p_ProdPlace_Id;
 END //
 
--- A production place that still has downtime occasions is refused by its key.
+-- A production place that still has downtime occasions is refused by its key (nothing removed).
 CREATE PROCEDURE spProdPlaceDelete(p_ProdPlace_Id INT)
 BEGIN
+  DECLARE EXIT HANDLER FOR SQLEXCEPTION BEGIN ROLLBACK; RESIGNAL; END;
+  START TRANSACTION;
   DELETE FROM DTType_ProdPlace WHERE ProdPlace_Id = p_ProdPlace_Id;
   DELETE FROM OMTask WHERE ProdPlace_Id = p_ProdPlace_Id;
   DELETE FROM ProdPlace WHERE ProdPlace_Id = p_ProdPlace_Id;
+  COMMIT;
 END //
 
 -- Production places of the logged-in stations, each with its ongoing manual downtime (MDT), of
@@ -750,12 +764,13 @@ END //
 CREATE PROCEDURE spAx_Std_ProdPlaceGetMDT(p_loggedInOs TEXT, p_mdtType INT)
 BEGIN
   SELECT pp.ProdPlace_Id, pp.Name, pp.OperatorStation_Id, o.DTOccasion_Id, o.BeginTime, x.DTType_Id
-  FROM ProdPlace pp
+  FROM ProdPlace pp JOIN OperatorStation os ON os.OperatorStation_Id = pp.OperatorStation_Id
+  JOIN Department d ON d.Department_Id = os.Department_Id
   LEFT JOIN DowntimeOccasion o ON o.ProdPlace_Id = pp.ProdPlace_Id AND o.IsMDT = 1 AND o.EndTime IS NULL
     AND (IFNULL(p_mdtType, 0) = 0 OR EXISTS (SELECT 1 FROM DTType_DTOccasion y WHERE y.DTOccasion_Id = o.DTOccasion_Id AND y.DTType_Id = p_mdtType))
   LEFT JOIN DTType_DTOccasion x ON x.DTOccasion_Id = o.DTOccasion_Id
   WHERE IFNULL(p_loggedInOs, '') = '' OR FIND_IN_SET(pp.OperatorStation_Id, REPLACE(p_loggedInOs, ' ', ''))
-  ORDER BY pp.ShowOrder, pp.Name;
+  ORDER BY d.SortOrderNo, d.Name, os.SortOrderNo, os.Name, pp.ShowOrder, pp.Name;
 END //
 
 -- The configuration of the production place's modules of the type.

@@ -203,7 +203,7 @@ END //
 -- stations of the departments (and stations) listed, without stations that have no production
 -- place unless p_WithEmptyOs; departments and sites above the stations shown (departments
 -- without shown stations too when p_WithEmptyOs and no station list is given).
-CREATE PROCEDURE spAX_Std_Site_Tree_Fill(p_DeptList TEXT, p_OsList TEXT, p_WithEmptyOs BOOLEAN, p_WithPPs BOOLEAN, p_userId INT)
+CREATE PROCEDURE spAX_Std_Site_Tree_Fill(p_DeptList TEXT, p_OsList TEXT, p_WithEmptyOs BOOLEAN, p_WithPPs BOOLEAN)
 BEGIN
   SET p_OsList = NULLIF(p_OsList, '');
   DROP TEMPORARY TABLE IF EXISTS tmpTree, tmpTreeDept;
@@ -239,14 +239,14 @@ END //
 
 CREATE PROCEDURE spAX_Std_Site_Dept_OS_PP_GetForTreelist(p_DeptList TEXT, p_WithEmptyOs BOOLEAN, p_WithPPs BOOLEAN, p_OsList TEXT)
 BEGIN
-  CALL spAX_Std_Site_Tree_Fill(p_DeptList, p_OsList, IFNULL(p_WithEmptyOs, 1), IFNULL(p_WithPPs, 1), NULL);
+  CALL spAX_Std_Site_Tree_Fill(p_DeptList, p_OsList, IFNULL(p_WithEmptyOs, 1), IFNULL(p_WithPPs, 1));
   SELECT KeyId, ParentKeyId, Id, Name, NodeType, NodeLevel, SortOrderNo, Color FROM tmpTree ORDER BY NodeLevel, SortOrderNo, Name;
   DROP TEMPORARY TABLE tmpTree;
 END //
 
 CREATE PROCEDURE spAX_Std_Site_Dept_OS_PP_WithUserPermissions(p_deptList TEXT, p_userId INT, p_onlyWithPermissions BOOLEAN, p_loggedInOses TEXT)
 BEGIN
-  CALL spAX_Std_Site_Tree_Fill(p_deptList, p_loggedInOses, 1, 1, p_userId);
+  CALL spAX_Std_Site_Tree_Fill(p_deptList, p_loggedInOses, 1, 1);
   SELECT t.KeyId, t.ParentKeyId, t.Id, t.Name, t.NodeType, t.NodeLevel, t.SortOrderNo, t.Color,
     IF(EXISTS (SELECT 1 FROM Users_Departments ud JOIN Department d ON d.Department_Id = ud.Department_Id
                WHERE ud.User_Id = p_userId AND (ud.Department_Id = t.Department_Id OR (t.NodeType = 'Site' AND d.Site_Id = t.Id))), 1, 0) AS UserHasPermissions

@@ -4,6 +4,7 @@ using System.Linq;
 using ExternalConnections.ApiPro;
 using NodaTime;
 using PDT.BL.Common.Classes;
+using static PDT.BL.Common.Classes.SettingSubject;
 using Xunit;
 using DT = SYNORA.DowntimeTypeController;
 using DC = SYNORA.DTOController;
@@ -46,8 +47,6 @@ namespace SYNORA.Tests
 
         static string Name(int type) => TCol<string>("DTTypeName", type);
 
-        static int? TypeOf(int dto) => Db.Value<int?>("SELECT DTType_Id FROM DTType_DTOccasion WHERE DTOccasion_Id = @o", "o", dto);
-
         static SplitDtoEntity Get(int dto) => DC.GetDTOByID(dto, "en");
 
         static T Col<T>(string column, int dto) => Db.Value<T>($"SELECT {column} FROM DowntimeOccasion WHERE DTOccasion_Id = @o", "o", dto);
@@ -71,9 +70,9 @@ namespace SYNORA.Tests
             Assert.False(DT.UpdateDTType(new P { DTType_Id = -1, DTTypeName = "none" }));
             Assert.Equal(0, DC.GetIdByName(Db.Name("none")));
 
-            var dep2 = Db.Insert("INSERT INTO Department (Name, Site_Id) SELECT @n, Site_Id FROM Department WHERE Department_Id = @d", "n", Db.Name("dep"), "d", dep);
+            var dep2 = Place().Dep;
             Assert.True(DT.DowntimeType_DepartmentsInsert(id, $"{dep},{dep2}"));
-            Assert.Equal(new[] { dep, dep2 }, Ids(Db.Table("SELECT Department_Id FROM DTType_Department WHERE DTType_Id = @i ORDER BY 1", "i", id), "Department_Id"));
+            Assert.Equal(new[] { dep, dep2 }, Ids(Db.Table("SELECT Department_Id FROM DTType_Department WHERE DTType_Id = @i", "i", id), "Department_Id").OrderBy(i => i));
 
             // Deleting for one department only detaches it; the last department takes the type with it.
             Assert.True(DT.DeletDTType(id, dep.ToString()));
@@ -209,7 +208,7 @@ namespace SYNORA.Tests
             Assert.Equal(0, DC.GetUncodedDTOsCount(os.ToString()));
             // Someone else changed it since: refused.
             Assert.Equal(-1, DC.CodeDTO(dto, 0, pp, "x", "x", T0, null, T0, 0, 7, T0.AddDays(2)));
-            Assert.Equal(type, TypeOf(dto));
+            Assert.Equal(type, Get(dto).DTType_Id);
 
             var hist = DC.SaveHistoricalDTO(0, type, pp, "h", null, T0.AddHours(1), T0.AddHours(2), null, 3, 0, T0.AddDays(1));
             Assert.Equal((pp, "h", 3), (Get(hist).Prodplace_Id, Get(hist).Notes, Col<int>("CodedBy", hist)));
@@ -267,7 +266,7 @@ namespace SYNORA.Tests
             Assert.Null(Get(id3));
             Assert.Equal(o2, DC.MergeDtos($"{o2},{o3}", pp, false, 5, null, null, T0.AddDays(2), false));
             Assert.Null(Get(o2).EndTime);
-            Assert.Null(TypeOf(o2));
+            Assert.Null(Get(o2).DTType_Id);
         }
 
         [Fact]
@@ -305,12 +304,12 @@ namespace SYNORA.Tests
         public void Announcement_GoesToApiPro()
         {
             var manager = SettingsManager.GetSettingsManager();
-            var (system, url) = (manager[SettingSubject.MAINTENANCE_EXTSYSTEM]?.StringValue, manager[SettingSubject.APIPRO_LISTENER_URL]?.StringValue);
+            var (system, url) = (manager[MAINTENANCE_EXTSYSTEM]?.StringValue, manager[APIPRO_LISTENER_URL]?.StringValue);
             using var server = new ApiProServer();
             try
             {
-                SetSetting(SettingSubject.MAINTENANCE_EXTSYSTEM, "ApiPro");
-                SetSetting(SettingSubject.APIPRO_LISTENER_URL, server.Url);
+                SetSetting(MAINTENANCE_EXTSYSTEM, "ApiPro");
+                SetSetting(APIPRO_LISTENER_URL, server.Url);
                 var (_, _, pp) = Place("MX-9");
                 var user = Db.Insert("INSERT INTO Users (UserName) VALUES (@n)", "n", Db.Name("u"));
                 var type = Type(Group());
@@ -318,7 +317,8 @@ namespace SYNORA.Tests
                 DC.ExternalSystemAnnouncement(dto, user, "en");
                 Assert.True(DC.DtoIsExportedToApiPro(dto, out var workOrder));
                 Assert.Equal($"WO-MX-9-{dto}", workOrder);
-                Assert.Equal((Name(type), 120, true), (server.LastOccasion.DowntimeTypeName, server.LastOccasion.DowntimeTimeInSeconds, server.LastOccasion.IsEquipmentDT));
+                var sent = server.LastOccasion;
+                Assert.Equal((Name(type), 120, true), (sent.DowntimeTypeName, sent.DowntimeTimeInSeconds, sent.IsEquipmentDT));
                 Assert.Equal(1, Col<int>("ExportStatus", dto));
 
                 // Refused: an uncoded occasion has no type for a work order.
@@ -328,11 +328,11 @@ namespace SYNORA.Tests
                 Assert.Equal("Fail: " + ex.Message, failure);
                 Assert.Equal(0, Col<int>("ExportStatus", uncoded));
                 Assert.Throws<Exception>(() => DC.ExternalSystemAnnouncement(0, user, "en"));
-                SetSetting(SettingSubject.APIPRO_LISTENER_URL, "http://127.0.0.1:1/"); // nobody listens
+                SetSetting(APIPRO_LISTENER_URL, "http://127.0.0.1:1/"); // nobody listens
                 Assert.Throws<ApiProConnectionException>(() => DC.ExternalSystemAnnouncement(dto, user, "en"));
 
                 // Another system: nothing is sent, the flag is set.
-                SetSetting(SettingSubject.MAINTENANCE_EXTSYSTEM, "None");
+                SetSetting(MAINTENANCE_EXTSYSTEM, "None");
                 var quiet = Dto(pp, T0.AddHours(3), T0.AddHours(4), type);
                 DC.ExternalSystemAnnouncement(quiet, user, "en");
                 Assert.False(DC.DtoIsExportedToApiPro(quiet, out var none));
@@ -342,8 +342,8 @@ namespace SYNORA.Tests
             }
             finally
             {
-                SetSetting(SettingSubject.MAINTENANCE_EXTSYSTEM, system);
-                SetSetting(SettingSubject.APIPRO_LISTENER_URL, url);
+                SetSetting(MAINTENANCE_EXTSYSTEM, system);
+                SetSetting(APIPRO_LISTENER_URL, url);
             }
         }
 

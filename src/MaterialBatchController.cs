@@ -30,7 +30,7 @@ namespace SYNORA
             var sprocParams = new List<SqlParameter>
             {
                 new SqlParameter("materialBatchId", materialBatchId),
-                new SqlParameter("order_Id ", order_Id)
+                new SqlParameter("order_Id", order_Id)
             };
 
             return DbClient.GetDataTable("dbo.spAx_Std_MaterialBatch_GetById", sprocParams);

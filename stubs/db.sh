@@ -19,7 +19,7 @@ sock="$dir/mysqld.sock"
 user_args=(); [ "$(id -u)" -eq 0 ] && user_args=(--user=root)
 mariadb-install-db --no-defaults "${user_args[@]}" --auth-root-authentication-method=normal --datadir="$dir/data" >"$dir/install.log" 2>&1
 
-mariadbd --no-defaults "${user_args[@]}" --datadir="$dir/data" --socket="$sock" --pid-file="$dir/mariadbd.pid" \
+mariadbd --no-defaults "${user_args[@]}" --datadir="$dir/data" --tmpdir="$dir" --socket="$sock" --pid-file="$dir/mariadbd.pid" \
     --port="$port" --bind-address=127.0.0.1 --lower_case_table_names=1 --sql_mode=MSSQL \
     --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci --skip-log-bin \
     --log-error="$dir/error.log" 2>"$dir/stderr.log" &

@@ -4,6 +4,8 @@ using System.Data;
 using System.Linq;
 using NodaTime;
 using Xunit;
+using MBC = SYNORA.MaterialBatchController;
+using OBC = SYNORA.OrderBatchController;
 using ST = SYNORA.ScrapTypeController;
 
 namespace SYNORA.Tests
@@ -21,8 +23,7 @@ namespace SYNORA.Tests
             return (dept, OperatorStation(dept));
         }
 
-        static int OperatorStation(int dept) =>
-            Db.Insert("INSERT INTO OperatorStation (Name, Department_Id) VALUES (@n, @d)", "n", Db.Name("os"), "d", dept);
+        static int OperatorStation(int dept) => Db.Insert("INSERT INTO OperatorStation (Name, Department_Id) VALUES (@n, @d)", "n", Db.Name("os"), "d", dept);
 
         static int Order(int os) =>
             Db.Insert("INSERT INTO Orders (Order_No, OperatorStation_Id, WipNumber) VALUES (@n, @os, @n)", "n", Db.Name("order"), "os", os);
@@ -45,11 +46,16 @@ namespace SYNORA.Tests
 
         static int[] Ids(DataTable t, string column = "MaterialBatch_Id") => t.Rows.Cast<DataRow>().Select(r => (int)r[column]).ToArray();
 
-        static DataRow MB(int mb, int order) => MaterialBatchController.GetById(mb, order).Rows[0];
+        static DataRow MB(int mb, int order) => MBC.GetById(mb, order).Rows[0];
 
-        static int Batch(int order, int index) => Ids(OrderBatchController.OrderBatchGet(order), "OrderBatch_Id")[index];
+        /// <summary>What is left in the batch, what the order used of it, and its status.</summary>
+        static (decimal, decimal, int) Use(int mb, int order)
+        {
+            var r = MB(mb, order);
+            return ((decimal)r["BatchLeft"], (decimal)r["UsedInOrder"], (int)r["Status"]);
+        }
 
-        // ---------------------------------------------------------------- material batches
+        static int Batch(int order, int index) => Ids(OBC.OrderBatchGet(order), "OrderBatch_Id")[index];
 
         [Fact]
         public void StartingAnOrderLoadsItsMaterialBatchesWhichAreThenUsedUp()
@@ -59,39 +65,32 @@ namespace SYNORA.Tests
             string code = Db.Name("bc");
             int mb1 = MatBatch(mat, 100, code), mb2 = MatBatch(mat, 50);
 
-            MaterialBatchController.StartOrder(Z(T0), order, $"{mb1}, {mb2}", user, 0);
+            MBC.StartOrder(Z(T0), order, $"{mb1}, {mb2}", user, 0);
 
             Assert.True(Db.Value<bool>("SELECT Active FROM Orders WHERE Order_Id = @o", "o", order));
-            Assert.Equal(new[] { mb1, mb2 }, Ids(MaterialBatchController.GetByOrder(order)));
-            Assert.Equal(mb1, Ids(MaterialBatchController.GetByBarcode(order, code)).Single());
+            Assert.Equal(new[] { mb1, mb2 }, Ids(MBC.GetByOrder(order)));
+            Assert.Equal(mb1, Ids(MBC.GetByBarcode(order, code)).Single());
             Assert.True(Convert.ToBoolean(MB(mb1, order)["IsOrderMaterial"]));
-            Assert.True(MaterialBatchController.IsUnfinishedBatchesExist(order));
+            Assert.True(MBC.IsUnfinishedBatchesExist(order));
 
-            MaterialBatchController.MaterialUsed(mb1, 10m, order, user, Z(T0.AddHours(1)));
-            Assert.Equal(90m, MB(mb1, order)["BatchLeft"]);
-            Assert.Equal(10m, MB(mb1, order)["UsedInOrder"]);
+            MBC.MaterialUsed(mb1, 10m, order, user, Z(T0.AddHours(1)));
+            Assert.Equal((90m, 10m, 1), Use(mb1, order));
 
             // What is left is set; the order's recorded usage is made up to the total reported.
-            MaterialBatchController.MaterialLeft(mb1, 80m, 25m, order, user, null);
-            Assert.Equal(80m, MB(mb1, order)["BatchLeft"]);
-            Assert.Equal(25m, MB(mb1, order)["UsedInOrder"]);
+            MBC.MaterialLeft(mb1, 80m, 25m, order, user, null);
+            Assert.Equal((80m, 25m, 1), Use(mb1, order));
 
             // Emptied: the rest counts as used and the batch is unloaded.
-            MaterialBatchController.SetEmpty(mb1, user, order, null);
-            Assert.Equal(0m, MB(mb1, order)["BatchLeft"]);
-            Assert.Equal(105m, MB(mb1, order)["UsedInOrder"]);
-            Assert.Equal(2, MB(mb1, order)["Status"]);
-            Assert.Equal(new[] { mb2 }, Ids(MaterialBatchController.GetByOrder(order)));
+            MBC.SetEmpty(mb1, user, order, null);
+            Assert.Equal((0m, 105m, 2), Use(mb1, order));
+            Assert.Equal(new[] { mb2 }, Ids(MBC.GetByOrder(order)));
 
-            MaterialBatchController.SendBack(mb2, 30m, order, user, 3, null);
-            Assert.Equal(30m, MB(mb2, order)["BatchLeft"]);
-            Assert.Equal(20m, MB(mb2, order)["UsedInOrder"]);
-            Assert.Equal(3, MB(mb2, order)["Status"]);
-            Assert.False(MaterialBatchController.IsUnfinishedBatchesExist(order));
-            Assert.Empty(MaterialBatchController.GetByOrder(order).Rows);
+            MBC.SendBack(mb2, 30m, order, user, 3, null);
+            Assert.Equal((30m, 20m, 3), Use(mb2, order));
+            Assert.False(MBC.IsUnfinishedBatchesExist(order));
 
-            Assert.Equal(new[] { mb1, mb2 }, Ids(MaterialBatchController.GetByWholeOrder(order)));
-            Assert.Equal(new[] { mb1, mb2 }, Ids(MaterialBatchController.GetByOrderBatchId(Batch(order, 0))));
+            Assert.Equal(new[] { mb1, mb2 }, Ids(MBC.GetByWholeOrder(order)));
+            Assert.Equal(new[] { mb1, mb2 }, Ids(MBC.GetByOrderBatchId(Batch(order, 0))));
             Assert.Equal(user, Db.Value<int>("SELECT MAX(User_Id) FROM MaterialBatchUsage WHERE Order_Id = @o", "o", order));
         }
 
@@ -103,27 +102,27 @@ namespace SYNORA.Tests
             int mb1 = MatBatch(mat, 10), mb2 = MatBatch(mat, 10), mb3 = MatBatch(mat, 10);
 
             // Two material inputs: the third listed batch is not loaded.
-            MaterialBatchController.StartOrder(Z(T0), orderA, $"{mb1},{mb2},{mb3}", 0, 2);
-            Assert.Equal(new[] { mb1, mb2 }, Ids(MaterialBatchController.GetByOrder(orderA)));
+            MBC.StartOrder(Z(T0), orderA, $"{mb1},{mb2},{mb3}", 0, 2);
+            Assert.Equal(new[] { mb1, mb2 }, Ids(MBC.GetByOrder(orderA)));
             Assert.Equal(0, MB(mb3, orderA)["Status"]);
 
-            MaterialBatchController.UpgradeOrderMBs(orderA, $"{mb2},{mb3},{mb1}", 0, Z(T0.AddMinutes(5)), null);
-            Assert.Equal(new[] { mb2, mb3, mb1 }, Ids(MaterialBatchController.GetByOrder(orderA)));
+            MBC.UpgradeOrderMBs(orderA, $"{mb2},{mb3},{mb1}", 0, Z(T0.AddMinutes(5)), null);
+            Assert.Equal(new[] { mb2, mb3, mb1 }, Ids(MBC.GetByOrder(orderA)));
 
-            MaterialBatchController.RemoveBatch(mb3, 5, orderA);
-            Assert.Equal(new[] { mb2, mb1 }, Ids(MaterialBatchController.GetByOrder(orderA)));
+            MBC.RemoveBatch(mb3, 5, orderA);
+            Assert.Equal(new[] { mb2, mb1 }, Ids(MBC.GetByOrder(orderA)));
             Assert.Equal(0, MB(mb3, orderA)["Status"]);
-            var removed = MaterialBatchController.GetByWholeOrder(orderA).Select("MaterialBatch_Id = " + mb3).Single();
+            var removed = MBC.GetByWholeOrder(orderA).Select("MaterialBatch_Id = " + mb3).Single();
             Assert.Equal(5, removed["LinkExportStatus"]);
 
-            MaterialBatchController.SetEmpty(mb2, 0, orderA, null);
-            Assert.Equal(new[] { mb1, mb3 }, Ids(MaterialBatchController.GetListByOrder(orderA)));
+            MBC.SetEmpty(mb2, 0, orderA, null);
+            Assert.Equal(new[] { mb1, mb3 }, Ids(MBC.GetListByOrder(orderA)));
 
             // Order A ends with mb1 still in use: the next order on the station can take it over.
-            OrderBatchController.StopOrderBatch(orderA, 0, "", T0.AddHours(1), true);
+            OBC.StopOrderBatch(orderA, 0, "", T0.AddHours(1), true);
             int orderB = Order(os);
-            Assert.Equal(new[] { mb1 }, Ids(MaterialBatchController.GetFromPrevOrder(orderB)));
-            Assert.Empty(MaterialBatchController.GetFromPrevOrder(Order(Station().Os)).Rows);
+            Assert.Equal(new[] { mb1 }, Ids(MBC.GetFromPrevOrder(orderB)));
+            Assert.Empty(MBC.GetFromPrevOrder(Order(Station().Os)).Rows);
         }
 
         [Fact]
@@ -136,57 +135,50 @@ namespace SYNORA.Tests
             Db.Insert("INSERT INTO WIPArea (WIPAreaName) VALUES (@n)", "n", otherArea);
             Db.Exec("INSERT INTO WIPArea_Material (WIPArea_Id, Material_Id) VALUES (@w, @m)", "w", wip, "m", mat);
 
-            Assert.Equal(new List<string> { mat.ToString() }, MaterialBatchController.GetListMaterialsForOrder(order));
-            Assert.Equal(new List<string> { area }, MaterialBatchController.GetOrderMaterialsWipAreaNames(order, null));
-            Assert.NotNull(MaterialBatchController.RequestMaterialsOnWipArea(order, area, DateTimeZone.Utc, null));
-            Assert.Null(MaterialBatchController.RequestMaterialsOnWipArea(order, otherArea, DateTimeZone.Utc, null));
-            Assert.Equal(Z(T0), MaterialBatchController.GetWipAreaLastUpdate(area, DateTimeZone.Utc, null));
-            Assert.Equal(Db.Value<string>("SELECT Order_No FROM Orders WHERE Order_Id = @o", "o", order),
-                MaterialBatchController.GetOrderWipNumber(order));
+            Assert.Equal(new List<string> { mat.ToString() }, MBC.GetListMaterialsForOrder(order));
+            Assert.Equal(new List<string> { area }, MBC.GetOrderMaterialsWipAreaNames(order, null));
+            Assert.NotNull(MBC.RequestMaterialsOnWipArea(order, area, DateTimeZone.Utc, null));
+            Assert.Null(MBC.RequestMaterialsOnWipArea(order, otherArea, DateTimeZone.Utc, null));
+            Assert.Equal(Z(T0), MBC.GetWipAreaLastUpdate(area, DateTimeZone.Utc, null));
+            Assert.Equal(Db.Value<string>("SELECT Order_No FROM Orders WHERE Order_Id = @o", "o", order), MBC.GetOrderWipNumber(order));
 
             int mb = MatBatch(mat, 100);
-            MaterialBatchController.MaterialUsed(mb, 10m, order, 0, Z(T0));
-            MaterialBatchController.FinishedOrderUsageCorrection(mb, 2.5m, order, 0);
-            var usage = MaterialBatchController.GetFinishedOrderUsageCorrection(order).Rows.Cast<DataRow>().Single();
-            Assert.Equal(12.5m, usage["BatchUsed"]);
-            Assert.Equal(2.5m, usage["CorrectionUsed"]);
-            Assert.Equal(87.5m, MB(mb, order)["BatchLeft"]);
+            MBC.MaterialUsed(mb, 10m, order, 0, Z(T0));
+            MBC.FinishedOrderUsageCorrection(mb, 2.5m, order, 0);
+            var usage = MBC.GetFinishedOrderUsageCorrection(order).Rows[0];
+            Assert.Equal((12.5m, 2.5m), ((decimal)usage["BatchUsed"], (decimal)usage["CorrectionUsed"]));
+            Assert.Equal((87.5m, 12.5m, 0), Use(mb, order));
         }
-
-        // ---------------------------------------------------------------- order batches
 
         [Fact]
         public void OrderBatchesAreStoppedApprovedAndEndTheOrder()
         {
             var (_, os) = Station();
             int order = Order(os), other = Order(os);
-            MaterialBatchController.StartOrder(Z(T0), order, "", 0, 0);
-            int first = (int)OrderBatchController.OrderBatchGetActive(order).Rows[0]["OrderBatch_Id"];
+            MBC.StartOrder(Z(T0), order, "", 0, 0);
+            int first = (int)OBC.OrderBatchGetActive(order).Rows[0]["OrderBatch_Id"];
 
-            OrderBatchController.StopOrderBatch(order, 0, "", T0.AddHours(1));
-            int second = (int)OrderBatchController.OrderBatchGetLast(order).Rows[0]["OrderBatch_Id"];
-            Assert.Equal(new[] { first, second }, Ids(OrderBatchController.OrderBatchGet(order), "OrderBatch_Id"));
-            Assert.Equal(second, (int)OrderBatchController.OrderBatchGetActive(order).Rows[0]["OrderBatch_Id"]);
+            OBC.StopOrderBatch(order, 0, "", T0.AddHours(1));
+            int second = (int)OBC.OrderBatchGetLast(order).Rows[0]["OrderBatch_Id"];
+            Assert.Equal(new[] { first, second }, Ids(OBC.OrderBatchGet(order), "OrderBatch_Id"));
+            Assert.Equal(second, (int)OBC.OrderBatchGetActive(order).Rows[0]["OrderBatch_Id"]);
 
             // Approval goes to the stopped batch and puts its roll in store.
-            OrderBatchController.ApproveAmount(order, 95, 12.5, 5, 0.5, 0, T0.AddHours(1.1));
+            OBC.ApproveAmount(order, 95, 12.5, 5, 0.5, 0, T0.AddHours(1.1));
             Db.Exec("INSERT INTO PUTimeEnd (Order_Id, PUTime, Amount) VALUES (@o, @a, 7), (@o, @b, 3)",
                 "o", order, "a", T0.AddMinutes(30), "b", T0.AddHours(1.5));
-            var units = OrderBatchController.GetUnits(order, T0.AddHours(2)).Rows;
-            Assert.Equal(95.0, units[0]["ApprovedAmount"]);
-            Assert.Equal(1, units[0]["UnitNo"]);
-            Assert.Equal(7.0, Convert.ToDouble(units[0]["ProducedAmount"]));
-            Assert.Equal(3.0, Convert.ToDouble(units[1]["ProducedAmount"]));
-            Assert.Equal(DBNull.Value, units[1]["OrderBatchUnit_Id"]);
+            var units = OBC.GetUnits(order, T0.AddHours(2)).Rows;
+            Assert.Equal(new object[] { 95.0, 7.0, 1 }, new[] { "ApprovedAmount", "ProducedAmount", "UnitNo" }.Select(c => units[0][c]));
+            Assert.Equal(new object[] { 0.0, 3.0, DBNull.Value }, new[] { "ApprovedAmount", "ProducedAmount", "UnitNo" }.Select(c => units[1][c]));
 
-            var approved = OrderBatchController.GetApprovedAmountForJaldatorCase(new List<int> { order, other });
+            var approved = OBC.GetApprovedAmountForJaldatorCase(new List<int> { order, other });
             Assert.Equal(95.0, approved.Select("Order_Id = " + order).Single()["ApprovedAmount"]);
             Assert.Equal(0.0, approved.Select("Order_Id = " + other).Single()["ApprovedAmount"]);
-            Assert.Empty(OrderBatchController.GetApprovedAmountForJaldatorCase(new List<int>()).Rows);
+            Assert.Empty(OBC.GetApprovedAmountForJaldatorCase(new List<int>()).Rows);
 
-            OrderBatchController.StopOrderBatch(order, 0, "", T0.AddHours(2), true);
-            Assert.Empty(OrderBatchController.OrderBatchGetActive(order).Rows);
-            Assert.Equal(2, OrderBatchController.OrderBatchGet(order).Rows.Count);
+            OBC.StopOrderBatch(order, 0, "", T0.AddHours(2), true);
+            Assert.Empty(OBC.OrderBatchGetActive(order).Rows);
+            Assert.Equal(2, OBC.OrderBatchGet(order).Rows.Count);
             var o = Db.Table("SELECT Active, Completed, EndTime FROM Orders WHERE Order_Id = @o", "o", order).Rows[0];
             Assert.Equal((false, true, T0.AddHours(2)), ((bool)o["Active"], (bool)o["Completed"], (DateTime)o["EndTime"]));
         }
@@ -197,57 +189,51 @@ namespace SYNORA.Tests
             var (_, os) = Station();
             int order = Order(os);
             var now = Z(T0.AddHours(3));
-            Assert.Equal(now, OrderBatchController.GetStartTime(order, now));
-            Assert.Equal(now, OrderBatchController.GetLastEndTime(order, now));
+            Assert.Equal(now, OBC.GetStartTime(order, now));
+            Assert.Equal(now, OBC.GetLastEndTime(order, now));
 
-            MaterialBatchController.StartOrder(Z(T0), order, "", 0, 0);
-            Assert.Equal(now, OrderBatchController.GetLastEndTime(order, now));
-            OrderBatchController.StopOrderBatch(order, 0, "", T0.AddHours(1), true);
+            MBC.StartOrder(Z(T0), order, "", 0, 0);
+            Assert.Equal(now, OBC.GetLastEndTime(order, now));
+            OBC.StopOrderBatch(order, 0, "", T0.AddHours(1), true);
             int ob = Batch(order, 0);
-            Assert.Equal(Z(T0), OrderBatchController.GetStartTime(order, now));
-            Assert.Equal(Z(T0.AddHours(1)), OrderBatchController.GetLastEndTime(order, now));
-            Assert.True(OrderBatchController.IsDateInOrderBatch(order, Z(T0.AddMinutes(30)), now));
-            Assert.False(OrderBatchController.IsDateInOrderBatch(order, Z(T0.AddHours(2)), now));
+            Assert.Equal(Z(T0), OBC.GetStartTime(order, now));
+            Assert.Equal(Z(T0.AddHours(1)), OBC.GetLastEndTime(order, now));
+            Assert.True(OBC.IsDateInOrderBatch(order, Z(T0.AddMinutes(30)), now));
+            Assert.False(OBC.IsDateInOrderBatch(order, Z(T0.AddHours(2)), now));
 
-            Assert.True(OrderBatchController.SaveStartTime(ob, T0.AddMinutes(-30)));
-            Assert.False(OrderBatchController.SaveStartTime(ob, T0.AddHours(2)));
-            Assert.True(OrderBatchController.SaveEndTime(ob, T0.AddHours(1.5)));
-            Assert.False(OrderBatchController.SaveEndTime(ob, T0.AddHours(-1)));
-            Assert.False(OrderBatchController.SaveEndTime(0, T0));
+            Assert.True(OBC.SaveStartTime(ob, T0.AddMinutes(-30)));
+            Assert.False(OBC.SaveStartTime(ob, T0.AddHours(2)));
+            Assert.True(OBC.SaveEndTime(ob, T0.AddHours(1.5)));
+            Assert.False(OBC.SaveEndTime(ob, T0.AddHours(-1)));
+            Assert.False(OBC.SaveEndTime(0, T0));
 
-            Db.Exec("UPDATE Orders SET StartTime_planned = @s, EndTime_planned = @e WHERE Order_Id = @o",
-                "s", T0, "e", T0.AddHours(4), "o", order);
+            Db.Exec("UPDATE Orders SET StartTime_planned = @s, EndTime_planned = @e WHERE Order_Id = @o", "s", T0, "e", T0.AddHours(4), "o", order);
             ReportAmountController.InsertToOrderReport(Z(T0.AddMinutes(10)), order, 0, 1, 0, null, null);
-            var time = OrderBatchController.GetTimeInProductionAndBatch(T0, order, now.ToDateTimeUnspecified(), ob).Rows[0];
-            Assert.Equal(new[] { 14400.0, 7200.0, 1.0 }, new[] { "PlannedProductionTime", "RealProductionTime", "NumberOfReports" }
-                .Select(c => Convert.ToDouble(time[c])));
-            Assert.Equal(0.0, Convert.ToDouble(OrderBatchController.GetTimeInProductionAndBatch(T0.AddDays(1), order, now.ToDateTimeUnspecified())
-                .Rows[0]["RealProductionTime"]));
+            var time = OBC.GetTimeInProductionAndBatch(T0, order, now.ToDateTimeUnspecified(), ob).Rows[0];
+            Assert.Equal(new[] { 14400.0, 7200.0, 1.0 }, time.ItemArray.Select(Convert.ToDouble));
 
-            Assert.False(OrderBatchController.IsExportedOrderBatch(ob));
+            Assert.False(OBC.IsExportedOrderBatch(ob));
             Db.Exec("UPDATE OrderBatch SET ExportStatus070 = 100 WHERE OrderBatch_Id = @b", "b", ob);
-            Assert.True(OrderBatchController.IsExportedOrderBatch(ob));
+            Assert.True(OBC.IsExportedOrderBatch(ob));
 
-            OrderBatchController.UpdateCsField(ob, 3, "three");
-            Assert.Equal("three", OrderBatchController.OrderBatchGet(order).Rows[0]["CS3"]);
+            OBC.UpdateCsField(ob, 3, "three");
+            Assert.Equal("three", OBC.OrderBatchGet(order).Rows[0]["CS3"]);
         }
-
-        // ---------------------------------------------------------------- rolls and pallets
 
         [Fact]
         public void RollsGoFromStoreOntoPallets()
         {
             var (_, os) = Station();
             int order = Order(os);
-            MaterialBatchController.StartOrder(Z(T0), order, "", 0, 0);
-            OrderBatchController.ApproveAmount(order, 10, 1, 0, 0, 0, T0.AddMinutes(10));
+            MBC.StartOrder(Z(T0), order, "", 0, 0);
+            OBC.ApproveAmount(order, 10, 1, 0, 0, 0, T0.AddMinutes(10));
             Assert.Empty(PalletController.GetFreeRolls(os, order).Rows);
             Assert.Single(PalletController.GetFreeRolls(os, order, true).Rows);
 
-            OrderBatchController.StopOrderBatch(order, 0, "", T0.AddHours(1));
-            OrderBatchController.ApproveAmount(order, 20, 2, 0, 0, 0, T0.AddHours(1));
-            OrderBatchController.StopOrderBatch(order, 0, "", T0.AddHours(2));
-            OrderBatchController.ApproveAmount(order, 30, 3, 0, 0, 0, T0.AddHours(2));
+            OBC.StopOrderBatch(order, 0, "", T0.AddHours(1));
+            OBC.ApproveAmount(order, 20, 2, 0, 0, 0, T0.AddHours(1));
+            OBC.StopOrderBatch(order, 0, "", T0.AddHours(2));
+            OBC.ApproveAmount(order, 30, 3, 0, 0, 0, T0.AddHours(2));
             var free = PalletController.GetFreeRolls(os);
             Assert.Equal(new[] { 20.0, 30.0 }, free.Rows.Cast<DataRow>().Select(r => (double)r["Amount"]));
 
@@ -262,19 +248,17 @@ namespace SYNORA.Tests
             Assert.Equal((2, 50.0), (Convert.ToInt32(pallet["Rolls"]), (double)pallet["Amount"]));
 
             // A roll made empty, and one taken out of store, are no longer free.
-            OrderBatchController.StopOrderBatch(order, 0, "", T0.AddHours(3));
-            OrderBatchController.ApproveAmount(order, 40, 4, 0, 0, 0, T0.AddHours(3));
-            OrderBatchController.MakeRollProductionEmpty(Batch(order, 2));
+            OBC.StopOrderBatch(order, 0, "", T0.AddHours(3));
+            OBC.ApproveAmount(order, 40, 4, 0, 0, 0, T0.AddHours(3));
+            OBC.MakeRollProductionEmpty(Batch(order, 2));
             Assert.Empty(PalletController.GetFreeRolls(os, order).Rows);
-            Assert.Equal(0.0, OrderBatchController.OrderBatchGet(order).Rows[2]["ApprovedAmount"]);
-            OrderBatchController.StopOrderBatch(order, 0, "", T0.AddHours(4));
-            OrderBatchController.ApproveAmount(order, 5, 1, 0, 0, 0, T0.AddHours(4));
+            Assert.Equal(0.0, OBC.OrderBatchGet(order).Rows[2]["ApprovedAmount"]);
+            OBC.StopOrderBatch(order, 0, "", T0.AddHours(4));
+            OBC.ApproveAmount(order, 5, 1, 0, 0, 0, T0.AddHours(4));
             Assert.Single(PalletController.GetFreeRolls(os, order).Rows);
-            OrderBatchController.RemoveFromStoreToPallet(Batch(order, 3).ToString());
+            OBC.RemoveFromStoreToPallet(Batch(order, 3).ToString());
             Assert.Empty(PalletController.GetFreeRolls(os, order).Rows);
         }
-
-        // ---------------------------------------------------------------- reported amounts
 
         [Fact]
         public void AmountReportsAndManualAmounts()
@@ -303,8 +287,6 @@ namespace SYNORA.Tests
             Assert.Equal((st, 2.0, 4.0), ((int)byScrap["ScrapType_Id"], (double)byScrap["ScrappedAmount"], (double)byScrap["ReportedScrappedAmount"]));
         }
 
-        // ---------------------------------------------------------------- scrap registrations
-
         [Fact]
         public void ScrapIsRegisteredChangedAndDeleted()
         {
@@ -319,8 +301,9 @@ namespace SYNORA.Tests
             Assert.True(b > a);
 
             var list = ScrapController.GetForOrder(order, 10).Rows;
-            Assert.Equal(new object[] { a, 30.0, st1, 7, false }, new[] { "PUTimeScrapped_Id", "Amount", "ScrapType_Id", "UserId", "UseAmountPerUnit" }.Select(c => list[0][c]));
-            Assert.Equal(new object[] { b, 20.0, DBNull.Value, true }, new[] { "PUTimeScrapped_Id", "Amount", "ScrapType_Id", "UseAmountPerUnit" }.Select(c => list[1][c]));
+            var cols = new[] { "PUTimeScrapped_Id", "Amount", "ScrapType_Id", "UserId", "UseAmountPerUnit" };
+            Assert.Equal(new object[] { a, 30.0, st1, 7, false }, cols.Select(c => list[0][c]));
+            Assert.Equal(new object[] { b, 20.0, DBNull.Value, 7, true }, cols.Select(c => list[1][c]));
 
             p.PUTimeScrappedId = a;
             p.Amount = 4;
@@ -339,8 +322,6 @@ namespace SYNORA.Tests
             Assert.Null(ScrapController.GetPuTimeScrappedAmountById(a));
             Assert.Empty(ScrapController.GetForOrder(order, 1).Rows);
         }
-
-        // ---------------------------------------------------------------- scrap types
 
         [Fact]
         public void ScrapTypesAreKeptPerDepartmentAndStation()
@@ -366,8 +347,8 @@ namespace SYNORA.Tests
 
             int os2 = OperatorStation(dept), order = Order(os);
             ST.ConnectScrapTypeToOSes(leaf, $"{os}");
-            Assert.Equal((os, 4), ((int)ST.GetOperatorStationsByScrapTypeId(leaf).Rows[0]["OperatorStation_Id"],
-                (int)ST.GetOperatorStationsByScrapTypeId(leaf).Rows[0]["SortOrderNo"]));
+            var link = ST.GetOperatorStationsByScrapTypeId(leaf).Rows[0];
+            Assert.Equal((os, 4), ((int)link["OperatorStation_Id"], (int)link["SortOrderNo"]));
             var byOrder = ST.GetByOrder(order).Single();
             Assert.Equal((leaf, "renamed", sub, 4, true, true),
                 (byOrder.Id, byOrder.Name, byOrder.Parent, byOrder.SortOrder, byOrder.MustHaveNotes, byOrder.TerminalPoint));

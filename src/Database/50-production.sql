@@ -294,7 +294,8 @@ BEGIN
 END //
 
 -- Stops the order's running batch at endTime. Ending the order completes it and unloads its material
--- batches; otherwise the next batch starts at endTime holding the listed material batches (ids), in order.
+-- batches; otherwise the next batch starts at endTime holding the listed material batches (ids), in order
+-- (with none running, only the next one starts).
 CREATE PROCEDURE spAx_Std_OrderBatch_Stop(p_OrderId INT, p_endTime DATETIME(3), p_userId INT, p_ids VARCHAR(4000),
     p_isEndingOrder BOOLEAN)
 BEGIN

@@ -164,7 +164,7 @@ namespace PDT.BL.Common.DB
             return System.Text.Encoding.UTF8.GetString(stream.ToArray());
         }
 
-        static string Bare(string parameterName) => parameterName.TrimStart('@').Trim();
+        static string Bare(string parameterName) => parameterName.TrimStart('@');
 
         /// <summary>Builds the command; <paramref name="bound"/> pairs each caller parameter with the one sent.</summary>
         MySqlCommand Build(MySqlConnection con, string cmd, List<SqlParameter> parameters, CommandType? commandType,

@@ -167,8 +167,8 @@ BEGIN
     ' a.MonitorId, a.MonitorStatus, a.InStock, a.RiggTime / ? AS RiggTime, a.AmountPerPulsStart, a.NumberOfPersons,'
     ' a.ArticleType, a.MaterialCostPerUnit, a.EstimatedSpeed, a.EstimatedCycleTime / ? AS EstimatedCycleTime,'
     ' a.EditStatus, a.AmountPerScrapFactor, a.AmountPerScrapUnit, a.CS1, a.CS2, a.CS3, a.CS4, a.CS5, a.CS6, a.CS7, a.CS8,'
-    ' a.Updated, CAST((SELECT COUNT(*) FROM Orders o WHERE o.Article_Id = a.Article_Id) AS INT) AS OrderCount,'
-    ' CAST((SELECT COUNT(*) FROM Article_Department x WHERE x.Article_Id = a.Article_Id) AS INT) AS DeptCount'
+    ' a.Updated, (SELECT COUNT(*) FROM Orders o WHERE o.Article_Id = a.Article_Id) AS OrderCount,'
+    ' (SELECT COUNT(*) FROM Article_Department x WHERE x.Article_Id = a.Article_Id) AS DeptCount'
     || IFNULL(v_docs, '') ||
     ' FROM Articles a'
     ' WHERE (? = 0 OR a.notActive = 0)'
@@ -415,7 +415,8 @@ BEGIN
                                                    WHEN o.StartTime IS NULL THEN 2 ELSE 3 END)
     AND (p_LoggedinOS IS NULL OR FIND_IN_SET(o.OperatorStation_Id, REPLACE(p_LoggedinOS, ' ', '')))
     AND (p_OrderId IS NULL OR FIND_IN_SET(o.Order_Id, REPLACE(p_OrderId, ' ', '')))
-    AND (p_DateBeg IS NULL OR IF(p_OrderFilterSelectionType = 1, IFNULL(o.EndTime, p_Now), o.StartTime) >= p_DateBeg)
+    AND (p_DateBeg IS NULL OR o.StartTime IS NOT NULL
+         AND IF(p_OrderFilterSelectionType = 1, IFNULL(o.EndTime, p_Now), o.StartTime) >= p_DateBeg)
     AND (p_DateEnd IS NULL OR o.StartTime <= p_DateEnd)
     AND (p_PlannedDateBeg IS NULL OR o.StartTime_planned >= p_PlannedDateBeg)
     AND (p_PlannedDateEnd IS NULL OR o.StartTime_planned <= p_PlannedDateEnd)

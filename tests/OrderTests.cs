@@ -1,0 +1,336 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using NodaTime;
+using PDT.BL.Common.Classes;
+using Xunit;
+
+namespace SYNORA.Tests
+{
+    public class OrderTests
+    {
+        static readonly DateTime T0 = new DateTime(2024, 3, 4, 8, 0, 0);
+
+        /// <summary>A site, department and operator station of their own; returns the station and department ids.</summary>
+        static (int Os, int Dep) Station(int multipleOrders = 0, bool manual = false, bool useStartCounter = false)
+        {
+            int site = Db.Insert("INSERT INTO Sites (Name, TimeZoneId) VALUES (@n, 'UTC')", "@n", Db.Name("site"));
+            int dep = Db.Insert("INSERT INTO Department (Name, Site_Id) VALUES (@n, @s)", "@n", Db.Name("dep"), "@s", site);
+            int os = Db.Insert("INSERT INTO OperatorStation (Name, Department_Id, MultipleOrders, ManualOrderHandle, UseStartCounter, Unit, ImpMachineId) " +
+                "VALUES (@n, @d, @m, @h, @u, 'kg', 'IMP7')", "@n", Db.Name("os"), "@d", dep, "@m", multipleOrders, "@h", manual, "@u", useStartCounter);
+            return (os, dep);
+        }
+
+        static int Order(int os, string no = null, bool active = false, bool completed = false, DateTime? start = null, DateTime? end = null,
+            string product = null, int? priority = null, DateTime? plannedStart = null, DateTime? plannedEnd = null, string operation = null) =>
+            Db.Insert("INSERT INTO Orders (Order_No, OperatorStation_Id, Active, Completed, StartTime, EndTime, ProductNo, Priority, " +
+                "StartTime_planned, EndTime_planned, OperationNo, EstimatedAmount, OPUnitTime) VALUES (@no, @os, @a, @c, @s, @e, @p, @pr, @ps, @pe, @op, 100, 36)",
+                "@no", no ?? Db.Name("ord"), "@os", os, "@a", active, "@c", completed, "@s", start, "@e", end, "@p", product,
+                "@pr", priority, "@ps", plannedStart, "@pe", plannedEnd, "@op", operation);
+
+        static int Batch(int order, DateTime start, DateTime? end = null) =>
+            Db.Insert("INSERT INTO OrderBatch (Order_Id, StartTime, EndTime) VALUES (@o, @s, @e)", "@o", order, "@s", start, "@e", end);
+
+        static void Pulse(string table, int order, DateTime time, double amount) =>
+            Db.Exec($"INSERT INTO {table} (Order_Id, PUTime, Amount) VALUES (@o, @t, @a)", "@o", order, "@t", time, "@a", amount);
+
+        static int Pp(int os) => Db.Insert("INSERT INTO ProdPlace (Name, OperatorStation_Id) VALUES (@n, @os)", "@n", Db.Name("pp"), "@os", os);
+
+        static ZonedDateTime Zoned(DateTime t) => LocalDateTime.FromDateTime(t).InZoneLeniently(DateTimeZone.Utc);
+
+        static List<int> Ids(DataTable t) => t.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["Order_Id"])).ToList();
+
+        [Fact]
+        public void ArticlesAreListedWithFiltersDocumentsAndScrapDefaults()
+        {
+            var (os, dep) = Station();
+            var (_, dep2) = Station();
+            string no = Db.Name("art");
+            int a1 = Db.Insert("INSERT INTO Articles (Article_No, RiggTime) VALUES (@n, 120)", "@n", no);
+            int a2 = Db.Insert("INSERT INTO Articles (Article_No, notActive, AmountPerScrapFactor, AmountPerScrapUnit) VALUES (@n, 1, 2.5, 'm')", "@n", no + "b");
+            int a3 = Db.Insert("INSERT INTO Articles (Article_No) VALUES (@n)", "@n", no + "c");
+            foreach (var (a, d) in new[] { (a1, dep), (a2, dep), (a3, dep), (a3, dep2) })
+                Db.Exec("INSERT INTO Article_Department VALUES (@a, @d)", "@a", a, "@d", d);
+            int doc = Db.Insert("INSERT INTO Document (Name, Path) VALUES ('spec', @p)", "@p", @"{0}\spec.pdf");
+            Db.Exec("INSERT INTO Article_Document VALUES (@a, @d, 'Drawing')", "@a", a1, "@d", doc);
+
+            var rows = ArticleController.GetAll(dep.ToString(), 60, rootFolder: @"D:\Docs").Rows.Cast<DataRow>().ToList();
+            Assert.Equal(new[] { a1, a3 }, rows.Select(r => (int)r["Article_Id"]));
+            Assert.Equal(@"D:\Docs\spec.pdf", rows[0]["Doc_Drawing"]);
+            Assert.Equal(2.0, rows[0]["RiggTime"]);
+            Assert.Equal(1.0, rows[0]["AmountPerScrapFactor"]);
+            Assert.Equal("pcs", rows[0]["AmountPerScrapUnit"]);
+            Assert.Equal(2L, rows[1]["DeptCount"]);
+
+            var all = ArticleController.GetAll(operatorStationId: os, activeOnly: false);
+            var inactive = all.Rows.Cast<DataRow>().Single(r => (int)r["Article_Id"] == a2);
+            Assert.Equal(2.5, inactive["AmountPerScrapFactor"]);
+            Assert.Equal("m", inactive["AmountPerScrapUnit"]);
+            Assert.Equal(3, all.Rows.Count);
+
+            Order(os, active: true, product: no);
+            Db.Exec("UPDATE Orders SET Article_Id = @a WHERE ProductNo = @n", "@a", a1, "@n", no);
+            Assert.Equal(new[] { a1 }, ArticleController.GetAll(operatorStationId: os, fromActiveOrdersOnly: true).Rows.Cast<DataRow>().Select(r => (int)r["Article_Id"]));
+
+            Assert.Equal("spec", ArticleController.GetDocumentById(doc)["Name"]);
+            Assert.Throws<IndexOutOfRangeException>(() => ArticleController.GetDocumentById(-1));
+
+            var (_, dep3) = Station();
+            Assert.True(ArticleController.ReconnectUniqueToNewDepartment(dep, dep3));
+            Assert.Equal(new[] { a1, a2 }, ArticleController.GetAll(dep3.ToString(), activeOnly: false).Rows.Cast<DataRow>().Select(r => (int)r["Article_Id"]));
+            Assert.Equal(new[] { dep, dep2 }, Db.Table("SELECT Department_Id FROM Article_Department WHERE Article_Id = @a ORDER BY 1", "@a", a3)
+                .Rows.Cast<DataRow>().Select(r => (int)r[0]));
+
+            int pp = Pp(os);
+            foreach (var found in new[] { ArticleController.GetActiveArticles(new List<int> { os }), ArticleController.GetActiveArticles(null, new List<int> { pp }),
+                         ArticleController.GetActiveArticles(depIds: new List<int> { Db.Value<int>("SELECT Department_Id FROM OperatorStation WHERE OperatorStation_Id = @o", "@o", os) }) })
+                Assert.Equal(no, Assert.Single(found)["Article_No"]);
+            Assert.Empty(ArticleController.GetActiveArticles(new List<int> { os + 100000 }));
+        }
+
+        [Fact]
+        public void OrderIsCreatedChangedNumberedAndDeleted()
+        {
+            var (os, _) = Station();
+            string art = Db.Name("art");
+            int article = Db.Insert("INSERT INTO Articles (Article_No) VALUES (@n)", "@n", art);
+            var order = new OrderParameters { OperatorStationId = os, OrderNumber = Db.Name("ord"), ProductNumber = art, EstimatedAmount = 50, GoalCycleTime = 12, UserId = 3 };
+            string error = null;
+            Assert.True(OrderController.ChangeOrderCommonFields(ref order, ref error));
+            Assert.True(order.OrderId > 0);
+            var row = OrderController.GetOrderById(order.OrderId);
+            Assert.Equal(article, row["Article_Id"]);
+            Assert.Equal(50.0, row["EstimatedAmount"]);
+
+            int id = order.OrderId;
+            order.EstimatedAmount = 80;
+            order.ProductDescription = "changed";
+            Assert.True(OrderController.ChangeOrderCommonFields(ref order, ref error));
+            Assert.Equal(id, order.OrderId);
+            row = OrderController.GetOrderById(id);
+            Assert.Equal(80.0, row["EstimatedAmount"]);
+            Assert.Equal("changed", row["ProductDes"]);
+
+            var noStation = new OrderParameters { OrderNumber = Db.Name("ord") };
+            var noNumber = new OrderParameters { OperatorStationId = os, OrderNumber = " " };
+            Assert.False(OrderController.ChangeOrderCommonFields(ref noStation, ref error));
+            Assert.False(OrderController.ChangeOrderCommonFields(ref noNumber, ref error));
+            Assert.Equal(0, Db.Value<int>("SELECT COUNT(*) FROM Orders WHERE Order_No = @n", "@n", noStation.OrderNumber));
+
+            Order(os, art + "-1");
+            Assert.Equal(art + "-2", OrderController.GetNewOrderNo(article));
+            Assert.Equal(art + "-2", OrderController.GetNewOrderNo(0, art));
+
+            Batch(id, T0);
+            Assert.True(OrderController.OrderDelete(id));
+            Assert.Null(OrderController.GetOrderById(id));
+            Assert.False(OrderController.OrderDelete(id));
+        }
+
+        [Fact]
+        public void OrderLookups()
+        {
+            var (os, _) = Station(multipleOrders: 2);
+            int pp = Pp(os);
+            string no = Db.Name("ord");
+            int running = Order(os, no, active: true, start: T0, product: "P1", operation: "20");
+            int other = Order(os);
+            Assert.Equal(no, OrderController.GetOrderNo(running));
+            Assert.Equal(os, OrderController.GetOSIdByOrderId(running));
+            Assert.Equal(0, OrderController.GetOSIdByOrderId(-1));
+            Assert.Null(OrderController.GetOrderById(-1));
+            Assert.Equal(new List<string> { no, OrderController.GetOrderNo(other) }, OrderController.GetOrderNums(new[] { running, other }));
+            Assert.Empty(OrderController.GetOrderNums(new int[0]));
+
+            string orderNo = null, productNo = null; int orderId = 0; bool multiple = false;
+            Assert.Equal(0, OrderController.GetActiveOrderWithArticle(os, ref orderNo, ref orderId, ref productNo, ref multiple));
+            Assert.Equal((no, running, "P1", true), (orderNo, orderId, productNo, multiple));
+            Assert.Equal(1, OrderController.GetActiveOrdersCount(os));
+            orderNo = null; orderId = 0;
+            Assert.Equal(0, OrderController.GetSingleActiveOrderByOrderId(other, ref orderNo, ref orderId));
+            Assert.Equal(running, orderId);
+            var active = OrderController.GetActiveOrderForOs(os);
+            Assert.Equal(("20", "P1"), (active["Operation"], active["Article_No"]));
+            Assert.Equal(pp, OrderController.GetPpId(running));
+            Assert.Null(OrderController.GetPpId(0));
+
+            var (idle, _) = Station();
+            Assert.Equal(-2, OrderController.GetActiveOrder(idle, ref orderNo, ref orderId));
+            Assert.Equal(-2, OrderController.GetActiveOrderWithArticle(idle, ref orderNo, ref orderId, ref productNo, ref multiple));
+            Assert.Equal(0, OrderController.GetActiveOrdersCount(idle));
+            Assert.Equal(0, OrderController.GetActiveOrderForOs(idle).Count);
+
+            var label = OrderController.GetPrintLabelData(running);
+            Assert.Equal(("IMP7", no, "20", 100.0), (label.ImpMachineId, label.OrderNo, label.OrderOperation, label.EstimatedAmount));
+            Assert.StartsWith("site-", label.SiteName);
+            Assert.Null(OrderController.GetPrintLabelData(-1));
+
+            Pulse("PUTimeStart", running, T0, 4);
+            Pulse("PUTimeEnd", running, T0, 3);
+            Pulse("PUTimeEnd", running, T0.AddHours(2), 5);
+            Pulse("PUTimeEndManual", running, T0, 1.5);
+            var counters = OrderController.GetOrderStartEndCountersInfo(running);
+            Assert.Equal((4.0, 8.0, false, "kg"), (counters.StartAmount, counters.EndAmount, counters.StartCounterActive, counters.Unit));
+            Assert.Equal(0.0, OrderController.GetOrderStartEndCountersInfo(other).EndAmount);
+            Assert.Equal(4.5, OrderController.GetOrderAmounts(running, T0.AddHours(1)));
+        }
+
+        [Fact]
+        public void OrderStateChanges()
+        {
+            var (os, _) = Station();
+            int a = Order(os, active: true, start: T0), b = Order(os, active: true, start: T0);
+            int batchA = Batch(a, T0), batchB = Batch(b, T0);
+            OrderController.PauseByOS(os, T0.AddHours(1));
+            Assert.Equal(0, OrderController.GetActiveOrdersCount(os));
+            Assert.True((bool)OrderController.GetOrderById(a)["Paused"]);
+            Assert.Equal(T0.AddHours(1), Db.Value<DateTime>("SELECT EndTime FROM OrderBatch WHERE OrderBatch_Id = @b", "@b", batchB));
+
+            Batch(a, T0.AddHours(2));
+            OrderController.RemoveLastBatch(a);
+            Assert.Equal(new[] { batchA }, Db.Table("SELECT OrderBatch_Id FROM OrderBatch WHERE Order_Id = @o", "@o", a).Rows.Cast<DataRow>().Select(r => (int)r[0]));
+            OrderController.RemoveLastBatch(a);   // a stopped batch stays
+            Assert.Equal(1, Db.Value<int>("SELECT COUNT(*) FROM OrderBatch WHERE Order_Id = @o", "@o", a));
+
+            Batch(a, T0.AddHours(2));
+            OrderController.OrderEnd(a, 7, T0.AddHours(3));
+            var row = OrderController.GetOrderById(a);
+            Assert.Equal((true, false, T0.AddHours(3), 7), ((bool)row["Completed"], (bool)row["Active"], (DateTime)row["EndTime"], (int)row["UserId"]));
+            Assert.Equal(0, Db.Value<int>("SELECT COUNT(*) FROM OrderBatch WHERE Order_Id = @o AND EndTime IS NULL", "@o", a));
+            OrderController.RevertOrder(a, T0.AddHours(4));
+            row = OrderController.GetOrderById(a);
+            Assert.Equal((false, true), ((bool)row["Completed"], (bool)row["Paused"]));
+            Assert.True(row.IsNull("EndTime"));
+
+            Pulse("PUTimeEnd", b, T0.AddHours(-20), 10);   // the day before
+            Pulse("PUTimeEnd", b, T0, 30);
+            Assert.True(OrderController.ChangeTodayTotalAmount(b, 100, Zoned(T0.AddHours(1)), null));
+            Assert.Equal(110.0, OrderController.GetOrderAmounts(b, T0.AddDays(1)));
+            Assert.False(OrderController.ChangeTodayTotalAmount(b, 100, Zoned(T0.AddHours(2)), false));   // nothing to change
+            Assert.True(OrderController.ChangeTodayTotalAmount(b, 5, Zoned(T0.AddHours(2)), true));
+            Assert.Equal(5.0, OrderController.GetOrderStartEndCountersInfo(b).StartAmount);
+
+            OrderController.ChangeAmountData(b, 150, T0.AddHours(5));
+            Assert.Equal(150.0, OrderController.GetOrderAmounts(b, T0.AddHours(5)));
+            OrderController.FixStartEndCountersMismatch(b);
+            Assert.Equal(150.0, OrderController.GetOrderStartEndCountersInfo(b).StartAmount);
+
+            int material = Db.Insert("INSERT INTO Material (MaterialNo) VALUES (@n)", "@n", Db.Name("mat"));
+            Db.Exec("INSERT INTO Orders_Material (Order_Id, SequenceNumber, Material_Id) VALUES (@o, 1, @m), (@o, 2, @m)", "@o", b, "@m", material);
+            Assert.True(OrderController.SaveOrdersMaterial(b, 3, new List<Tuple<int, double>> { Tuple.Create(2, 7.5) }));
+            Assert.Equal(3.0, OrderController.GetOrderById(b)["NumberOfPersonsUsed"]);
+            Assert.Equal(7.5, Db.Value<double>("SELECT UsedAmount FROM Orders_Material WHERE Order_Id = @o AND SequenceNumber = 2", "@o", b));
+            Assert.Null(Db.Value<double?>("SELECT UsedAmount FROM Orders_Material WHERE Order_Id = @o AND SequenceNumber = 1", "@o", b));
+        }
+
+        [Fact]
+        public void OrderLists()
+        {
+            var (os, _) = Station();
+            int p1 = Order(os, product: "X-1", priority: 2, plannedStart: T0);
+            int p2 = Order(os, product: "X-2", priority: 1, plannedStart: T0.AddHours(5), plannedEnd: T0.AddHours(6));
+            int plain = Order(os, plannedStart: T0.AddHours(1), plannedEnd: T0.AddHours(2));
+            Assert.Equal(new[] { p2, p1 }, Ids(OrderController.GetForPrioDlg(os, true, 0, 5, "")));
+            Assert.Equal(new[] { p1 }, Ids(OrderController.GetForPrioDlg(os, true, 1, 0, null)));   // toIndex extended to fromIndex
+            Assert.Equal(new[] { p1 }, Ids(OrderController.GetForPrioDlg(os, true, 0, 5, "X-1")));
+            Assert.Equal(new[] { plain }, Ids(OrderController.GetForPrioDlg(os, false, 0, 5, null)));
+
+            int done = Order(os, "done-" + os, completed: true, start: T0, end: T0.AddHours(2), product: "X-3");
+            int running = Order(os, active: true, start: T0.AddHours(3), product: "X-1");
+            Batch(running, T0.AddHours(3));
+            var view = OrderController.GetFilteredOrdersForView(osId: os).Tables[0];
+            Assert.Equal(5, view.Rows.Count);
+            Assert.Equal(new[] { running }, Ids(OrderController.GetFilteredOrdersForView(status: 1, loggedInOS: os.ToString()).Tables[0]));
+            Assert.Equal(new[] { done }, Ids(OrderController.GetFilteredOrdersForView(osId: os, orderNo: "done-" + os).Tables[0]));
+            Assert.Equal(new[] { running, done }, Ids(OrderController.GetFilteredOrdersForView(osId: os, productNo: "X", startTime: T0.AddHours(1)).Tables[0]));
+            Assert.Equal(new[] { running }, Ids(OrderController.GetFilteredOrdersForView(2, osId: os, startTime: T0.AddHours(1)).Tables[0]));
+            Assert.Equal(new[] { p2 }, Ids(OrderController.GetFilteredOrdersForView(osId: os, plannedStartTime: T0.AddHours(4), topN: 1).Tables[0]));
+            Assert.Equal(new[] { p1, plain }, Ids(OrderController.GetFilteredOrdersForView(osId: os, orderIds: new List<int> { p1, plain }).Tables[0]).OrderBy(i => i));
+
+            var tg = OrderController.GetOrdersForTG(T0.AddHours(1), T0.AddHours(4), os.ToString(), T0.AddHours(5));
+            Assert.Equal(new[] { done, running }, Ids(tg.Tables[0]));
+            Assert.Equal(T0.AddHours(5), tg.Tables[1].Rows[0]["EndTime"]);
+            Assert.Equal(new[] { running }, Ids(OrderController.GetOrdersByOSes(os + ",-1")));
+            Assert.Null(OrderController.GetOrdersByOSes(""));
+
+            Assert.Equal(new[] { done }, Ids(OrderController.GetCompletedOverlaps(T0.AddHours(1), T0.AddHours(9), plain, os)));
+            Assert.Empty(Ids(OrderController.GetCompletedOverlaps(T0.AddHours(1), T0.AddHours(9), done, os)));
+            Assert.Equal(new[] { running, p2 }, Ids(OrderController.GetActiveAndPlannedOverlaps(T0.AddHours(3), plain, os)));
+
+            Pulse("PUTimeEnd", running, T0.AddHours(3), 12);
+            var amounts = OrderController.GetMultipleOrdersChangeAmountData($"{running}, {done}");
+            Assert.Equal(new[] { running, done }, Ids(amounts));
+            Assert.Equal(12.0, amounts.Rows[0]["Produced"]);
+            Assert.Null(OrderController.GetMultipleOrdersChangeAmountData(" "));
+        }
+
+        [Fact]
+        public void OrderChecks()
+        {
+            var (os, _) = Station(manual: true);
+            int pp = Pp(os);
+            string product = Db.Name("Q");
+            int running = Order(os, "N-" + os, active: true, start: T0, product: product, operation: "10");
+            int planned = Order(os, "N-" + os, product: product, operation: "9", plannedStart: T0, plannedEnd: T0.AddHours(1));
+            Assert.False(OrderController.CheckStartedOrder(running, os));
+            Assert.True(OrderController.CheckStartedOrder(planned, os));
+            Assert.True(OrderController.IsManualOrderHandle(planned));
+            Assert.False(OrderController.IsManualOrderHandle(running));
+            Assert.True(OrderController.CheckIfOrderExists(running.ToString()));
+            Assert.False(OrderController.CheckIfOrderExists("-1"));
+
+            Assert.True(OrderController.IsOrderCanBeStopped(running));
+            Assert.False(OrderController.IsHavePauseChangeOverOnOs(running));
+            Db.Exec("INSERT INTO DowntimeOccasion (ProdPlace_Id, BeginTime, Updated, Order_Id, IsMDT) VALUES (@p, @t, @t, @o, 1)", "@p", pp, "@t", T0, "@o", running);
+            Assert.False(OrderController.IsOrderCanBeStopped(running));
+            Assert.True(OrderController.IsHavePauseChangeOverOnOs(planned));
+
+            Batch(running, T0);
+            Assert.False(OrderController.BatchlessOrdersExist(running.ToString()));
+            Assert.True(OrderController.BatchlessOrdersExist($"{running},{planned}"));
+
+            Assert.True(OrderController.IsOrderFirstOperation(planned));
+            Assert.False(OrderController.IsOrderFirstOperation(running));
+            Assert.False(OrderController.IsPreviousOrderFinished(planned));   // the running one is not finished
+            Assert.True(OrderController.IsPreviousOrderFinished(running));    // none before it
+
+            int val = -1;
+            Assert.False(OrderController.OrderCheckPlanedEstimatedDiff(planned, ref val));   // 1 h planned, 100 x 36 s estimated
+            Assert.Equal(0, val);
+            Db.Exec("UPDATE Orders SET EstimatedAmount = 50 WHERE Order_Id = @o", "@o", planned);
+            Assert.True(OrderController.OrderCheckPlanedEstimatedDiff(planned, ref val));
+            Assert.Equal(1, val);
+        }
+
+        [Fact]
+        public void CustomerLabelsAndManHours()
+        {
+            var (os, _) = Station();
+            string no = Db.Name("ord");
+            int order = Order(os, no, product: "L1");
+            Assert.Equal(no, CustomController.GetOrderForLabelQuaroro(order).Rows[0]["Order_No"]);
+
+            CustomController.SetOrderPrintLabel(order, 4, 250);
+            CustomController.SetOrderPrintLabel(order, 6, 300);
+            var cyvinia = CustomController.GetOrderForLabelCyvinia(order).Rows.Cast<DataRow>().Single();
+            Assert.Equal((no, 6, 300), (cyvinia["Order_No"], cyvinia["NumberOfLabels"], cyvinia["AmountPerPallet"]));
+
+            CustomController.AddPrintLabelGalnenex(order, 1, 10, 2, 20);
+            CustomController.AddPrintLabelGalnenex(order, 11, 12, null, 30);
+            CustomController.AddPrintLabelGalnenex(order, null, null, null, null);
+            var labels = Db.Table("SELECT FromNum, ToNum, NumberOfLabels, AmountPerPallet FROM OrderPrintLabel WHERE Order_Id = @o AND Created IS NOT NULL ORDER BY 1 DESC, 3",
+                "@o", order).Rows.Cast<DataRow>().Select(r => string.Join("/", r.ItemArray)).ToList();
+            Assert.Equal(new[] { "11/12//", "1/10//", "//2/20", "//6/300" }, labels);
+
+            Db.Exec("UPDATE Orders SET NumberOfPersons = 2 WHERE Order_Id = @o", "@o", order);
+            Batch(order, T0, T0.AddMinutes(90));
+            Assert.Equal(3.0, CustomController.GetManHoursForOrder_Fendatia(order).Rows[0]["ManHour"]);
+            CustomController.Fendatia_ChangeManHourForCompletedOrder(order, 9);   // not completed: unchanged
+            Assert.Equal(3.0, CustomController.GetManHoursForOrder_Fendatia(order).Rows[0]["ManHour"]);
+            Db.Exec("UPDATE Orders SET Completed = 1 WHERE Order_Id = @o", "@o", order);
+            CustomController.Fendatia_ChangeManHourForCompletedOrder(order, 9);
+            Assert.Equal(9.0, CustomController.GetManHoursForOrder_Fendatia(order).Rows[0]["ManHour"]);
+        }
+    }
+}

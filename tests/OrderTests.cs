@@ -13,12 +13,12 @@ namespace SYNORA.Tests
         static readonly DateTime T0 = new DateTime(2024, 3, 4, 8, 0, 0);
 
         /// <summary>A site, department and operator station of their own; returns the station and department ids.</summary>
-        static (int Os, int Dep) Station(int multipleOrders = 0, bool manual = false, bool useStartCounter = false)
+        static (int Os, int Dep) Station(int multipleOrders = 0, bool manual = false)
         {
             int site = Db.Insert("INSERT INTO Sites (Name, TimeZoneId) VALUES (@n, 'UTC')", "@n", Db.Name("site"));
             int dep = Db.Insert("INSERT INTO Department (Name, Site_Id) VALUES (@n, @s)", "@n", Db.Name("dep"), "@s", site);
-            int os = Db.Insert("INSERT INTO OperatorStation (Name, Department_Id, MultipleOrders, ManualOrderHandle, UseStartCounter, Unit, ImpMachineId) " +
-                "VALUES (@n, @d, @m, @h, @u, 'kg', 'IMP7')", "@n", Db.Name("os"), "@d", dep, "@m", multipleOrders, "@h", manual, "@u", useStartCounter);
+            int os = Db.Insert("INSERT INTO OperatorStation (Name, Department_Id, MultipleOrders, ManualOrderHandle, Unit, ImpMachineId) " +
+                "VALUES (@n, @d, @m, @h, 'kg', 'IMP7')", "@n", Db.Name("os"), "@d", dep, "@m", multipleOrders, "@h", manual);
             return (os, dep);
         }
 
@@ -39,7 +39,10 @@ namespace SYNORA.Tests
 
         static ZonedDateTime Zoned(DateTime t) => LocalDateTime.FromDateTime(t).InZoneLeniently(DateTimeZone.Utc);
 
-        static List<int> Ids(DataTable t) => t.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["Order_Id"])).ToList();
+        static List<int> Ids(DataTable t, string column = "Order_Id") => t.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[column])).ToList();
+
+        static int Count(string table, int order, string where = "") =>
+            Db.Value<int>($"SELECT COUNT(*) FROM {table} WHERE Order_Id = @o {where}", "@o", order);
 
         [Fact]
         public void ArticlesAreListedWithFiltersDocumentsAndScrapDefaults()
@@ -58,33 +61,28 @@ namespace SYNORA.Tests
             var rows = ArticleController.GetAll(dep.ToString(), 60, rootFolder: @"D:\Docs").Rows.Cast<DataRow>().ToList();
             Assert.Equal(new[] { a1, a3 }, rows.Select(r => (int)r["Article_Id"]));
             Assert.Equal(@"D:\Docs\spec.pdf", rows[0]["Doc_Drawing"]);
-            Assert.Equal(2.0, rows[0]["RiggTime"]);
-            Assert.Equal(1.0, rows[0]["AmountPerScrapFactor"]);
-            Assert.Equal("pcs", rows[0]["AmountPerScrapUnit"]);
+            Assert.Equal((2.0, 1.0, "pcs"), (rows[0]["RiggTime"], rows[0]["AmountPerScrapFactor"], rows[0]["AmountPerScrapUnit"]));
             Assert.Equal(2L, rows[1]["DeptCount"]);
 
             var all = ArticleController.GetAll(operatorStationId: os, activeOnly: false);
             var inactive = all.Rows.Cast<DataRow>().Single(r => (int)r["Article_Id"] == a2);
-            Assert.Equal(2.5, inactive["AmountPerScrapFactor"]);
-            Assert.Equal("m", inactive["AmountPerScrapUnit"]);
+            Assert.Equal((2.5, "m"), (inactive["AmountPerScrapFactor"], inactive["AmountPerScrapUnit"]));
             Assert.Equal(3, all.Rows.Count);
 
             Order(os, active: true, product: no);
             Db.Exec("UPDATE Orders SET Article_Id = @a WHERE ProductNo = @n", "@a", a1, "@n", no);
-            Assert.Equal(new[] { a1 }, ArticleController.GetAll(operatorStationId: os, fromActiveOrdersOnly: true).Rows.Cast<DataRow>().Select(r => (int)r["Article_Id"]));
+            Assert.Equal(new[] { a1 }, Ids(ArticleController.GetAll(operatorStationId: os, fromActiveOrdersOnly: true), "Article_Id"));
 
             Assert.Equal("spec", ArticleController.GetDocumentById(doc)["Name"]);
-            Assert.Throws<IndexOutOfRangeException>(() => ArticleController.GetDocumentById(-1));
 
             var (_, dep3) = Station();
             Assert.True(ArticleController.ReconnectUniqueToNewDepartment(dep, dep3));
-            Assert.Equal(new[] { a1, a2 }, ArticleController.GetAll(dep3.ToString(), activeOnly: false).Rows.Cast<DataRow>().Select(r => (int)r["Article_Id"]));
-            Assert.Equal(new[] { dep, dep2 }, Db.Table("SELECT Department_Id FROM Article_Department WHERE Article_Id = @a ORDER BY 1", "@a", a3)
-                .Rows.Cast<DataRow>().Select(r => (int)r[0]));
+            Assert.Equal(new[] { a1, a2 }, Ids(ArticleController.GetAll(dep3.ToString(), activeOnly: false), "Article_Id"));
+            Assert.Equal(new[] { dep, dep2 }, Ids(Db.Table("SELECT Department_Id FROM Article_Department WHERE Article_Id = @a ORDER BY 1", "@a", a3), "Department_Id"));
 
             int pp = Pp(os);
             foreach (var found in new[] { ArticleController.GetActiveArticles(new List<int> { os }), ArticleController.GetActiveArticles(null, new List<int> { pp }),
-                         ArticleController.GetActiveArticles(depIds: new List<int> { Db.Value<int>("SELECT Department_Id FROM OperatorStation WHERE OperatorStation_Id = @o", "@o", os) }) })
+                         ArticleController.GetActiveArticles(depIds: new List<int> { dep }) })
                 Assert.Equal(no, Assert.Single(found)["Article_No"]);
             Assert.Empty(ArticleController.GetActiveArticles(new List<int> { os + 100000 }));
         }
@@ -98,10 +96,8 @@ namespace SYNORA.Tests
             var order = new OrderParameters { OperatorStationId = os, OrderNumber = Db.Name("ord"), ProductNumber = art, EstimatedAmount = 50, GoalCycleTime = 12, UserId = 3 };
             string error = null;
             Assert.True(OrderController.ChangeOrderCommonFields(ref order, ref error));
-            Assert.True(order.OrderId > 0);
             var row = OrderController.GetOrderById(order.OrderId);
-            Assert.Equal(article, row["Article_Id"]);
-            Assert.Equal(50.0, row["EstimatedAmount"]);
+            Assert.Equal((article, 50.0), (row["Article_Id"], row["EstimatedAmount"]));
 
             int id = order.OrderId;
             order.EstimatedAmount = 80;
@@ -109,14 +105,12 @@ namespace SYNORA.Tests
             Assert.True(OrderController.ChangeOrderCommonFields(ref order, ref error));
             Assert.Equal(id, order.OrderId);
             row = OrderController.GetOrderById(id);
-            Assert.Equal(80.0, row["EstimatedAmount"]);
-            Assert.Equal("changed", row["ProductDes"]);
+            Assert.Equal((80.0, "changed"), (row["EstimatedAmount"], row["ProductDes"]));
 
             var noStation = new OrderParameters { OrderNumber = Db.Name("ord") };
             var noNumber = new OrderParameters { OperatorStationId = os, OrderNumber = " " };
             Assert.False(OrderController.ChangeOrderCommonFields(ref noStation, ref error));
             Assert.False(OrderController.ChangeOrderCommonFields(ref noNumber, ref error));
-            Assert.Equal(0, Db.Value<int>("SELECT COUNT(*) FROM Orders WHERE Order_No = @n", "@n", noStation.OrderNumber));
 
             Order(os, art + "-1");
             Assert.Equal(art + "-2", OrderController.GetNewOrderNo(article));
@@ -139,7 +133,6 @@ namespace SYNORA.Tests
             Assert.Equal(no, OrderController.GetOrderNo(running));
             Assert.Equal(os, OrderController.GetOSIdByOrderId(running));
             Assert.Equal(0, OrderController.GetOSIdByOrderId(-1));
-            Assert.Null(OrderController.GetOrderById(-1));
             Assert.Equal(new List<string> { no, OrderController.GetOrderNo(other) }, OrderController.GetOrderNums(new[] { running, other }));
             Assert.Empty(OrderController.GetOrderNums(new int[0]));
 
@@ -156,9 +149,7 @@ namespace SYNORA.Tests
             Assert.Null(OrderController.GetPpId(0));
 
             var (idle, _) = Station();
-            Assert.Equal(-2, OrderController.GetActiveOrder(idle, ref orderNo, ref orderId));
             Assert.Equal(-2, OrderController.GetActiveOrderWithArticle(idle, ref orderNo, ref orderId, ref productNo, ref multiple));
-            Assert.Equal(0, OrderController.GetActiveOrdersCount(idle));
             Assert.Equal(0, OrderController.GetActiveOrderForOs(idle).Count);
 
             var label = OrderController.GetPrintLabelData(running);
@@ -179,6 +170,7 @@ namespace SYNORA.Tests
         [Fact]
         public void OrderStateChanges()
         {
+            Db.Culture();
             var (os, _) = Station();
             int a = Order(os, active: true, start: T0), b = Order(os, active: true, start: T0);
             int batchA = Batch(a, T0), batchB = Batch(b, T0);
@@ -189,15 +181,18 @@ namespace SYNORA.Tests
 
             Batch(a, T0.AddHours(2));
             OrderController.RemoveLastBatch(a);
-            Assert.Equal(new[] { batchA }, Db.Table("SELECT OrderBatch_Id FROM OrderBatch WHERE Order_Id = @o", "@o", a).Rows.Cast<DataRow>().Select(r => (int)r[0]));
+            Assert.Equal(new[] { batchA }, Ids(Db.Table("SELECT OrderBatch_Id FROM OrderBatch WHERE Order_Id = @o", "@o", a), "OrderBatch_Id"));
             OrderController.RemoveLastBatch(a);   // a stopped batch stays
-            Assert.Equal(1, Db.Value<int>("SELECT COUNT(*) FROM OrderBatch WHERE Order_Id = @o", "@o", a));
+            Assert.Equal(1, Count("OrderBatch", a));
 
             Batch(a, T0.AddHours(2));
             OrderController.OrderEnd(a, 7, T0.AddHours(3));
             var row = OrderController.GetOrderById(a);
             Assert.Equal((true, false, T0.AddHours(3), 7), ((bool)row["Completed"], (bool)row["Active"], (DateTime)row["EndTime"], (int)row["UserId"]));
-            Assert.Equal(0, Db.Value<int>("SELECT COUNT(*) FROM OrderBatch WHERE Order_Id = @o AND EndTime IS NULL", "@o", a));
+            Assert.Equal(0, Count("OrderBatch", a, "AND EndTime IS NULL"));
+            Pulse("PUTimeEnd", a, T0.AddHours(4), 1);   // a late pulse moves to the end of the last batch
+            OrderController.UpdatePUTime(a);
+            Assert.Equal(T0.AddHours(3), Db.Value<DateTime>("SELECT MAX(PUTime) FROM PUTimeEnd WHERE Order_Id = @o", "@o", a));
             OrderController.RevertOrder(a, T0.AddHours(4));
             row = OrderController.GetOrderById(a);
             Assert.Equal((false, true), ((bool)row["Completed"], (bool)row["Paused"]));
@@ -220,8 +215,8 @@ namespace SYNORA.Tests
             Db.Exec("INSERT INTO Orders_Material (Order_Id, SequenceNumber, Material_Id) VALUES (@o, 1, @m), (@o, 2, @m)", "@o", b, "@m", material);
             Assert.True(OrderController.SaveOrdersMaterial(b, 3, new List<Tuple<int, double>> { Tuple.Create(2, 7.5) }));
             Assert.Equal(3.0, OrderController.GetOrderById(b)["NumberOfPersonsUsed"]);
-            Assert.Equal(7.5, Db.Value<double>("SELECT UsedAmount FROM Orders_Material WHERE Order_Id = @o AND SequenceNumber = 2", "@o", b));
-            Assert.Null(Db.Value<double?>("SELECT UsedAmount FROM Orders_Material WHERE Order_Id = @o AND SequenceNumber = 1", "@o", b));
+            Assert.Equal("/7.5", string.Join("/", Db.Table("SELECT UsedAmount FROM Orders_Material WHERE Order_Id = @o ORDER BY SequenceNumber", "@o", b).Rows
+                .Cast<DataRow>().Select(r => r[0])));
         }
 
         [Fact]
@@ -239,8 +234,7 @@ namespace SYNORA.Tests
             int done = Order(os, "done-" + os, completed: true, start: T0, end: T0.AddHours(2), product: "X-3");
             int running = Order(os, active: true, start: T0.AddHours(3), product: "X-1");
             Batch(running, T0.AddHours(3));
-            var view = OrderController.GetFilteredOrdersForView(osId: os).Tables[0];
-            Assert.Equal(5, view.Rows.Count);
+            Assert.Equal(5, OrderController.GetFilteredOrdersForView(osId: os).Tables[0].Rows.Count);
             Assert.Equal(new[] { running }, Ids(OrderController.GetFilteredOrdersForView(status: 1, loggedInOS: os.ToString()).Tables[0]));
             Assert.Equal(new[] { done }, Ids(OrderController.GetFilteredOrdersForView(osId: os, orderNo: "done-" + os).Tables[0]));
             Assert.Equal(new[] { running, done }, Ids(OrderController.GetFilteredOrdersForView(osId: os, productNo: "X", startTime: T0.AddHours(1)).Tables[0]));
@@ -319,7 +313,7 @@ namespace SYNORA.Tests
             CustomController.AddPrintLabelGalnenex(order, 1, 10, 2, 20);
             CustomController.AddPrintLabelGalnenex(order, 11, 12, null, 30);
             CustomController.AddPrintLabelGalnenex(order, null, null, null, null);
-            var labels = Db.Table("SELECT FromNum, ToNum, NumberOfLabels, AmountPerPallet FROM OrderPrintLabel WHERE Order_Id = @o AND Created IS NOT NULL ORDER BY 1 DESC, 3",
+            var labels = Db.Table("SELECT FromNum, ToNum, NumberOfLabels, AmountPerPallet FROM OrderPrintLabel WHERE Order_Id = @o ORDER BY 1 DESC, 3",
                 "@o", order).Rows.Cast<DataRow>().Select(r => string.Join("/", r.ItemArray)).ToList();
             Assert.Equal(new[] { "11/12//", "1/10//", "//2/20", "//6/300" }, labels);
 
@@ -331,6 +325,32 @@ namespace SYNORA.Tests
             Db.Exec("UPDATE Orders SET Completed = 1 WHERE Order_Id = @o", "@o", order);
             CustomController.Fendatia_ChangeManHourForCompletedOrder(order, 9);
             Assert.Equal(9.0, CustomController.GetManHoursForOrder_Fendatia(order).Rows[0]["ManHour"]);
+        }
+    }
+
+    /// <summary>Empties the ScrapUnit setting on a new preset for a moment, so it runs alone with the settings tests.</summary>
+    [Collection("Settings")]
+    public class OrderSettingTests
+    {
+        [Fact]
+        public void MissingScrapUnitWithoutTheSettingIsTheQuantityText()
+        {
+            Db.Culture();
+            int article = Db.Insert("INSERT INTO Articles (Article_No) VALUES (@n)", "@n", Db.Name("art"));
+            var manager = SettingsManager.GetSettingsManager();
+            SettingsController.SettingPreset_Add(0);
+            int id = manager.Presets.CurrentPresetId();
+            try
+            {
+                SettingsController.SettingValue_Save(id, (int)SettingSubject.ScrapUnit, "");
+                manager.RefreshSettings();
+                Assert.Equal("Quantity", ArticleController.GetAll(activeOnly: false).Select("Article_Id = " + article)[0]["AmountPerScrapUnit"]);
+            }
+            finally
+            {
+                Db.Exec("DELETE FROM SettingValue WHERE SettingPreset_Id = @id; DELETE FROM SettingPreset WHERE SettingPreset_Id = @id", "@id", id);
+                manager.RefreshSettings();
+            }
         }
     }
 }

@@ -156,6 +156,9 @@ namespace SYNORA.Tests
             Assert.Equal(("IMP7", no, "20", 100.0), (label.ImpMachineId, label.OrderNo, label.OrderOperation, label.EstimatedAmount));
             Assert.StartsWith("site-", label.SiteName);
             Assert.Null(OrderController.GetPrintLabelData(-1));
+            int doc = Db.Insert("INSERT INTO Order_Document (Order_Id, Name, Path) VALUES (@o, 'plan', 'x.pdf')", "@o", running);
+            Assert.Equal("x.pdf", OrderController.GetDocumentById(doc)["Path"]);
+            Assert.Null(OrderController.GetDocumentById(-1));
 
             Pulse("PUTimeStart", running, T0, 4);
             Pulse("PUTimeEnd", running, T0, 3);

@@ -215,10 +215,6 @@ BEGIN
   ORDER BY o.OperatorStation_Id, o.StartTime;
 END //
 
-DELIMITER ;
-
-DELIMITER //
-
 -- OrderController ----------------------------------------------------------------------------
 
 -- 0 when the order was deleted (with its dependent rows), -1 when there was none.
@@ -239,9 +235,9 @@ END //
 -- 1 when the planned span differs from the estimated run time (EstimatedAmount x goal cycle time, in seconds).
 CREATE PROCEDURE Order_IsProcedureNeeded(p_OrderId INT)
 BEGIN
-  SELECT CAST(IFNULL((SELECT ABS(TIMESTAMPDIFF(SECOND, StartTime_planned, EndTime_planned)
-                                 - IFNULL(EstimatedAmount, 0) * IFNULL(OPUnitTime, 0)) >= 1
-                      FROM Orders WHERE Order_Id = p_OrderId), 0) AS INT) AS ProcedureNeeded;
+  SELECT IFNULL((SELECT ABS(TIMESTAMPDIFF(SECOND, StartTime_planned, EndTime_planned)
+                          - IFNULL(EstimatedAmount, 0) * IFNULL(OPUnitTime, 0)) >= 1
+                 FROM Orders WHERE Order_Id = p_OrderId), 0) AS ProcedureNeeded;
 END //
 
 CREATE PROCEDURE Orders_GetCompletedOverlaps(p_beginTime DATETIME(3), p_endTime DATETIME(3), p_orderId INT, p_osId INT)
@@ -344,7 +340,7 @@ END //
 -- Open manual downtimes (pauses) of the order; the order can be stopped only when there are none.
 CREATE PROCEDURE spAX_Std_Order_CountMDT(p_orderId INT)
 BEGIN
-  SELECT CAST(COUNT(*) AS INT) AS MDTCount FROM DowntimeOccasion
+  SELECT COUNT(*) AS MDTCount FROM DowntimeOccasion
   WHERE Order_Id = p_orderId AND IsMDT = 1 AND EndTime IS NULL;
 END //
 
@@ -389,10 +385,6 @@ BEGIN
             + IFNULL((SELECT SUM(Amount) FROM PUTimeEndManual WHERE Order_Id = p_Order_Id AND PUTime <= p_Now), 0)
             AS DOUBLE) AS Produced;
 END //
-
-DELIMITER ;
-
-DELIMITER //
 
 -- Orders for the order view. p_orderStatus: 0 all, 1 running, 2 planned, 3 paused, 4 completed.
 -- p_OrderFilterSelectionType: 1 (default) the date range meets the run (start to end, or now), else it holds the start.
@@ -493,7 +485,7 @@ END //
 -- Open manual downtimes (pause, changeover) on the production places of the order's station.
 CREATE PROCEDURE spAx_Std_CheckIfPauseChangeOverOnOs(p_OrderId INT)
 BEGIN
-  SELECT CAST(COUNT(*) AS INT) AS PauseCount FROM Orders o
+  SELECT COUNT(*) AS PauseCount FROM Orders o
   JOIN ProdPlace p ON p.OperatorStation_Id = o.OperatorStation_Id
   JOIN DowntimeOccasion d ON d.ProdPlace_Id = p.ProdPlace_Id AND d.IsMDT = 1 AND d.EndTime IS NULL
   WHERE o.Order_Id = p_OrderId;
@@ -519,8 +511,8 @@ END //
 -- 1 when one of the orders has no batch, else 0.
 CREATE PROCEDURE spAx_Std_BatchlessOrdersExist(p_OrderIds VARCHAR(4000))
 BEGIN
-  SELECT CAST(EXISTS (SELECT 1 FROM Orders o WHERE FIND_IN_SET(o.Order_Id, REPLACE(p_OrderIds, ' ', ''))
-                      AND NOT EXISTS (SELECT 1 FROM OrderBatch b WHERE b.Order_Id = o.Order_Id)) AS INT) AS BatchlessExist;
+  SELECT EXISTS (SELECT 1 FROM Orders o WHERE FIND_IN_SET(o.Order_Id, REPLACE(p_OrderIds, ' ', ''))
+                 AND NOT EXISTS (SELECT 1 FROM OrderBatch b WHERE b.Order_Id = o.Order_Id)) AS BatchlessExist;
 END //
 
 CREATE PROCEDURE spAx_Std_GetPrintLabelData(p_OrderId INT)
@@ -567,7 +559,7 @@ END //
 CREATE PROCEDURE spAx_Std_GetOrderStartEndCountersInfo(p_order_Id INT)
 BEGIN
   SELECT (SELECT SUM(Amount) FROM PUTimeStart WHERE Order_Id = o.Order_Id) AS StartAmount,
-         CAST(s.UseStartCounter AS INT) AS StartCounterActive,
+         s.UseStartCounter AS StartCounterActive,
          (SELECT SUM(Amount) FROM PUTimeEnd WHERE Order_Id = o.Order_Id) AS EndAmount, s.Unit
   FROM Orders o JOIN OperatorStation s ON s.OperatorStation_Id = o.OperatorStation_Id WHERE o.Order_Id = p_order_Id;
 END //

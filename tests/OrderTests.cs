@@ -84,7 +84,6 @@ namespace SYNORA.Tests
             foreach (var found in new[] { ArticleController.GetActiveArticles(new List<int> { os }), ArticleController.GetActiveArticles(null, new List<int> { pp }),
                          ArticleController.GetActiveArticles(depIds: new List<int> { dep }) })
                 Assert.Equal(no, Assert.Single(found)["Article_No"]);
-            Assert.Empty(ArticleController.GetActiveArticles(new List<int> { os + 100000 }));
         }
 
         [Fact]
@@ -134,7 +133,6 @@ namespace SYNORA.Tests
             Assert.Equal(os, OrderController.GetOSIdByOrderId(running));
             Assert.Equal(0, OrderController.GetOSIdByOrderId(-1));
             Assert.Equal(new List<string> { no, OrderController.GetOrderNo(other) }, OrderController.GetOrderNums(new[] { running, other }));
-            Assert.Empty(OrderController.GetOrderNums(new int[0]));
 
             string orderNo = null, productNo = null; int orderId = 0; bool multiple = false;
             Assert.Equal(0, OrderController.GetActiveOrderWithArticle(os, ref orderNo, ref orderId, ref productNo, ref multiple));

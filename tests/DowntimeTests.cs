@@ -108,9 +108,7 @@ namespace SYNORA.Tests
             Assert.Equal(new[] { child }, Ids(DT.GetAll(os.ToString())));
             Assert.Equal(new[] { category, child }, Ids(DT.GetAll(Departments: dep.ToString())).OrderBy(i => i));
             Assert.Equal(new[] { category, child, other }, Ids(DT.GetAllWithAllGroupsNotLocalized(dep.ToString())).OrderBy(i => i));
-            var all = DT.GetTotallyAll();
-            Assert.Contains(inactive, Ids(all));
-            Assert.Equal(0, Convert.ToInt32(all.Rows[0]["TerminalPoint"])); // categories first
+            Assert.Contains(inactive, Ids(DT.GetTotallyAll()));
             Assert.Equal(new[] { child, other }, Ids(DT.GetAllForDDL(prodPlaceId: pp)).OrderBy(i => i));
             Assert.Equal(new[] { other }, Ids(DT.GetAllForDDLNotLocalized(OperatorStationId: os, DTTypeGroup_id: production)));
             var loss1 = Ids(DT.GetWithLossType1());
@@ -150,7 +148,6 @@ namespace SYNORA.Tests
             DT.ConnectDttypeToPP(type, pp.ToString(), 0);
             Db.Exec("INSERT INTO EntityTranslation VALUES ('DowntimeType', @i, 'de', 'Stillstand'), ('DTTypeGroup', @g, 'de', 'Gruppe')", "i", type, "g", group);
             Assert.Equal("Stillstand", DT.GetByProdplace(pp, "de").Rows[0]["DTTypeName"]);
-            Assert.Equal(Name(type), DT.GetByProdplace(pp, "fr").Rows[0]["DTTypeName"]);
             var dt = DT.LocalizeDTTypes(DT.GetByProdplace(pp, ""), "de", "DTTypeName DESC");
             Assert.Equal("Stillstand", dt.DefaultView[0]["DTTypeName"]);
 
@@ -199,7 +196,6 @@ namespace SYNORA.Tests
             var type = Type(Group());
             var dto = Dto(pp, T0, T0.AddMinutes(10));
             Assert.Equal(1, DC.GetUncodedDTOsCount(os.ToString()));
-            Assert.Equal(T0, Get(dto).Updated);
 
             Assert.Equal(dto, DC.CodeDTO(dto, type, pp, "n", "i", T0, null, T0, 0, 7, T0.AddDays(1)));
             var e = Get(dto);

@@ -6,13 +6,17 @@
 set -euo pipefail
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 port="${SYNORA_DB_PORT:-3306}"
+PATH="$PATH:/usr/sbin"
 
 if ! command -v mariadbd >/dev/null 2>&1; then
     sudo=""; [ "$(id -u)" -ne 0 ] && sudo="sudo"
     $sudo apt-get update -qq
     DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq mariadb-server mariadb-client >/dev/null
 fi
-PATH="$PATH:/usr/sbin"
+# The default port taken (e.g. by a system MariaDB): use a free one.
+if [ -z "${SYNORA_DB_PORT:-}" ] && (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null; then
+    port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+fi
 
 dir="$(mktemp -d)"
 sock="$dir/mysqld.sock"

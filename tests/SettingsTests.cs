@@ -144,6 +144,8 @@ namespace SYNORA.Tests
             Assert.Equal("page2|sort3", ClientLayoutController.GetClientLayout(key));
             Assert.Equal("200px", ClientLayoutController.GetClientLayout(splitter));
             Assert.Equal(1, Db.Value<int>("SELECT ControlType FROM ClientLayout WHERE ClientLayoutKey = @k", "@k", splitter));
+            ClientLayoutController.SetClientLayout(key, "300px", ClientLayoutController.ControlType.Splitter);
+            Assert.Equal("300px", ClientLayoutController.GetClientLayout(key));   // the last save wins, whatever its type
             Assert.Equal("", ClientLayoutController.GetClientLayout(Db.Name("never")));
         }
 
@@ -175,7 +177,7 @@ namespace SYNORA.Tests
             Assert.Equal(Sources.cSite, EventHistoryManager.GetEvents("cSite", null, user, null).Single().Source);
             Assert.Equal(2, EventHistoryManager.GetEvents(null, day.Date, user, null).Count);
             Assert.Equal(2, EventHistoryManager.GetEvents("cOrder,cSite", null, user, "cCreate,cDelete").Count);
-            Assert.Equal(2, EventHistoryManager.GetEvents("cOrder", day, $"{user},{other}", "cUpdate").Count);
+            Assert.Equal(2, EventHistoryManager.GetEvents("cOrder", day, $"{user}, {other}", "cUpdate").Count);
         }
 
         [Fact]

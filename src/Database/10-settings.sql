@@ -71,11 +71,11 @@ CREATE TABLE UserSetting (
   SettingValue TEXT NULL
 );
 
+-- One layout a key (the reader gives only the key): the last save wins, whatever its control type.
 CREATE TABLE ClientLayout (
-  ClientLayoutKey VARCHAR(255) NOT NULL,
+  ClientLayoutKey VARCHAR(255) NOT NULL PRIMARY KEY,
   ControlType INT NOT NULL DEFAULT 0,
-  ClientLayoutValue TEXT NULL,
-  PRIMARY KEY (ClientLayoutKey, ControlType)
+  ClientLayoutValue TEXT NULL
 );
 
 CREATE TABLE EventHistory (
@@ -241,18 +241,16 @@ BEGIN
   SELECT TenantId FROM SystemInfo WHERE SystemInfo_Id = 1;
 END //
 
--- The key is read without its control type (a key belongs to one control).
 CREATE PROCEDURE spAX_Std_ClientLayoutGet(p_ClientLayoutKey VARCHAR(255))
 BEGIN
-  SELECT ClientLayoutValue FROM ClientLayout WHERE ClientLayoutKey = p_ClientLayoutKey
-  ORDER BY ControlType LIMIT 1;
+  SELECT ClientLayoutValue FROM ClientLayout WHERE ClientLayoutKey = p_ClientLayoutKey;
 END //
 
 CREATE PROCEDURE spAX_Std_ClientLayoutSet(p_ClientLayoutKey VARCHAR(255), p_ClientLayoutValue TEXT, p_ControlType INT)
 BEGIN
   INSERT INTO ClientLayout (ClientLayoutKey, ControlType, ClientLayoutValue)
   VALUES (p_ClientLayoutKey, IFNULL(p_ControlType, 0), p_ClientLayoutValue)
-  ON DUPLICATE KEY UPDATE ClientLayoutValue = p_ClientLayoutValue;
+  ON DUPLICATE KEY UPDATE ClientLayoutValue = p_ClientLayoutValue, ControlType = IFNULL(p_ControlType, 0);
 END //
 
 CREATE PROCEDURE spAx_Std_EventHistory_Insert(p_Action VARCHAR(50), p_Username VARCHAR(100), p_Date DATETIME(3),
@@ -262,14 +260,15 @@ BEGIN
   VALUES (p_Action, p_Username, p_Date, p_Source, p_Message, p_TimeZoneId);
 END //
 
--- Filters: comma lists of source names, user names and action names, and a day; NULL or '' means no filter.
+-- Filters: comma lists of source names, user names and action names (spaces around the commas allowed), and a
+-- day; NULL or '' means no filter.
 CREATE PROCEDURE spAx_Std_GetHistoricalEvents(p_sources TEXT, p_date DATETIME(3), p_users TEXT, p_actions TEXT)
 BEGIN
   SELECT EventHistoryId, Action, Username, Date, Source, Message, TimeZoneId
   FROM EventHistory
   WHERE (IFNULL(p_sources, '') = '' OR FIND_IN_SET(Source, REPLACE(p_sources, ' ', '')) > 0)
     AND (p_date IS NULL OR (Date >= CAST(p_date AS DATE) AND Date < CAST(p_date AS DATE) + INTERVAL 1 DAY))
-    AND (IFNULL(p_users, '') = '' OR FIND_IN_SET(Username, p_users) > 0)
+    AND (IFNULL(p_users, '') = '' OR FIND_IN_SET(Username, REGEXP_REPLACE(TRIM(p_users), '[[:space:]]*,[[:space:]]*', ',')) > 0)
     AND (IFNULL(p_actions, '') = '' OR FIND_IN_SET(Action, REPLACE(p_actions, ' ', '')) > 0)
   ORDER BY Date DESC, EventHistoryId DESC;
 END //

@@ -80,11 +80,14 @@ namespace SYNORA.Tests
             Assert.True(DT.DeletDTType(id, dep2.ToString()));
             Assert.Null(Name(id));
 
-            // A type that codes an occasion can't go: the failure is reported as false.
+            // A type that codes an occasion can't go: the failure is reported as false, and it keeps its links.
             var used = Type();
             Dto(pp, T0, T0.AddMinutes(5), used);
+            DT.DowntimeType_DepartmentsInsert(used, dep.ToString());
+            DT.ConnectDttypeToPP(used, pp.ToString(), 1);
             Assert.False(DT.DeletDTType(used, null));
             Assert.NotNull(Name(used));
+            Assert.Equal(new[] { used }, Ids(DT.GetAll(Departments: dep.ToString(), prodPlaceId: pp)));
         }
 
         [Fact]

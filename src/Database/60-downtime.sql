@@ -227,15 +227,19 @@ BEGIN
 END //
 
 -- Detaches the type from the listed departments; when no department keeps it (or no list is given)
--- the type itself goes. A type still used by occasions can't be deleted (the foreign key refuses).
+-- the type itself goes. A type still used by occasions can't be deleted (the foreign key refuses);
+-- then nothing changes, its departments and places included.
 CREATE PROCEDURE spAX_Std_DowntimeType_Delete(p_DTType_Id INT, p_Departments VARCHAR(4000))
 BEGIN
+    DECLARE EXIT HANDLER FOR SQLEXCEPTION BEGIN ROLLBACK; RESIGNAL; END;
+    START TRANSACTION;
     DELETE FROM DTType_Department WHERE DTType_Id = p_DTType_Id
         AND (IFNULL(p_Departments, '') = '' OR FIND_IN_SET(Department_Id, REPLACE(p_Departments, ' ', '')));
     IF NOT EXISTS (SELECT 1 FROM DTType_Department WHERE DTType_Id = p_DTType_Id) THEN
         DELETE FROM DTType_ProdPlace WHERE DTType_Id = p_DTType_Id;
         DELETE FROM DowntimeType WHERE DTType_Id = p_DTType_Id;
     END IF;
+    COMMIT;
 END //
 
 -- Replaces the type's departments with the listed ones.

@@ -306,21 +306,26 @@ BEGIN
   SELECT COUNT(*) AS Updated FROM Department WHERE Department_Id = p_Department_Id;
 END //
 
--- p_xml: the rows DataTable.WriteXml writes; a row with Department_Id, OperatorStation_Id or
--- ProdPlace_Id and SortOrderNo sets that department's, station's or production place's order.
+-- p_xml: the rows DataTable.WriteXml writes (with their descendants, nested or not); each row with a
+-- SortOrderNo sets the order of the most specific item it names: its ProdPlace_Id, else its
+-- OperatorStation_Id, else its Department_Id (a machine row may carry its department's id too).
 CREATE PROCEDURE spAx_Std_DepartmentsAndMachines_UpdateSortOrder(p_xml TEXT)
 BEGIN
   DECLARE i INT DEFAULT 1;
-  DECLARE n INT DEFAULT ExtractValue(p_xml, 'count(/*/*)');
-  DECLARE v_sort INT;
+  DECLARE n INT DEFAULT ExtractValue(p_xml, 'count(/descendant::*[SortOrderNo])');
+  DECLARE v_sort, v_dept, v_os, v_pp INT;
   WHILE i <= n DO
-    SET v_sort = NULLIF(ExtractValue(p_xml, '/*/*[$i]/SortOrderNo'), '');
-    UPDATE Department SET SortOrderNo = v_sort
-    WHERE Department_Id = NULLIF(ExtractValue(p_xml, '/*/*[$i]/Department_Id'), '') AND v_sort IS NOT NULL;
-    UPDATE OperatorStation SET SortOrderNo = v_sort
-    WHERE OperatorStation_Id = NULLIF(ExtractValue(p_xml, '/*/*[$i]/OperatorStation_Id'), '') AND v_sort IS NOT NULL;
-    UPDATE ProdPlace SET ShowOrder = v_sort
-    WHERE ProdPlace_Id = NULLIF(ExtractValue(p_xml, '/*/*[$i]/ProdPlace_Id'), '') AND v_sort IS NOT NULL;
+    SET v_sort = NULLIF(ExtractValue(p_xml, '/descendant::*[SortOrderNo][$i]/SortOrderNo'), ''),
+        v_dept = NULLIF(ExtractValue(p_xml, '/descendant::*[SortOrderNo][$i]/Department_Id'), ''),
+        v_os = NULLIF(ExtractValue(p_xml, '/descendant::*[SortOrderNo][$i]/OperatorStation_Id'), ''),
+        v_pp = NULLIF(ExtractValue(p_xml, '/descendant::*[SortOrderNo][$i]/ProdPlace_Id'), '');
+    IF v_pp IS NOT NULL THEN
+      UPDATE ProdPlace SET ShowOrder = v_sort WHERE ProdPlace_Id = v_pp AND v_sort IS NOT NULL;
+    ELSEIF v_os IS NOT NULL THEN
+      UPDATE OperatorStation SET SortOrderNo = v_sort WHERE OperatorStation_Id = v_os AND v_sort IS NOT NULL;
+    ELSE
+      UPDATE Department SET SortOrderNo = v_sort WHERE Department_Id = v_dept AND v_sort IS NOT NULL;
+    END IF;
     SET i = i + 1;
   END WHILE;
 END //

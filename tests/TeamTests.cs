@@ -180,14 +180,18 @@ namespace SYNORA.Tests
         [Fact]
         public void Calendars_AllowedWeekDaysAndTemporaryCalendar()
         {
-            // Thursday's 10-18 shift may not go on Mon-Wed (06-14 shift); breaks and week 2 don't count.
+            // Thursday's 10-18 shift may not go on Mon-Wed (06-14 shift); breaks and week 2 don't count. Week 2's Sunday
+            // night runs into Monday of week 1 (the cycle wraps): the 06-14 shift may not take Monday.
             int cal = Calendar(2, (null, 1, 7, "06:00", "14:00", true), (null, 1, 8, "10:00", "18:00", true),
-                (null, 1, 31, "10:00", "10:30", false), (null, 2, 16, "06:00", "14:00", true));
-            var ev = Db.Table("SELECT e.WeekSetEvent_Id, e.WeekSet_Id FROM WeekSetEvent e JOIN WeekSet w ON w.WeekSet_Id = e.WeekSet_Id " +
-                "WHERE w.Calendar_Id = @c ORDER BY e.WeekSetEvent_Id", "c", cal).Rows[1];
+                (null, 1, 31, "10:00", "10:30", false), (null, 2, 16, "06:00", "14:00", true), (null, 2, 64, "22:00", "07:00", true));
+            var evs = Db.Table("SELECT e.WeekSetEvent_Id, e.WeekSet_Id FROM WeekSetEvent e JOIN WeekSet w ON w.WeekSet_Id = e.WeekSet_Id " +
+                "WHERE w.Calendar_Id = @c ORDER BY e.WeekSetEvent_Id", "c", cal);
+            var ev = evs.Rows[1];
             var days = CalendarController.GetAllowedWeekDays((int)ev[0], (int)ev[1]);
             Assert.Equal(new[] { 1, 2, 4, 8, 16, 32, 64 }, Ids(days, "DayBit"));
             Assert.Equal(new[] { false, false, false, true, true, true, true }, days.Select().Select(r => Convert.ToBoolean(r["Allowed"])));
+            Assert.Equal(new[] { false, true, true, false, true, true, true }, CalendarController.GetAllowedWeekDays((int)evs.Rows[0][0], (int)ev[1])
+                .Select().Select(r => Convert.ToBoolean(r["Allowed"])));
             Assert.All(CalendarController.GetAllowedWeekDays(0, (int)ev[1]).Select(), r => Assert.True(Convert.ToBoolean(r["Allowed"])));
 
             int os = Station(cal), other = Station(cal);
@@ -250,6 +254,8 @@ namespace SYNORA.Tests
             Assert.Equal($"{a}", TeamsOf(TeamAction.CurrentTeams));
             Assert.Equal($"{b}", TeamsOf(TeamAction.NextTeams));
             Assert.Equal($"{a},{b}", TeamsOf(TeamAction.AllTeams));
+            // A note for no stations names no team on shift.
+            Assert.Equal(DBNull.Value, LogbookController.GetNoteById(LogbookController.InsertNote(at, "t", "s", TeamAction.CurrentTeams, null, true)).Rows[0]["TeamIds"]);
 
             var withNotes = LogbookController.GetTeamsWithAssignedNotes($"{os}");
             Assert.Equal(new[] { (a, 2), (b, 2) }.OrderBy(x => x.Item1),

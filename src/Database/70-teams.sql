@@ -312,16 +312,22 @@ BEGIN
 END //
 
 -- Per week day (1 Monday ... 7 Sunday) whether the event may take it: no other event of its week set of the same
--- kind (shift or break) in the same week of the cycle overlaps its hours that day. All days are free for an event
--- not saved yet.
+-- kind (shift or break) overlaps its hours that day, counting the events of the same week of the cycle that day and
+-- those of the days before and after that run past midnight (Sunday's next day is Monday of the next cycle week).
+-- All days are free for an event not saved yet.
 CREATE PROCEDURE spAX_Std_CalendarsAllowedWeekDaysGet(p_WeekSetEvent_Id INT, p_WeekSet_Id INT)
 BEGIN
   SELECT CAST(d.seq + 1 AS INT) AS WeekDay, CAST(1 << d.seq AS INT) AS DayBit,
-    NOT EXISTS (SELECT 1 FROM WeekSetEvent o
-      WHERE o.WeekSet_Id = p_WeekSet_Id AND o.WeekSetEvent_Id <> p_WeekSetEvent_Id AND o.WeekNo = e.WeekNo
-        AND o.IsProduction = e.IsProduction AND o.WeekDays & (1 << d.seq) <> 0
-        AND TIME_TO_SEC(o.StartTime) < TIME_TO_SEC(e.EndTime) + IF(e.EndTime <= e.StartTime, 86400, 0)
-        AND TIME_TO_SEC(e.StartTime) < TIME_TO_SEC(o.EndTime) + IF(o.EndTime <= o.StartTime, 86400, 0)) AS Allowed
+    NOT EXISTS (SELECT 1 FROM WeekSetEvent o JOIN WeekSet ws ON ws.WeekSet_Id = o.WeekSet_Id
+      JOIN (SELECT -1 AS Off UNION ALL SELECT 0 UNION ALL SELECT 1) k
+      WHERE o.WeekSet_Id = p_WeekSet_Id AND o.WeekSetEvent_Id <> p_WeekSetEvent_Id
+        AND o.IsProduction = e.IsProduction
+        AND o.WeekDays & (1 << MOD(CAST(d.seq AS SIGNED) + k.Off + 7, 7)) <> 0
+        AND o.WeekNo = MOD(e.WeekNo - 1 + FLOOR((CAST(d.seq AS SIGNED) + k.Off) / 7) + GREATEST(ws.WeekCount, 1),
+          GREATEST(ws.WeekCount, 1)) + 1
+        AND TIME_TO_SEC(o.StartTime) + 86400 * k.Off < TIME_TO_SEC(e.EndTime) + IF(e.EndTime <= e.StartTime, 86400, 0)
+        AND TIME_TO_SEC(e.StartTime) < TIME_TO_SEC(o.EndTime) + IF(o.EndTime <= o.StartTime, 86400, 0) + 86400 * k.Off)
+      AS Allowed
   FROM seq_0_to_6 d LEFT JOIN WeekSetEvent e ON e.WeekSetEvent_Id = p_WeekSetEvent_Id
   ORDER BY d.seq;
 END //
@@ -389,7 +395,8 @@ BEGIN
       SELECT DISTINCT p_LBN_Id, v.Team_Id, 1 FROM vOperatorStationTeam v JOIN Team t ON t.Team_Id = v.Team_Id
       WHERE t.Active = 1 AND FIND_IN_SET(v.OperatorStation_Id, p_OSIds);
   ELSE
-    CALL spAx_Std_FillPlanedCalendar(p_OSIds, v_at - INTERVAL 1 DAY, v_at + INTERVAL 35 DAY);
+    -- No stations: no teams (to FillPlanedCalendar NULL means all stations).
+    CALL spAx_Std_FillPlanedCalendar(IFNULL(p_OSIds, ''), v_at - INTERVAL 1 DAY, v_at + INTERVAL 35 DAY);
     INSERT INTO LogbookNote_Team (LBN_Id, Team_Id, TeamAction)
       SELECT DISTINCT p_LBN_Id, p.Team_Id, p_TeamSelection FROM tmpPlanedCalendar p
       WHERE p.Team_Id IS NOT NULL AND IF(p_TeamSelection = 2, p.StartTime <= v_at AND p.EndTime > v_at,

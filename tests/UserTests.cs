@@ -156,6 +156,9 @@ namespace SYNORA.Tests
         {
             string fresh = Db.Name("s"), old = Db.Name("s");
             UserController.SaveUserSession("v1", fresh);
+            var big = new string('v', 70000);
+            UserController.SaveUserSession(big, fresh);
+            Assert.Equal(big, UserController.LoadUserSession(fresh).Rows[0]["SessionValue"]);
             UserController.SaveUserSession("v2", fresh);
             UserController.SaveUserSession("x", old);
             Assert.Equal("v2", UserController.LoadUserSession(fresh).Rows[0]["SessionValue"]);
@@ -268,11 +271,14 @@ namespace SYNORA.Tests
             Assert.Equal(0, UserRightController.CheckUserDelete(id));
             UserController.LoginUser(id, os, out int login);
             Db.Exec("INSERT INTO ReportTemplate (Name, User_Id) VALUES ('t', @u)", "u", id);
-            Assert.Equal(2, UserRightController.CheckUserDelete(id));
+            int pp = Db.Insert("INSERT INTO ProdPlace (Name, OperatorStation_Id) VALUES ('p', @o)", "o", os);
+            int dto = Db.Insert("INSERT INTO DowntimeOccasion (ProdPlace_Id, BeginTime, Updated, CodedBy) VALUES (@p, NOW(), NOW(), @u)", "p", pp, "u", id);
+            Assert.Equal(3, UserRightController.CheckUserDelete(id));
 
             Assert.Equal(1, UserRightController.DeleteUser(id, id));
             Assert.Equal(0, UserRightController.DeleteUser(id, colleague));
             Assert.Equal(colleague, Db.Value<int>("SELECT user_Id FROM opstationlogin WHERE opStLogin_Id = @l", "l", login));
+            Assert.Equal(colleague, Db.Value<int>("SELECT CodedBy FROM DowntimeOccasion WHERE DTOccasion_Id = @d", "d", dto));
             Assert.Equal(0L, Db.Value<long>("SELECT COUNT(*) FROM Users WHERE User_Id = @u", "u", id));
         }
 

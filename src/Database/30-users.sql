@@ -160,7 +160,7 @@ CREATE TABLE UserGroup_DefaultDepartment (
 -- Web sessions (no user key in the callers' parameters).
 CREATE TABLE UserSessions (
   SessionId VARCHAR(100) NOT NULL PRIMARY KEY,
-  SessionValue TEXT NULL,
+  SessionValue LONGTEXT NULL,                 -- serialized session state (TEXT would cut it at 64 KB)
   Created DATETIME(3) NOT NULL,
   LastAccess DATETIME(3) NOT NULL
 );
@@ -331,7 +331,7 @@ BEGIN
     WHERE opStLogin_Id = p_opStLoginId AND logouttime IS NULL;
 END //
 
-CREATE PROCEDURE spAX_Std_UsersSessionSave(p_SessionValue TEXT, p_SessionId VARCHAR(100), p_Now DATETIME(3))
+CREATE PROCEDURE spAX_Std_UsersSessionSave(p_SessionValue LONGTEXT, p_SessionId VARCHAR(100), p_Now DATETIME(3))
 BEGIN
     INSERT INTO UserSessions (SessionId, SessionValue, Created, LastAccess) VALUES (p_SessionId, p_SessionValue, p_Now, p_Now)
     ON DUPLICATE KEY UPDATE SessionValue = p_SessionValue, LastAccess = p_Now;
@@ -558,7 +558,10 @@ BEGIN
          + (SELECT COUNT(*) FROM MaterialBatchUsage WHERE User_Id = p_User_Id)
          + (SELECT COUNT(*) FROM ReportedAmount WHERE User_Id = p_User_Id)
          + (SELECT COUNT(*) FROM PUTimeScrapped WHERE UserId = p_User_Id)
-         + (SELECT COUNT(*) FROM Team WHERE UserId = p_User_Id);
+         + (SELECT COUNT(*) FROM Team WHERE UserId = p_User_Id)
+         + (SELECT COUNT(*) FROM ProdPlace WHERE UpdatedBy = p_User_Id)
+         + (SELECT COUNT(*) FROM DowntimeType WHERE UpdatedBy = p_User_Id)
+         + (SELECT COUNT(*) FROM DowntimeOccasion WHERE CodedBy = p_User_Id);
 END //
 
 -- Deletes the user and hands the rows that name them to the replacement user. Return value: 0 when deleted;
@@ -579,6 +582,9 @@ BEGIN
         UPDATE ReportedAmount SET User_Id = p_ReplaceUser_id WHERE User_Id = p_User_Id;
         UPDATE PUTimeScrapped SET UserId = p_ReplaceUser_id WHERE UserId = p_User_Id;
         UPDATE Team SET UserId = p_ReplaceUser_id WHERE UserId = p_User_Id;
+        UPDATE ProdPlace SET UpdatedBy = p_ReplaceUser_id WHERE UpdatedBy = p_User_Id;
+        UPDATE DowntimeType SET UpdatedBy = p_ReplaceUser_id WHERE UpdatedBy = p_User_Id;
+        UPDATE DowntimeOccasion SET CodedBy = p_ReplaceUser_id WHERE CodedBy = p_User_Id;
         CALL spAX_Std_UserLinksSave(p_User_Id, '', '', '');
         DELETE FROM Users WHERE User_Id = p_User_Id;
         SET p_ReturnValue = 0;

@@ -42,7 +42,7 @@ namespace SYNORA
             }
 
             var usersRows = getUsersAllResult.AsEnumerable().Where(user =>
-                user.Field<bool>("TerminalPoint") && user.Field<string>("Name").ToLower().Contains(filter)
+                user.Field<bool>("TerminalPoint") && user.Field<string>("Name").ToLower().Contains(filter.ToLower())
             );
 
             var groupIds = usersRows.Select(user => user.Field<int>("Parent"));

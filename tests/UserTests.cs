@@ -294,6 +294,7 @@ namespace SYNORA.Tests
             Assert.Equal(2, found.Rows.Count);
             Assert.Equal(group, found.Rows[0]["ID"]);
             Assert.Equal(id, found.Rows[1]["ID"]);
+            Assert.Equal(2, UserRightController.GetUsersFiltered("ZED" + tag).Rows.Count);
             Assert.Equal(0, UserRightController.GetUsersFiltered(Db.Name("none")).Rows.Count);
             Assert.Contains(plain, UserRightController.GetUsersAll().Select("TerminalPoint = false").Select(r => (int)r["ID"]));
 

@@ -239,7 +239,7 @@ namespace SYNORA.Tests
 
             PalletController.FinishPallet(os, "", Z(T0.AddHours(3)));
             Assert.Equal(0, Db.Value<int>("SELECT COUNT(*) FROM Pallet WHERE OperatorStation_Id = @os", "os", os));
-            PalletController.FinishPallet(os, string.Join(",", Ids(free, "OrderBatchUnit_Id")), Z(T0.AddHours(3)));
+            PalletController.FinishPallet(os, string.Join(",", Ids(free, "OrderBatch_Id")), Z(T0.AddHours(3)));
             Assert.Empty(PalletController.GetFreeRolls(os, order).Rows);
             var attached = PalletController.GetAttachedRolls(0, order);
             Assert.Equal(2, attached.Rows.Count);

@@ -179,6 +179,10 @@ namespace SYNORA.Tests
             OBC.StopOrderBatch(order, 0, "", T0.AddHours(2), true);
             Assert.Empty(OBC.OrderBatchGetActive(order).Rows);
             Assert.Equal(2, OBC.OrderBatchGet(order).Rows.Count);
+            // A late pulse is moved onto the end of the last batch, and counts there.
+            Db.Exec("INSERT INTO PUTimeEnd (Order_Id, PUTime, Amount) VALUES (@o, @c, 2)", "o", order, "c", T0.AddHours(2.5));
+            OrderController.UpdatePUTime(order);
+            Assert.Equal(5.0, OBC.GetUnits(order, T0.AddHours(3)).Rows[1]["ProducedAmount"]);
             var o = Db.Table("SELECT Active, Completed, EndTime FROM Orders WHERE Order_Id = @o", "o", order).Rows[0];
             Assert.Equal((false, true, T0.AddHours(2)), ((bool)o["Active"], (bool)o["Completed"], (DateTime)o["EndTime"]));
         }

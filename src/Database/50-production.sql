@@ -314,12 +314,14 @@ BEGIN
 END //
 
 -- Every batch of the order with what it produced (end-counter pulses up to its end, or up to now while
--- running) and its approved roll, if any.
+-- running) and its approved roll, if any. A pulse on a batch's end belongs to the batch that starts there,
+-- if any, else to this one (spAx_Std_UpdatePUTime moves late pulses onto the end of the last batch).
 CREATE PROCEDURE OrderBatch_GetUnits(p_orderId INT, p_now DATETIME(3))
 BEGIN
     SELECT ob.OrderBatch_Id, ob.StartTime, ob.EndTime, ob.ApprovedAmount, ob.ScrappedAmount, ob.Weight, ob.FixtureWeight,
            (SELECT IFNULL(SUM(e.Amount), 0) FROM PUTimeEnd e WHERE e.Order_Id = ob.Order_Id
-              AND e.PUTime >= ob.StartTime AND e.PUTime < IFNULL(ob.EndTime, p_now)) AS ProducedAmount,
+              AND e.PUTime >= ob.StartTime AND (e.PUTime < IFNULL(ob.EndTime, p_now) OR e.PUTime = ob.EndTime
+                AND NOT EXISTS (SELECT 1 FROM OrderBatch n WHERE n.Order_Id = ob.Order_Id AND n.StartTime = ob.EndTime))) AS ProducedAmount,
            u.OrderBatchUnit_Id, u.UnitNo, u.InStore, u.Pallet_Id
     FROM OrderBatch ob LEFT JOIN OrderBatchUnit u ON u.OrderBatch_Id = ob.OrderBatch_Id
     WHERE ob.Order_Id = p_orderId AND ob.StartTime <= p_now

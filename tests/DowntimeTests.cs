@@ -147,11 +147,14 @@ namespace SYNORA.Tests
         [Fact]
         public void DowntimeTypesAndGroups_AreLocalized()
         {
-            int pp = Place().Pp, group = Group(), type = Type(group);
+            int pp = Place().Pp, group = Group(), type = Type(group), untranslated = Type(group);
             DT.ConnectDttypeToPP(type, pp.ToString(), 0);
+            DT.ConnectDttypeToPP(untranslated, pp.ToString(), 0);
             Db.Exec("INSERT INTO EntityTranslation VALUES ('DowntimeType', @i, 'de', 'Stillstand'), ('DTTypeGroup', @g, 'de', 'Gruppe')", "i", type, "g", group);
-            Assert.Equal("Stillstand", DT.GetByProdplace(pp, "de").Rows[0]["DTTypeName"]);
-            var dt = DT.LocalizeDTTypes(DT.GetByProdplace(pp, ""), "de", "DTTypeName DESC");
+            var names = DT.GetByProdplace(pp, "de").Rows.Cast<DataRow>().ToDictionary(r => (int)r["DTType_Id"], r => r["DTTypeName"]);
+            Assert.Equal("Stillstand", names[type]);
+            Assert.StartsWith("type-", (string)names[untranslated]);   // no translation: the stored name
+            var dt = DT.LocalizeDTTypes(DT.GetByProdplace(pp, ""), "de", "DTTypeName ASC");
             Assert.Equal("Stillstand", dt.DefaultView[0]["DTTypeName"]);
 
             var groups = DT.GetAllGroups("de", true);

@@ -213,20 +213,5 @@ namespace SYNORA.Tests
                 TimeZoneInfo.ClearCachedData();
             }
         }
-
-        [Fact]
-        public void EntityNamesAreTranslatedWithStoredNameFallback()
-        {
-            int id = Math.Abs(Guid.NewGuid().GetHashCode() % 1000000) + 1000000;
-            Db.Exec("INSERT INTO EntityTranslation (EntityType, Entity_Id, Language, Name) VALUES ('DowntimeType', @id, 'sv-SE', 'Verktygsbyte')", "@id", id);
-            var dt = new DataTable();
-            dt.Columns.Add("DTType_Id", typeof(int));
-            dt.Columns.Add("DTTypeName", typeof(string));
-            dt.Rows.Add(id, "Tool change");
-            dt.Rows.Add(id + 1, "Cleaning");
-            Assert.Equal("Tool change", DowntimeTypeController.LocalizeDTTypes(dt, "de-DE").Rows[0]["DTTypeName"]);
-            var result = DowntimeTypeController.LocalizeDTTypes(dt, "sv-SE");
-            Assert.Equal(new[] { "Verktygsbyte", "Cleaning" }, result.Rows.Cast<DataRow>().Select(r => r["DTTypeName"]));
-        }
     }
 }

@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Stand-in for the SQL Server that SYNORA runs on: a throwaway MariaDB server (Debian's mariadb-server) in
-# sql_mode=MSSQL with the schema of src/Database/*.sql loaded in name order. Runs the command it is given with
-# SYNORA_CONNECTION_STRING exported, then stops the server, also when the command fails.
+# sql_mode=MSSQL, strict as SQL Server is (a NULL into a NOT NULL column is refused), with the schema of
+# src/Database/*.sql loaded in name order. Runs the command it is given with SYNORA_CONNECTION_STRING exported,
+# then stops the server, also when the command fails.
 # Usage: stubs/db.sh COMMAND [ARGS...]      (SYNORA_DB_PORT picks another port than 3306)
 set -euo pipefail
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
@@ -24,7 +25,7 @@ user_args=(); [ "$(id -u)" -eq 0 ] && user_args=(--user=root)
 mariadb-install-db --no-defaults "${user_args[@]}" --auth-root-authentication-method=normal --datadir="$dir/data" >"$dir/install.log" 2>&1
 
 mariadbd --no-defaults "${user_args[@]}" --datadir="$dir/data" --tmpdir="$dir" --socket="$sock" --pid-file="$dir/mariadbd.pid" \
-    --port="$port" --bind-address=127.0.0.1 --lower_case_table_names=1 --sql_mode=MSSQL \
+    --port="$port" --bind-address=127.0.0.1 --lower_case_table_names=1 --sql_mode=MSSQL,STRICT_ALL_TABLES \
     --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci --skip-log-bin \
     --log-error="$dir/error.log" 2>"$dir/stderr.log" &
 server=$!

@@ -276,13 +276,16 @@ namespace SYNORA.Tests
         {
             var (_, os, pp) = Place();
             var type = Type(notes: "planned cleaning");
+            int order = Db.Insert("INSERT INTO Orders (Order_No, OperatorStation_Id, Active) VALUES (@n, @o, 1)", "n", Db.Name("o"), "o", os);
             DC.DtoPauseCeaseStartStop(pp, T0, false, type);
             Assert.True(DC.IsOngoingPlannedDTO(pp.ToString()));
+            Assert.False(OrderController.IsOrderCanBeStopped(order)); // the pause counts for the order running there
             var dto = (int)DC.GetOngoingDTOccasionsForOS(os).Rows[0]["DTOccasion_Id"];
             Assert.Equal(("planned cleaning", type), (Get(dto).Notes, Get(dto).DTType_Id.Value));
             DC.DtoPauseCeaseStartStop(pp, T0.AddMinutes(30), true, type);
             Assert.Equal(T0.AddMinutes(30), Get(dto).EndTime);
             Assert.False(DC.IsOngoingPlannedDTO(pp.ToString()));
+            Assert.True(OrderController.IsOrderCanBeStopped(order));
             DC.DtoPauseCeaseStartStop(pp, T0, false, 0);
             Assert.Equal(1, Db.Value<int>("SELECT COUNT(*) FROM DowntimeOccasion WHERE ProdPlace_Id = @p", "p", pp));
 

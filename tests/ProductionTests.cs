@@ -262,6 +262,11 @@ namespace SYNORA.Tests
             Assert.Single(PalletController.GetFreeRolls(os, order).Rows);
             OBC.RemoveFromStoreToPallet(Batch(order, 3).ToString());
             Assert.Empty(PalletController.GetFreeRolls(os, order).Rows);
+
+            // Rolls out of store, or ids of no roll, make no pallet.
+            PalletController.FinishPallet(os, $"{Batch(order, 3)}, 987654", Z(T0.AddHours(5)));
+            Assert.Equal(1, Db.Value<int>("SELECT COUNT(*) FROM Pallet WHERE OperatorStation_Id = @os", "os", os));
+            Assert.Null(Db.Value<int?>("SELECT Pallet_Id FROM OrderBatchUnit WHERE OrderBatch_Id = @b", "b", Batch(order, 3)));
         }
 
         [Fact]

@@ -140,6 +140,14 @@ namespace SYNORA.Tests
             var night = plan.Select($"OperatorStation_Id = {os}").Single();
             Assert.Equal((object)b, night["Team_Id"]);
             Assert.Equal((Mon.AddDays(7).AddHours(22), Mon.AddDays(8)), ((DateTime)night["StartTime"], (DateTime)night["EndTime"]));
+
+            // A cycle starting on Wednesday 2026-03-18 counts its weeks from Monday 2026-03-16: Thursday to Sunday
+            // are week 1 (A), the next Monday week 2 (B).
+            int cal = Calendar(2, (a, 1, 127, "06:00", "14:00", true), (b, 2, 127, "06:00", "14:00", true));
+            Db.Exec("UPDATE WeekSet SET StartDate = '2026-03-18' WHERE Calendar_Id = @c", "c", cal);
+            plan = CalendarController.GetPlanedCalendarForTG(new BaseController.DateTimeLimits(new DateTime(2026, 3, 19),
+                new DateTime(2026, 3, 24)), $"{Station(cal)}", now);
+            Assert.Equal(new object[] { a, a, a, a, b }, plan.Select("", "StartTime").Select(r => r["Team_Id"]));
         }
 
         [Fact]

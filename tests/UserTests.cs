@@ -280,6 +280,12 @@ namespace SYNORA.Tests
             Assert.Equal(colleague, Db.Value<int>("SELECT user_Id FROM opstationlogin WHERE opStLogin_Id = @l", "l", login));
             Assert.Equal(colleague, Db.Value<int>("SELECT CodedBy FROM DowntimeOccasion WHERE DTOccasion_Id = @d", "d", dto));
             Assert.Equal(0L, Db.Value<long>("SELECT COUNT(*) FROM Users WHERE User_Id = @u", "u", id));
+
+            // A user nothing names is deleted without a replacement; one that rows name is not.
+            int lone = NewUser();
+            Assert.Equal(1, UserRightController.DeleteUser(colleague, 0));
+            Assert.Equal(0, UserRightController.DeleteUser(lone, 0));
+            Assert.Equal(0L, Db.Value<long>("SELECT COUNT(*) FROM Users WHERE User_Id = @u", "u", lone));
         }
 
         [Fact]

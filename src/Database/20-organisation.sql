@@ -518,11 +518,14 @@ END //
 -- Replaces the station's scrap types by the list, in the list's order.
 CREATE PROCEDURE spAX_Std_ScrapType_OperatorStation_Insert(p_OperatorStation_Id INT, p_ST_List TEXT)
 BEGIN
+  DECLARE EXIT HANDLER FOR SQLEXCEPTION BEGIN ROLLBACK; RESIGNAL; END;
+  START TRANSACTION;
   DELETE FROM ScrapType_OperatorStation WHERE OperatorStation_Id = p_OperatorStation_Id;
   INSERT INTO ScrapType_OperatorStation (ScrapType_Id, OperatorStation_Id, SortOrderNo)
   SELECT j.Id, p_OperatorStation_Id, MIN(j.No)
   FROM JSON_TABLE(CONCAT('[', TRIM(BOTH ',' FROM IFNULL(p_ST_List, '')), ']'), '$[*]' COLUMNS (No FOR ORDINALITY, Id INT PATH '$')) j
   GROUP BY j.Id;
+  COMMIT;
 END //
 
 CREATE PROCEDURE spOperatorStationInsert(p_Name VARCHAR(100), p_Department_Id INT, p_Description VARCHAR(400), p_Calendar_Id INT,
@@ -708,11 +711,14 @@ END //
 -- Replaces the production place's downtime types by the list, in the list's order; returns them.
 CREATE PROCEDURE SaveProdPlaceDTTypes(p_ProdPlace_Id INT, p_DTT_List TEXT)
 BEGIN
+  DECLARE EXIT HANDLER FOR SQLEXCEPTION BEGIN ROLLBACK; RESIGNAL; END;
+  START TRANSACTION;
   DELETE FROM DTType_ProdPlace WHERE ProdPlace_Id = p_ProdPlace_Id;
   INSERT INTO DTType_ProdPlace (DTType_Id, ProdPlace_Id, SortOrderNo)
   SELECT j.Id, p_ProdPlace_Id, MIN(j.No)
   FROM JSON_TABLE(CONCAT('[', TRIM(BOTH ',' FROM IFNULL(p_DTT_List, '')), ']'), '$[*]' COLUMNS (No FOR ORDINALITY, Id INT PATH '$')) j
   GROUP BY j.Id;
+  COMMIT;
   SELECT DTType_Id, SortOrderNo FROM DTType_ProdPlace WHERE ProdPlace_Id = p_ProdPlace_Id ORDER BY SortOrderNo;
 END //
 

@@ -565,12 +565,13 @@ BEGIN
 END //
 
 -- Deletes the user and hands the rows that name them to the replacement user. Return value: 0 when deleted;
--- 1 when the user does not exist or the replacement is the user or no existing user.
+-- 1 when the user does not exist, or rows name the user and the replacement is the user or no existing user.
 CREATE PROCEDURE spAX_Std_UserDelete(p_User_Id INT, p_ReplaceUser_id INT, OUT p_ReturnValue INT)
 BEGIN
     SET p_ReturnValue = 1;
     IF EXISTS (SELECT 1 FROM Users WHERE User_Id = p_User_Id)
-       AND EXISTS (SELECT 1 FROM Users WHERE User_Id = p_ReplaceUser_id AND User_Id <> p_User_Id) THEN
+       AND (fnAX_Std_UserReferencesCount(p_User_Id) = 0
+            OR EXISTS (SELECT 1 FROM Users WHERE User_Id = p_ReplaceUser_id AND User_Id <> p_User_Id)) THEN
         UPDATE opstationlogin SET user_Id = p_ReplaceUser_id WHERE user_Id = p_User_Id;
         UPDATE ReportTemplate SET User_Id = p_ReplaceUser_id WHERE User_Id = p_User_Id;
         UPDATE SettingPreset SET User_Id = p_ReplaceUser_id WHERE User_Id = p_User_Id;

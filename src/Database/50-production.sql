@@ -640,15 +640,18 @@ BEGIN
     ORDER BY Created, UnitNo;
 END //
 
--- A finished pallet on the station takes the listed free rolls out of store. A roll is named by its order
--- batch's id, as in RemoveFromStoreToPallet and MakeRollProductionEmpty.
+-- A finished pallet on the station takes the listed free rolls out of store (no pallet when none of them is
+-- there). A roll is named by its order batch's id, as in RemoveFromStoreToPallet and MakeRollProductionEmpty.
 CREATE PROCEDURE spAx_Std_Pallet_Finish(p_OSId INT, p_ids VARCHAR(4000), p_status INT, p_now DATETIME(3))
 BEGIN
     DECLARE v_pallet INT;
-    INSERT INTO Pallet (OperatorStation_Id, Created, Finished, ExportStatus) VALUES (p_OSId, p_now, p_now, p_status);
-    SET v_pallet = LAST_INSERT_ID();
-    UPDATE OrderBatchUnit SET Pallet_Id = v_pallet, InStore = 0
-    WHERE FIND_IN_SET(OrderBatch_Id, REPLACE(p_ids, ' ', '')) > 0 AND Pallet_Id IS NULL;
+    IF EXISTS (SELECT 1 FROM OrderBatchUnit
+               WHERE FIND_IN_SET(OrderBatch_Id, REPLACE(p_ids, ' ', '')) > 0 AND Pallet_Id IS NULL AND InStore = 1) THEN
+        INSERT INTO Pallet (OperatorStation_Id, Created, Finished, ExportStatus) VALUES (p_OSId, p_now, p_now, p_status);
+        SET v_pallet = LAST_INSERT_ID();
+        UPDATE OrderBatchUnit SET Pallet_Id = v_pallet, InStore = 0
+        WHERE FIND_IN_SET(OrderBatch_Id, REPLACE(p_ids, ' ', '')) > 0 AND Pallet_Id IS NULL AND InStore = 1;
+    END IF;
 END //
 
 CREATE PROCEDURE spAX_Std_Pallets_GetForReprint(p_OrderId INT)

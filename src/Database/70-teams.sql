@@ -256,7 +256,7 @@ BEGIN
           ORDER BY IFNULL(w2.StartDate, c2.StartDate) DESC, w2.SortOrderNo DESC LIMIT 1)
       JOIN Calendar c ON c.Calendar_Id = w.Calendar_Id
       JOIN WeekSetEvent e ON e.WeekSet_Id = w.WeekSet_Id AND e.WeekDays & (1 << WEEKDAY(d.Day)) <> 0
-        AND e.WeekNo = FLOOR(DATEDIFF(d.Day, DATE(IFNULL(IFNULL(w.StartDate, c.StartDate), '2001-01-01'))
+        AND e.WeekNo = FLOOR((DATEDIFF(d.Day, DATE(IFNULL(IFNULL(w.StartDate, c.StartDate), '2001-01-01')))
           + WEEKDAY(IFNULL(IFNULL(w.StartDate, c.StartDate), '2001-01-01'))) / 7) MOD GREATEST(w.WeekCount, 1) + 1
       ) x
     WHERE x.StartTime < x.ToTime AND x.EndTime > x.FromTime

@@ -35,10 +35,14 @@ namespace PDT.BL.AXS.Managers
             "SET o.EndTime = @StartTime, o.Updated = @StartTime " +
             "WHERE o.ProdPlace_Id = @ProdplaceId AND c.DTType_Id = @DtTypeId AND o.IsMDT = 1 AND o.EndTime IS NULL"), Parameters());
 
-        /// <summary>Opens a manual downtime of the type on the place at StartTime, coded with the type; returns its id.</summary>
+        /// <summary>Opens a manual downtime of the type on the place at StartTime, coded with the type, for the order
+        /// running on the place's station; returns its id.</summary>
         public int StartMdt() => new DatabaseClient().GetValue<int>(
-            "INSERT INTO DowntimeOccasion (ProdPlace_Id, BeginTime, Updated, Flag, IsMDT, Color) " +
-            "SELECT @ProdplaceId, @StartTime, @StartTime, 1, 1, Color FROM DowntimeType WHERE DTType_Id = @DtTypeId; " +
+            "INSERT INTO DowntimeOccasion (ProdPlace_Id, BeginTime, Updated, Flag, IsMDT, Color, Order_Id, Order_No) " +
+            "SELECT @ProdplaceId, @StartTime, @StartTime, 1, 1, t.Color, o.Order_Id, o.Order_No FROM DowntimeType t " +
+            "LEFT JOIN (SELECT o.Order_Id, o.Order_No FROM Orders o JOIN ProdPlace p ON p.OperatorStation_Id = o.OperatorStation_Id " +
+            "WHERE p.ProdPlace_Id = @ProdplaceId AND o.Active = 1 ORDER BY o.StartTime DESC LIMIT 1) o ON 1 = 1 " +
+            "WHERE t.DTType_Id = @DtTypeId; " +
             "INSERT INTO DTType_DTOccasion (DTOccasion_Id, DTType_Id) VALUES (LAST_INSERT_ID(), @DtTypeId); " +
             "SELECT LAST_INSERT_ID()", Parameters(), System.Data.CommandType.Text);
     }

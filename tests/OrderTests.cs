@@ -299,6 +299,21 @@ namespace SYNORA.Tests
         }
 
         [Fact]
+        public void OrderNumberAndUncodedStopsAreCountedOnConnectionsOfTheirOwn()
+        {
+            var (os, _) = Station();
+            string no = Db.Name("N");
+            int order = Order(os, no);
+            Order(os, no);
+            Assert.Equal("2", OrderController.CheckOrderNo(no));
+            Assert.Equal("", OrderController.CheckOrderNo(Db.Name("none")));
+
+            Assert.False(OrderController.UncodedDtoExists(order, null, null));
+            Db.Exec("INSERT INTO DowntimeOccasion (ProdPlace_Id, BeginTime, Updated) VALUES (@p, @t, @t)", "@p", Pp(os), "@t", T0);
+            Assert.True(OrderController.UncodedDtoExists(order, null, null));
+        }
+
+        [Fact]
         public void CustomerLabelsAndManHours()
         {
             var (os, _) = Station();

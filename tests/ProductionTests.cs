@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using NodaTime;
 using Xunit;
@@ -92,6 +93,30 @@ namespace SYNORA.Tests
             Assert.Equal(new[] { mb1, mb2 }, Ids(MBC.GetByWholeOrder(order)));
             Assert.Equal(new[] { mb1, mb2 }, Ids(MBC.GetByOrderBatchId(Batch(order, 0))));
             Assert.Equal(user, Db.Value<int>("SELECT MAX(User_Id) FROM MaterialBatchUsage WHERE Order_Id = @o", "o", order));
+        }
+
+        [Fact]
+        public void StartingAnOrderJoinsTheCallersTransaction()
+        {
+            var (_, os) = Station();
+            foreach (bool commit in new[] { true, false })
+            {
+                int order = Order(os);
+                using var con = new SqlConnection(Db.Client.ConnectionString);
+                con.Open();
+                var tran = con.BeginTransaction();
+                var raw = new SqlCommand("UPDATE Orders SET Notes = 'raw' WHERE Order_Id = @o", con, tran);
+                raw.Parameters.AddWithValue("@o", order);
+                raw.ExecuteNonQuery();
+                MBC.StartOrder(Z(T0), order, "", 0, 0, tran);
+                raw.CommandText = "SELECT Active FROM Orders WHERE Order_Id = @o";
+                Assert.True((bool)raw.ExecuteScalar());   // inside: both writes are seen
+                Assert.False(Db.Value<bool>("SELECT Active FROM Orders WHERE Order_Id = @o", "o", order));
+
+                if (commit) tran.Commit(); else tran.Rollback();
+                var row = Db.Table("SELECT Active, Notes FROM Orders WHERE Order_Id = @o", "o", order).Rows[0];
+                Assert.Equal(commit ? new object[] { true, "raw" } : new object[] { false, DBNull.Value }, row.ItemArray);
+            }
         }
 
         [Fact]

@@ -60,6 +60,7 @@ namespace SYNORA.Tests
                 Manager.RefreshSettings();
                 Assert.Equal("smtp-user", Manager[(SettingSubject)1038].StringValue);
                 Assert.Equal("********", Manager[(SettingSubject)1039].StringValue);
+                Assert.Equal("secret", KeyManager.CryptographicUtility.Decrypt(SettingsController.SMTPPassword_Get()));
                 Assert.Equal("pcs", Manager[SettingSubject.ScrapUnit].StringValue);   // copied from the previous preset
 
                 SettingsController.SettingValue_Save(id, 1038, "plain-user");

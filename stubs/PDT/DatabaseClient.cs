@@ -1,7 +1,7 @@
 // Replaces the maker's database library PDT.BL.Common.DB (DatabaseClient, ConnectionString), which can't be had:
-// runs the callers' SqlParameter-based calls against the MariaDB replacement of SQL Server through MySqlConnector.
+// runs the callers' SqlParameter-based calls through System.Data.SqlClient on the SQL Server stand-in (the listener
+// in stubs/SqlServer, which maps them onto MariaDB).
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using MySqlConnector;
 using PDT.BL.Common.Classes;
 
 namespace PDT.BL.Common.DB
@@ -34,11 +33,7 @@ namespace PDT.BL.Common.DB
 
     public class DatabaseClient
     {
-        static readonly ConcurrentDictionary<string, (string Name, ParameterDirection Direction)[]> Routines =
-            new ConcurrentDictionary<string, (string, ParameterDirection)[]>(StringComparer.OrdinalIgnoreCase);
-
         readonly AxLog log;
-        readonly string mySqlConnectionString;
 
         public DatabaseClient() : this(null, new ConnectionString(new PDT.BL.AXS.Managers.ConnectionStringManager().ConnectionString)) { }
 
@@ -46,7 +41,6 @@ namespace PDT.BL.Common.DB
         {
             this.log = log;
             ConnectionString = cs?.Value;
-            mySqlConnectionString = ToMySql(ConnectionString);
         }
 
         /// <summary>The plain connection string, as SqlConnection takes it.</summary>
@@ -55,82 +49,23 @@ namespace PDT.BL.Common.DB
         /// <summary>Command timeout in seconds.</summary>
         public int TimeOut { get; set; } = 30;
 
-        /// <summary>"Server=host,port" (SQL Server's form) becomes Server and Port; MySqlConnector's own needs are added.</summary>
-        static string ToMySql(string plain)
-        {
-            var source = new DbConnectionStringBuilder { ConnectionString = plain ?? "" };
-            var target = new MySqlConnectionStringBuilder();
-            foreach (string key in source.Keys)
-            {
-                var value = source[key]?.ToString();
-                if (string.Equals(key, "Server", StringComparison.OrdinalIgnoreCase) && value != null && value.Contains(','))
-                {
-                    target.Server = value.Substring(0, value.IndexOf(','));
-                    target.Port = uint.Parse(value.Substring(value.IndexOf(',') + 1));
-                    continue;
-                }
-                try { target[key] = value; } catch (ArgumentException) { /* SQL Server-only key */ }
-            }
-            target.AllowUserVariables = true;
-            return target.ConnectionString;
-        }
-
         #region Execution
-
-        MySqlConnection Open()
-        {
-            var con = new MySqlConnection(mySqlConnectionString);
-            con.Open();
-            return con;
-        }
-
-        static string RoutineName(string cmd)
-        {
-            var name = cmd.Trim().Replace("[", "").Replace("]", "");
-            return name.StartsWith("dbo.", StringComparison.OrdinalIgnoreCase) ? name.Substring(4) : name;
-        }
 
         static bool IsText(string cmd, CommandType? commandType) =>
             commandType.HasValue ? commandType.Value == CommandType.Text : cmd.Trim().Any(char.IsWhiteSpace);
 
-        (string Name, ParameterDirection Direction)[] RoutineParameters(MySqlConnection con, string name)
+        /// <summary>The parameter as it is sent: a copy, with null as DBNull and a DataTable as JSON text.</summary>
+        static SqlParameter Sent(SqlParameter caller)
         {
-            return Routines.GetOrAdd(name, n =>
+            var sent = (SqlParameter)((ICloneable)caller).Clone();
+            if (caller.Value == null)
+                sent.Value = DBNull.Value;
+            else if (caller.Value is DataTable table)
             {
-                using var cmd = new MySqlCommand(
-                    "SELECT PARAMETER_NAME, PARAMETER_MODE FROM information_schema.PARAMETERS " +
-                    "WHERE SPECIFIC_SCHEMA = DATABASE() AND SPECIFIC_NAME = @name AND ROUTINE_TYPE = 'PROCEDURE' " +
-                    "AND ORDINAL_POSITION > 0 ORDER BY ORDINAL_POSITION", con);
-                cmd.Parameters.AddWithValue("@name", n);
-                var list = new List<(string, ParameterDirection)>();
-                using (var r = cmd.ExecuteReader())
-                    while (r.Read())
-                        list.Add((r.GetString(0), r.GetString(1) switch
-                        {
-                            "OUT" => ParameterDirection.Output,
-                            "INOUT" => ParameterDirection.InputOutput,
-                            _ => ParameterDirection.Input
-                        }));
-                return list.ToArray();
-            });
-        }
-
-        static object ToDbValue(object value)
-        {
-            switch (value)
-            {
-                case null:
-                case DBNull _:
-                    return DBNull.Value;
-                case Enum e:
-                    return Convert.ToInt64(e);
-                case DataTable table:
-                    return ToJson(table);
-                case Guid g:
-                    return g.ToString();
-                default:
-                    return value;
+                sent.SqlDbType = SqlDbType.NVarChar;
+                sent.Value = ToJson(table);
             }
+            return sent;
         }
 
         /// <summary>A DataTable parameter travels as a JSON array of row objects.</summary>
@@ -164,76 +99,35 @@ namespace PDT.BL.Common.DB
             return System.Text.Encoding.UTF8.GetString(stream.ToArray());
         }
 
-        static string Bare(string parameterName) => parameterName.TrimStart('@');
-
-        /// <summary>Builds the command; <paramref name="bound"/> pairs each caller parameter with the one sent.</summary>
-        MySqlCommand Build(MySqlConnection con, string cmd, List<SqlParameter> parameters, CommandType? commandType,
-            List<(SqlParameter Caller, MySqlParameter Sent)> bound)
+        /// <summary>Runs the command on its own connection, or on the transaction's connection and inside it; output
+        /// values go back into the caller's parameters.</summary>
+        T Run<T>(string cmd, List<SqlParameter> parameters, CommandType? commandType, SqlTransaction tran, Func<SqlCommand, T> work)
         {
-            parameters ??= new List<SqlParameter>();
-            var command = new MySqlCommand { Connection = con, CommandTimeout = TimeOut };
-            if (IsText(cmd, commandType))
-            {
-                command.CommandType = CommandType.Text;
-                command.CommandText = cmd;
-                foreach (var p in parameters.Where(p => p != null))
-                {
-                    var sent = command.Parameters.AddWithValue("@" + Bare(p.ParameterName), ToDbValue(p.Value));
-                    bound.Add((p, sent));
-                }
-                return command;
-            }
-
-            var name = RoutineName(cmd);
-            var declared = RoutineParameters(con, name);
-            var byName = new Dictionary<string, SqlParameter>(StringComparer.OrdinalIgnoreCase);
-            foreach (var p in parameters.Where(p => p != null && p.Direction != ParameterDirection.ReturnValue))
-            {
-                var target = "p_" + Bare(p.ParameterName);
-                if (!declared.Any(d => string.Equals(d.Name, target, StringComparison.OrdinalIgnoreCase)))
-                    throw new ArgumentException($"Procedure {name} has no parameter named {p.ParameterName}.");
-                byName[target] = p;
-            }
-
-            command.CommandType = CommandType.StoredProcedure;
-            command.CommandText = name;
-            foreach (var d in declared)
-            {
-                byName.TryGetValue(d.Name, out var caller);
-                if (caller == null && string.Equals(d.Name, "p_ReturnValue", StringComparison.OrdinalIgnoreCase))
-                    caller = parameters.FirstOrDefault(p => p?.Direction == ParameterDirection.ReturnValue);
-                var sent = new MySqlParameter(d.Name, d.Direction == ParameterDirection.Output ? DBNull.Value : ToDbValue(caller?.Value))
-                {
-                    Direction = d.Direction
-                };
-                command.Parameters.Add(sent);
-                if (caller != null) bound.Add((caller, sent));
-            }
-            return command;
-        }
-
-        static void WriteBack(List<(SqlParameter Caller, MySqlParameter Sent)> bound)
-        {
-            foreach (var (caller, sent) in bound)
-                if (caller.Direction != ParameterDirection.Input)
-                    caller.Value = sent.Value ?? DBNull.Value;
-        }
-
-        T Run<T>(string cmd, List<SqlParameter> parameters, CommandType? commandType, Func<MySqlCommand, T> work)
-        {
-            using var con = Open();
-            var bound = new List<(SqlParameter, MySqlParameter)>();
-            using var command = Build(con, cmd, parameters, commandType, bound);
+            var connection = tran?.Connection ?? new SqlConnection(ConnectionString);
             try
             {
+                if (connection.State != ConnectionState.Open) connection.Open();
+                using var command = new SqlCommand(cmd, connection, tran)
+                {
+                    CommandTimeout = TimeOut,
+                    CommandType = IsText(cmd, commandType) ? CommandType.Text : CommandType.StoredProcedure
+                };
+                var bound = (parameters ?? new List<SqlParameter>()).Where(p => p != null).Select(p => (Caller: p, Sent: Sent(p))).ToList();
+                command.Parameters.AddRange(bound.Select(b => b.Sent).ToArray());
                 var result = work(command);
-                WriteBack(bound);
+                foreach (var (caller, sent) in bound)
+                    if (caller.Direction != ParameterDirection.Input)
+                        caller.Value = sent.Value ?? DBNull.Value;
                 return result;
             }
             catch (Exception ex)
             {
                 log?.Error($"{cmd}: {ex.Message}");
                 throw;
+            }
+            finally
+            {
+                if (tran == null) connection.Dispose();
             }
         }
 
@@ -260,7 +154,7 @@ namespace PDT.BL.Common.DB
             return table;
         }
 
-        static DataSet ReadSet(MySqlCommand command)
+        static DataSet ReadSet(SqlCommand command)
         {
             var set = new DataSet();
             using var reader = command.ExecuteReader();
@@ -276,14 +170,16 @@ namespace PDT.BL.Common.DB
 
         #region Calls
 
+        /// <summary>On a procedure, its return value when it gives one, else the affected-row count.</summary>
         public int ExecuteNonQuery(string cmd, List<SqlParameter> parameters = null, CommandType? commandType = null, SqlTransaction tran = null)
         {
-            return Run(cmd, parameters, commandType, command =>
+            return Run(cmd, parameters, commandType, tran, command =>
             {
+                var ret = command.CommandType != CommandType.StoredProcedure ? null
+                    : command.Parameters.Cast<SqlParameter>().FirstOrDefault(p => p.Direction == ParameterDirection.ReturnValue)
+                      ?? command.Parameters.Add(new SqlParameter { Direction = ParameterDirection.ReturnValue });
                 var rows = command.ExecuteNonQuery();
-                var ret = command.CommandType == CommandType.StoredProcedure && command.Parameters.Contains("p_ReturnValue")
-                    ? command.Parameters["p_ReturnValue"].Value : null;
-                return ret == null || ret is DBNull ? rows : Convert.ToInt32(ret);
+                return ret?.Value is int value ? value : rows;
             });
         }
 
@@ -297,7 +193,7 @@ namespace PDT.BL.Common.DB
         public DataTable GetDataTable(string cmd, List<SqlParameter> parameters = null, CommandType? commandType = null,
             bool p4 = true, long p5 = 0, SqlTransaction tran = null)
         {
-            var set = GetDataSet(cmd, parameters, commandType);
+            var set = Run(cmd, parameters, commandType, tran, ReadSet);
             return set.Tables.Count > 0 ? set.Tables[0] : new DataTable("Table");
         }
 
@@ -305,17 +201,17 @@ namespace PDT.BL.Common.DB
             GetDataTable(sql.Text, parameters, CommandType.Text);
 
         public DataSet GetDataSet(string cmd, List<SqlParameter> parameters = null, CommandType? commandType = null) =>
-            Run(cmd, parameters, commandType, ReadSet);
+            Run(cmd, parameters, commandType, null, ReadSet);
 
-        object FirstValue(string cmd, List<SqlParameter> parameters, CommandType? commandType)
+        object FirstValue(string cmd, List<SqlParameter> parameters, CommandType? commandType, SqlTransaction tran = null)
         {
-            var table = GetDataTable(cmd, parameters, commandType);
+            var table = GetDataTable(cmd, parameters, commandType, tran: tran);
             return table.Rows.Count == 0 || table.Columns.Count == 0 ? null : table.Rows[0][0];
         }
 
         public T GetValue<T>(string cmd, List<SqlParameter> parameters = null, CommandType? commandType = null, SqlTransaction tran = null)
         {
-            var value = FirstValue(cmd, parameters, commandType);
+            var value = FirstValue(cmd, parameters, commandType, tran);
             if (value == null || value is DBNull)
                 throw new InvalidOperationException($"{cmd} gave no value.");
             return ValueConverter.To<T>(value);
@@ -323,7 +219,7 @@ namespace PDT.BL.Common.DB
 
         public T GetValueOrDefault<T>(string cmd, List<SqlParameter> parameters = null, CommandType? commandType = null, SqlTransaction tran = null)
         {
-            var value = FirstValue(cmd, parameters, commandType);
+            var value = FirstValue(cmd, parameters, commandType, tran);
             return value == null || value is DBNull ? default : ValueConverter.To<T>(value);
         }
 
@@ -331,7 +227,7 @@ namespace PDT.BL.Common.DB
             GetValueOrDefault<T>(sql.Text, parameters, CommandType.Text);
 
         public object ExecuteScalar(string cmd, List<SqlParameter> parameters = null, CommandType? commandType = null, SqlTransaction tran = null) =>
-            Run(cmd, parameters, commandType, command => command.ExecuteScalar());
+            Run(cmd, parameters, commandType, tran, command => command.ExecuteScalar());
 
         /// <summary>Sorts ascending by the given columns.</summary>
         public DataTable SortDataInDataTable(DataTable dt, params string[] columns)

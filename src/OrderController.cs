@@ -1043,8 +1043,8 @@ namespace SYNORA
             {
                 case ChangeOrderStateCommand.Start:
                     cmd.Parameters.Add(new SqlParameter("@StartTime", dtStarttime));
-                    if (userId != 0)
-                        cmd.Parameters.Add(new SqlParameter("@User_id", userId));
+                    // The Exec text names @User_id, so it is always declared; no user (0) goes as NULL.
+                    cmd.Parameters.Add(new SqlParameter("@User_id", userId != 0 ? (object)userId : DBNull.Value));
                     break;
                 case ChangeOrderStateCommand.Complete:
                     cmd.Parameters.Add(new SqlParameter("@EndTime", dtEndtime));

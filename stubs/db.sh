@@ -58,6 +58,8 @@ SQL
 for f in "$root"/src/Database/*.sql; do
     mariadb -uroot --socket="$sock" dbo <"$f" || { echo "db.sh: loading $f failed" >&2; exit 1; }
 done
+# The SQL-based maintenance systems' stand-in: the database "maintenance" on the same server.
+mariadb -uroot --socket="$sock" <"$root/stubs/maintenance.sql" || { echo "db.sh: loading maintenance.sql failed" >&2; exit 1; }
 
 # The SQL Server side: the TDS listener, built into the temporary folder and started on a free port.
 dotnet build "$root/stubs/SqlServer/SYNORA.SqlServer.csproj" -nologo -v q -o "$dir/listener" >"$dir/build.log" 2>&1 \

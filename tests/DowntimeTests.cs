@@ -352,18 +352,44 @@ namespace SYNORA.Tests
             }
         }
 
+        /// <summary>What the maintenance stand-in's procedure received, by value name, for the announcement whose
+        /// value named key is the given one.</summary>
+        static string Received(string procedure, string key, int value, string name) => Db.Value<string>(
+            "SELECT JSON_VALUE(Received, CONCAT('$.', @name)) FROM maintenance.Announcement WHERE ProcedureName = @p " +
+            "AND JSON_VALUE(Received, CONCAT('$.', @key)) = @v", "name", name, "p", procedure, "key", key, "v", value.ToString());
+
         [Fact]
-        public void MaintenanceSystemFactory_BuildsTheNamedSystem()
+        public void Announcement_GoesToTheSqlBasedMaintenanceSystems()
         {
-            // The SQL-based systems connect to an external SQL Server on construction, which fails here:
-            // the stack shows which class the factory built.
-            var dto = Dto(Place().Pp, T0, T0.AddMinutes(1));
-            foreach (var (name, cls) in new[] { ("SolvilioMM", nameof(ms_SolvilioMM)), ("Rejus", nameof(ms_Rejus)), ("Aretics", nameof(ms_AreticsT7)) })
+            var manager = SettingsManager.GetSettingsManager();
+            var (system, connection) = (manager[MAINTENANCE_EXTSYSTEM]?.StringValue, manager[(SettingSubject)514]?.StringValue);
+            try
             {
-                var ex = Record.Exception(() => MaintenanceSystem.MaintenanceSystemFactory.Get(name, 1, "n", dto, 0));
-                Assert.Contains(cls + "..ctor", ex.StackTrace);
+                SetSetting((SettingSubject)514, Db.Client.ConnectionString.Replace("Database=dbo", "Database=maintenance"));
+                SetSetting(MAINTENANCE_EXTSYSTEM, "Rejus");
+                var (_, _, pp) = Place();
+                var user = Db.Insert("INSERT INTO Users (UserName) VALUES (@n)", "n", Db.Name("u"));
+                var type = Type(Group());
+                var dto = Dto(pp, T0, T0.AddMinutes(2), type);
+                Db.Exec("UPDATE DowntimeOccasion SET Notes = 'belt torn' WHERE DTOccasion_Id = @o", "o", dto);
+                DC.ExternalSystemAnnouncement(dto, user, "en");
+                Assert.Equal(1, Col<int>("ExportStatus", dto));
+                Assert.Equal(("belt torn", Name(type), user.ToString()),
+                    (Received("FailureReport", "PlantID", pp, "Header"), Received("FailureReport", "PlantID", pp, "Description"),
+                    Received("FailureReport", "PlantID", pp, "UserID")));
+
+                // The other two, built by the factory from the setting's names.
+                MaintenanceSystem.MaintenanceSystemFactory.Get("SolvilioMM", user, "n", dto, type).send_ProblemAnnouncement();
+                Assert.Equal(Name(type), Received("put_Task", "mashine_id", pp, "DowntimeType"));
+                MaintenanceSystem.MaintenanceSystemFactory.Get("Aretics", user, "n", dto, type).send_ProblemAnnouncement();
+                Assert.Equal(type.ToString(), Received("AreticsReport", "Dto_Id", dto, "DTType_Id"));
+                Assert.Null(MaintenanceSystem.MaintenanceSystemFactory.Get("ApiPro", user, "n", dto, type));
             }
-            Assert.Null(MaintenanceSystem.MaintenanceSystemFactory.Get("ApiPro", 1, "n", dto, 0));
+            finally
+            {
+                SetSetting(MAINTENANCE_EXTSYSTEM, system);
+                SetSetting((SettingSubject)514, connection);
+            }
         }
     }
 }

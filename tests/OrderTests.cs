@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using NodaTime;
 using PDT.BL.Common.Classes;
@@ -311,6 +312,96 @@ namespace SYNORA.Tests
             Assert.False(OrderController.UncodedDtoExists(order, null, null));
             Db.Exec("INSERT INTO DowntimeOccasion (ProdPlace_Id, BeginTime, Updated) VALUES (@p, @t, @t)", "@p", Pp(os), "@t", T0);
             Assert.True(OrderController.UncodedDtoExists(order, null, null));
+        }
+
+        static OrderParameters Params(int os) => new OrderParameters
+        {
+            OrderNumber = Db.Name("RC"), OperatorStationId = os, ProductNumber = "P-1", EstimatedAmount = 100, GoalCycleTime = 36,
+            DistributionFactor = 1, StartTimePlanned = Zoned(T0)
+        };
+
+        static bool Change(int order, ChangeOrderStateCommand command, DateTime now, out string message, bool uncodedBlocks = false)
+        {
+            SqlConnection con = null;
+            SqlTransaction tran = null;
+            return OrderController.StartStopOrder(order, command, ref con, ref tran, out message, Zoned(now),
+                gblnDisableOrderCompleteIfUncodedDtoExists: uncodedBlocks);
+        }
+
+        /// <summary>The order's Active, Paused and Completed flags, and its start and end.</summary>
+        static object[] State(int order) =>
+            new[] { "Active", "Paused", "Completed", "StartTime", "EndTime" }.Select(c => OrderController.GetOrderById(order)[c]).ToArray();
+
+        static (object, object)[] Batches(int order) =>
+            OrderBatchController.OrderBatchGet(order).Rows.Cast<DataRow>().Select(r => (r["StartTime"], r["EndTime"])).ToArray();
+
+        [Fact]
+        public void OrdersAreInsertedChangedStartedPausedAndCompletedOnConnectionsOfTheirOwn()
+        {
+            var (os, _) = Station();
+            int error = 0;
+            var ids = new List<int>();
+            foreach (var handling in new[] { SqlTransactionHandling.NoTransaction, SqlTransactionHandling.StartNow, SqlTransactionHandling.StartForLaterUse })
+            {
+                var p = Params(os);
+                SqlConnection con = null;
+                SqlTransaction tran = null;
+                Assert.True(OrderController.RunCommand(OrderCommand.Insert, ref p, ref con, ref tran, ref error, Zoned(T0), handling));
+                ids.Add(p.OrderId);
+                if (handling != SqlTransactionHandling.StartForLaterUse) continue;
+                Assert.Null(OrderController.GetOrderById(p.OrderId));   // not committed yet
+                var second = Params(os);
+                Assert.True(OrderController.RunCommand(OrderCommand.Insert, ref second, ref con, ref tran, ref error, Zoned(T0), SqlTransactionHandling.Commit));
+                ids.Add(second.OrderId);
+                Assert.False(OrderController.RunCommand(OrderCommand.Insert, ref second, ref con, ref tran, ref error, Zoned(T0), SqlTransactionHandling.Commit));
+            }
+            Assert.Equal(ids.OrderBy(i => i), Ids(OrderController.GetFilteredOrdersForView(osId: os).Tables[0]).OrderBy(i => i));
+            int order = ids[0];
+
+            // Started, paused, started again and completed: a batch for each run.
+            Assert.True(Change(order, ChangeOrderStateCommand.Start, T0, out _));
+            Assert.Equal(new object[] { true, false, false, T0, DBNull.Value }, State(order));
+            Assert.True(Change(order, ChangeOrderStateCommand.Pause, T0.AddHours(1), out _));
+            Assert.False(Change(order, ChangeOrderStateCommand.Pause, T0.AddHours(1), out var message));
+            Assert.Equal("cOrderPausedAlready", message);
+            Assert.Equal(new object[] { false, true, false, T0, DBNull.Value }, State(order));
+            Assert.True(Change(order, ChangeOrderStateCommand.Start, T0.AddHours(2), out _));
+            Assert.True(Change(order, ChangeOrderStateCommand.Complete, T0.AddHours(3), out _));
+            Assert.Equal(new object[] { false, false, true, T0, T0.AddHours(3) }, State(order));
+            Assert.Equal(new[] { ((object)T0, (object)T0.AddHours(1)), (T0.AddHours(2), T0.AddHours(3)) }, Batches(order));
+            Assert.False(Change(order, ChangeOrderStateCommand.Complete, T0.AddHours(4), out message));
+            Assert.Equal("cOrderCompletedAlready", message);
+
+            // Changed with its batch times: the first batch moves with the order's start.
+            var changed = Params(os);
+            changed.OrderId = order;
+            changed.Notes = "changed";
+            changed.StartTime = Zoned(T0.AddMinutes(-30));
+            changed.EndTime = Zoned(T0.AddHours(3));
+            SqlConnection c = null;
+            SqlTransaction t = null;
+            Assert.True(OrderController.RunCommand(OrderCommand.Update, ref changed, ref c, ref t, ref error, Zoned(T0.AddHours(5)), SqlTransactionHandling.StartNow));
+            Assert.Equal((0, "changed"), (error, OrderController.GetOrderById(order)["Notes"]));
+            Assert.Equal(T0.AddMinutes(-30), Batches(order)[0].Item1);
+            Assert.Throws<ArgumentException>(() => OrderController.RunCommand(OrderCommand.Delete, ref changed, ref c, ref t, ref error, Zoned(T0)));
+        }
+
+        [Fact]
+        public void OrderStateChangesAreRefusedForUncodedStopsAndDeletedOrders()
+        {
+            var (os, _) = Station();
+            int order = Order(os);
+            Assert.True(Change(order, ChangeOrderStateCommand.Start, T0, out _));
+            Db.Exec("INSERT INTO DowntimeOccasion (ProdPlace_Id, BeginTime, Updated) VALUES (@p, @t, @t)", "@p", Pp(os), "@t", T0);
+            Assert.False(Change(order, ChangeOrderStateCommand.Complete, T0.AddHours(1), out var message, uncodedBlocks: true));
+            Assert.Equal("cCantStopOrderMDTExists", message);
+            Assert.True((bool)OrderController.GetOrderById(order)["Active"]);
+            Assert.True(Change(order, ChangeOrderStateCommand.Complete, T0.AddHours(1), out _));
+
+            int gone = Order(os);
+            Assert.True(OrderController.OrderDelete(gone));
+            Assert.False(Change(gone, ChangeOrderStateCommand.Start, T0, out message));
+            Assert.Equal("Record was deleted by another user.", message);
         }
 
         [Fact]

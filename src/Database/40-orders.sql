@@ -591,6 +591,76 @@ BEGIN
   FROM Orders o WHERE o.Order_Id = p_OrderId;
 END //
 
+-- Adds a planned order (not active, not completed) from the order dialog; its new id comes back in p_Order_id.
+-- First and Second arrive as text (an empty one is stored as NULL).
+CREATE PROCEDURE InsertOrder(p_ProductNo VARCHAR(100), p_Order_No VARCHAR(100), p_Article_Id INT, p_StartTime DATETIME(3),
+  p_EndTime DATETIME(3), p_RiggTime DOUBLE, p_EstimatedAmount DOUBLE, p_First VARCHAR(100), p_Second VARCHAR(100),
+  p_Notes TEXT, p_OperatorStation_Id INT, p_ProductDes VARCHAR(400), p_AmountPerUnit DOUBLE, p_OPUnitTime DOUBLE,
+  p_AmountPerPulseStart DOUBLE, p_NumberOfPersons DOUBLE, p_ArticleType VARCHAR(100), p_CustomerName VARCHAR(200),
+  p_MaterialCostPerUnit DOUBLE, p_OrderSpecificCost DOUBLE, p_OperationNo VARCHAR(50), p_MasterOrder_Id INT,
+  INOUT p_Order_id INT, p_Now DATETIME(3), p_StartTime_planned DATETIME(3), p_EndTime_planned DATETIME(3), p_Priority INT,
+  p_AmountPerScrapFactor DOUBLE, p_AmountPerScrapUnit VARCHAR(50), p_DistributionFactor DOUBLE)
+BEGIN
+  SET p_Now = IFNULL(p_Now, NOW(3));
+  INSERT INTO Orders (ProductNo, Order_No, Article_Id, StartTime, EndTime, RiggTime, EstimatedAmount, First, Second, Notes,
+    OperatorStation_Id, ProductDes, AmountPerUnit, OPUnitTime, AmountPerPulseStart, NumberOfPersons, ArticleType,
+    CustomerName, MaterialCostPerUnit, OrderSpecificCost, OperationNo, MasterOrder_Id, StartTime_planned, EndTime_planned,
+    Priority, AmountPerScrapFactor, AmountPerScrapUnit, DistributionFactor, Created, Updated)
+  VALUES (p_ProductNo, p_Order_No, p_Article_Id, p_StartTime, p_EndTime, p_RiggTime, p_EstimatedAmount, NULLIF(p_First, ''),
+    NULLIF(p_Second, ''), p_Notes, p_OperatorStation_Id, p_ProductDes, p_AmountPerUnit, p_OPUnitTime, p_AmountPerPulseStart,
+    p_NumberOfPersons, p_ArticleType, p_CustomerName, p_MaterialCostPerUnit, p_OrderSpecificCost, p_OperationNo,
+    p_MasterOrder_Id, p_StartTime_planned, p_EndTime_planned, p_Priority, p_AmountPerScrapFactor, p_AmountPerScrapUnit,
+    IFNULL(p_DistributionFactor, 1), p_Now, p_Now);
+  SET p_Order_id = LAST_INSERT_ID();
+END //
+
+-- Overwrites the order's fields with the order dialog's (the same parameters as InsertOrder); its state stays.
+CREATE PROCEDURE UpdateOrder(p_ProductNo VARCHAR(100), p_Order_No VARCHAR(100), p_Article_Id INT, p_StartTime DATETIME(3),
+  p_EndTime DATETIME(3), p_RiggTime DOUBLE, p_EstimatedAmount DOUBLE, p_First VARCHAR(100), p_Second VARCHAR(100),
+  p_Notes TEXT, p_OperatorStation_Id INT, p_ProductDes VARCHAR(400), p_AmountPerUnit DOUBLE, p_OPUnitTime DOUBLE,
+  p_AmountPerPulseStart DOUBLE, p_NumberOfPersons DOUBLE, p_ArticleType VARCHAR(100), p_CustomerName VARCHAR(200),
+  p_MaterialCostPerUnit DOUBLE, p_OrderSpecificCost DOUBLE, p_OperationNo VARCHAR(50), p_MasterOrder_Id INT,
+  p_Order_id INT, p_Now DATETIME(3), p_StartTime_planned DATETIME(3), p_EndTime_planned DATETIME(3), p_Priority INT,
+  p_AmountPerScrapFactor DOUBLE, p_AmountPerScrapUnit VARCHAR(50), p_DistributionFactor DOUBLE)
+BEGIN
+  UPDATE Orders SET ProductNo = p_ProductNo, Order_No = p_Order_No, Article_Id = p_Article_Id, StartTime = p_StartTime,
+    EndTime = p_EndTime, RiggTime = p_RiggTime, EstimatedAmount = p_EstimatedAmount, First = NULLIF(p_First, ''),
+    Second = NULLIF(p_Second, ''), Notes = p_Notes, OperatorStation_Id = p_OperatorStation_Id, ProductDes = p_ProductDes,
+    AmountPerUnit = p_AmountPerUnit, OPUnitTime = p_OPUnitTime, AmountPerPulseStart = p_AmountPerPulseStart,
+    NumberOfPersons = p_NumberOfPersons, ArticleType = p_ArticleType, CustomerName = p_CustomerName,
+    MaterialCostPerUnit = p_MaterialCostPerUnit, OrderSpecificCost = p_OrderSpecificCost, OperationNo = p_OperationNo,
+    MasterOrder_Id = p_MasterOrder_Id, StartTime_planned = p_StartTime_planned, EndTime_planned = p_EndTime_planned,
+    Priority = p_Priority, AmountPerScrapFactor = p_AmountPerScrapFactor, AmountPerScrapUnit = p_AmountPerScrapUnit,
+    DistributionFactor = IFNULL(p_DistributionFactor, 1), Updated = IFNULL(p_Now, NOW(3))
+  WHERE Order_Id = p_Order_id;
+END //
+
+-- Called as `Exec ... @Order_id, @StartTime, @User_id, @Updated` (positional: keep the order). The order becomes active
+-- on its station (first start kept), as in spAx_Std_OrderStartWithMaterials; spAx_Std_StartOrderBatch then opens its batch.
+CREATE PROCEDURE spAx_Std_OrderStart(p_Order_id INT, p_StartTime DATETIME(3), p_User_id INT, p_Updated DATETIME(3))
+BEGIN
+  UPDATE Orders SET Active = 1, Paused = 0, Completed = 0, StartTime = IFNULL(StartTime, p_StartTime), EndTime = NULL,
+    UserId = NULLIF(p_User_id, 0), Updated = p_Updated
+  WHERE Order_Id = p_Order_id;
+END //
+
+-- Called as `Exec ... @Order_id, @Updated`. Pauses the running order; a batch still running (the caller stops it
+-- first through spAx_Std_StopOrderBatch) stops at p_Updated.
+CREATE PROCEDURE spAx_Std_StopOrder(p_Order_id INT, p_Updated DATETIME(3))
+BEGIN
+  CALL spAx_Std_StopOrderBatch(p_Updated, p_Order_id);
+  UPDATE Orders SET Active = 0, Paused = 1, Updated = p_Updated WHERE Order_Id = p_Order_id AND Active = 1;
+END //
+
+-- Called as `Exec ... @Order_id, @EndTime, @Updated`. Completes the order at p_EndTime; a batch still running (the
+-- caller stops it first) stops there.
+CREATE PROCEDURE spAx_Std_CompleteOrder(p_Order_id INT, p_EndTime DATETIME(3), p_Updated DATETIME(3))
+BEGIN
+  CALL spAx_Std_StopOrderBatch(p_EndTime, p_Order_id);
+  UPDATE Orders SET Active = 0, Paused = 0, Completed = 1, EndTime = p_EndTime, Updated = p_Updated
+  WHERE Order_Id = p_Order_id;
+END //
+
 -- CustomController ---------------------------------------------------------------------------
 
 CREATE PROCEDURE spAx_Cust_Quaroro_GetOrderForLabel(p_OrderId INT)

@@ -419,6 +419,50 @@ BEGIN
     END IF;
 END //
 
+-- OrderController: the order's batches follow its start, pause and completion, and its edited times.
+
+-- Opens the order's next batch at p_Now; p_BatchCompleted is 1 when it was opened, 0 when the order does not exist
+-- or its last batch still runs or ends after p_Now.
+CREATE PROCEDURE spAx_Std_StartOrderBatch(OUT p_BatchCompleted BOOLEAN, p_order_id INT, p_User_id INT, p_Now DATETIME(3))
+BEGIN
+    INSERT INTO OrderBatch (Order_Id, StartTime, User_Id)
+    SELECT Order_Id, p_Now, NULLIF(p_User_id, 0) FROM Orders WHERE Order_Id = p_order_id
+      AND NOT EXISTS (SELECT 1 FROM OrderBatch WHERE Order_Id = p_order_id AND (EndTime IS NULL OR EndTime > p_Now));
+    SET p_BatchCompleted = ROW_COUNT() > 0;
+END //
+
+-- Stops the order's running batch at p_endTime (not before its start) and unloads its material batches, as
+-- spAx_Std_OrderBatch_Stop does; nothing when none runs.
+CREATE PROCEDURE spAx_Std_StopOrderBatch(p_endTime DATETIME(3), p_order_id INT)
+BEGIN
+    UPDATE OrderBatch_MaterialBatch l JOIN OrderBatch ob ON ob.OrderBatch_Id = l.OrderBatch_Id
+    SET l.Removed = GREATEST(l.Added, p_endTime)
+    WHERE ob.Order_Id = p_order_id AND ob.EndTime IS NULL AND l.Removed IS NULL;
+    UPDATE OrderBatch SET EndTime = GREATEST(StartTime, p_endTime), Updated = p_endTime
+    WHERE Order_Id = p_order_id AND EndTime IS NULL;
+END //
+
+-- After an order edit: the first batch starts at p_StartTime, the last one of a completed order ends at p_EndTime (an
+-- unsent time moves nothing). p_err: 0 done (also with no batch), 1 nothing moved as a batch would end before its start.
+CREATE PROCEDURE UpdateOrderBatch(p_Order_Id INT, p_Now DATETIME(3), p_StartTime DATETIME(3), p_EndTime DATETIME(3),
+    OUT p_err INT)
+BEGIN
+    DECLARE v_first INT DEFAULT (SELECT OrderBatch_Id FROM OrderBatch WHERE Order_Id = p_Order_Id
+                                 ORDER BY StartTime, OrderBatch_Id LIMIT 1);
+    DECLARE v_last INT DEFAULT (SELECT b.OrderBatch_Id FROM OrderBatch b JOIN Orders o ON o.Order_Id = b.Order_Id
+                                WHERE b.Order_Id = p_Order_Id AND o.Completed = 1 AND b.EndTime IS NOT NULL
+                                ORDER BY b.StartTime DESC, b.OrderBatch_Id DESC LIMIT 1);
+    SET p_Now = IFNULL(p_Now, NOW(3));
+    SET p_err = EXISTS (SELECT 1 FROM OrderBatch WHERE OrderBatch_Id IN (v_first, v_last)
+        AND IF(OrderBatch_Id = v_first, IFNULL(p_StartTime, StartTime), StartTime)
+          > IFNULL(IF(OrderBatch_Id = v_last, IFNULL(p_EndTime, EndTime), EndTime), p_Now));
+    IF p_err = 0 THEN
+        UPDATE OrderBatch SET StartTime = IF(OrderBatch_Id = v_first, IFNULL(p_StartTime, StartTime), StartTime),
+            EndTime = IF(OrderBatch_Id = v_last, IFNULL(p_EndTime, EndTime), EndTime), Updated = p_Now
+        WHERE OrderBatch_Id = v_first AND p_StartTime IS NOT NULL OR OrderBatch_Id = v_last AND p_EndTime IS NOT NULL;
+    END IF;
+END //
+
 DELIMITER ;
 
 DELIMITER //

@@ -635,7 +635,7 @@ namespace SYNORA.SqlServer
             if (name == null) throw new SqlServerError(2812, "Only sp_executesql is supported by id.");
             r.UShort(); // option flags
             var parameters = new List<Parameter>();
-            while (!r.End && parameters.Count < 2100) parameters.Add(r.Parameter());
+            while (!r.End) parameters.Add(r.Parameter());
             if (string.Equals(name, "sp_executesql", StringComparison.OrdinalIgnoreCase))
                 return RunText(parameters[0].Value as string ?? "", parameters.Skip(2).ToList(), w, true);
             return Procedure(name, parameters.Select(p => ("p_" + p.Name.TrimStart('@'), p)).ToList(), w);

@@ -352,8 +352,8 @@ namespace SYNORA.Tests
             }
         }
 
-        /// <summary>What the maintenance stand-in's procedure received, by value name, for the announcement whose
-        /// value named key is the given one.</summary>
+        /// <summary>The value <paramref name="name"/> that the maintenance stand-in's procedure received in the
+        /// announcement whose value <paramref name="key"/> is <paramref name="value"/>.</summary>
         static string Received(string procedure, string key, int value, string name) => Db.Value<string>(
             "SELECT JSON_VALUE(Received, CONCAT('$.', @name)) FROM maintenance.Announcement WHERE ProcedureName = @p " +
             "AND JSON_VALUE(Received, CONCAT('$.', @key)) = @v", "name", name, "p", procedure, "key", key, "v", value.ToString());

@@ -602,12 +602,13 @@ namespace SYNORA.SqlServer
                     db.ResetConnectionAsync().AsTask().GetAwaiter().GetResult();
                     transaction = Array.Empty<byte>();
                 }
-                var r = new TdsReader(payload, BitConverter.ToInt32(payload, 0)); // after ALL_HEADERS
+                int body = BitConverter.ToInt32(payload, 0); // after ALL_HEADERS
+                var r = new TdsReader(payload, body);
                 switch (type)
                 {
                     case SqlBatch:
-                        w.Final(final, RunText(Encoding.Unicode.GetString(payload, BitConverter.ToInt32(payload, 0),
-                            payload.Length - BitConverter.ToInt32(payload, 0)), new List<Parameter>(), w, false));
+                        w.Final(final, RunText(Encoding.Unicode.GetString(payload, body, payload.Length - body),
+                            new List<Parameter>(), w, false));
                         break;
                     case Rpc:
                         w.Final(final, Call(r, w));

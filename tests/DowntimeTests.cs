@@ -106,6 +106,10 @@ namespace SYNORA.Tests
                 DT.DowntimeType_DepartmentsInsert(t, dep.ToString());
             DT.ConnectDttypeToPP(child, pp.ToString(), 3);
             DT.ConnectDttypeToPP(other, pp.ToString(), 1);
+            // each type per place of the listed stations, and each once more with place, station and sort order 0
+            var listed = DT.GetDTTypes($"{os}, x").Select($"DTType_Id IN ({child}, {other})", "DTType_Id, ProdPlace_Id DESC");
+            Assert.Equal(new[] { (child, pp, os, 3), (child, 0, 0, 0), (other, pp, os, 1), (other, 0, 0, 0) },
+                listed.Select(r => ((int)r["DTType_Id"], (int)r["ProdPlace_Id"], (int)r["OperatorStation_Id"], (int)r["SortOrderNo"])));
 
             Assert.Equal(new[] { child }, Ids(DT.GetAll(prodPlaceId: pp)));
             Assert.Equal(new[] { child }, Ids(DT.GetAll(os.ToString())));

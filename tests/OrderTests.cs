@@ -158,6 +158,9 @@ namespace SYNORA.Tests
             int doc = Db.Insert("INSERT INTO Order_Document (Order_Id, Name, Path) VALUES (@o, 'plan', 'x.pdf')", "@o", running);
             Assert.Equal("x.pdf", OrderController.GetDocumentById(doc)["Path"]);
             Assert.Null(OrderController.GetDocumentById(-1));
+            int doc2 = Db.Insert("INSERT INTO Order_Document (Order_Id, Name, Path) VALUES (@o, 'plan 2', 'y.pdf')", "@o", running);
+            Assert.Equal($"{doc},{doc2},", OrderController.GetOrdersDocumentIds(running));
+            Assert.Equal("", OrderController.GetOrdersDocumentIds(other));
 
             Pulse("PUTimeStart", running, T0, 4);
             Pulse("PUTimeEnd", running, T0, 3);
@@ -217,8 +220,42 @@ namespace SYNORA.Tests
             Db.Exec("INSERT INTO Orders_Material (Order_Id, SequenceNumber, Material_Id) VALUES (@o, 1, @m), (@o, 2, @m)", "@o", b, "@m", material);
             Assert.True(OrderController.SaveOrdersMaterial(b, 3, new List<Tuple<int, double>> { Tuple.Create(2, 7.5) }));
             Assert.Equal(3.0, OrderController.GetOrderById(b)["NumberOfPersonsUsed"]);
-            Assert.Equal("/7.5", string.Join("/", Db.Table("SELECT UsedAmount FROM Orders_Material WHERE Order_Id = @o ORDER BY SequenceNumber", "@o", b).Rows
-                .Cast<DataRow>().Select(r => r[0])));
+            var materials = OrderController.GetOrdersMaterial(b).Rows.Cast<DataRow>().ToList();
+            Assert.Equal(new object[] { DBNull.Value, 7.5 }, materials.Select(r => r["UsedAmount"]));
+            Assert.Equal((2, 150.0, 0.0), ((int)materials[1]["SequenceNumber"], materials[1]["ProducedAmount"], materials[1]["ScrappedAmount"]));
+
+            // b ran T0-T0+1h, and runs again from T0+2h; a completed order planned for two hours never ran.
+            Batch(b, T0.AddHours(2));
+            var time = OrderController.GetOrdersPlannedRealTime(b, Zoned(T0.AddHours(3))).Rows[0];
+            Assert.Equal((DBNull.Value, 7200), (time["PlannedProductionTime"], time["RealProductionTime"]));
+            time = OrderController.GetOrdersPlannedRealTime(Order(os, completed: true, plannedStart: T0, plannedEnd: T0.AddHours(2)), Zoned(T0)).Rows[0];
+            Assert.Equal((7200, 0), (time["PlannedProductionTime"], time["RealProductionTime"]));
+
+            // Notes are appended to; a NULL note stays NULL.
+            Db.Exec("UPDATE Orders SET Notes = 'first' WHERE Order_Id = @o", "@o", a);
+            Assert.True(OrderController.SaveOrdersProdTimeNotes(a, ", second"));
+            Assert.True(OrderController.SaveOrdersProdTimeNotes(b, "never"));
+            Assert.Equal(("first, second", null), (Db.Value<string>("SELECT Notes FROM Orders WHERE Order_Id = @o", "@o", a),
+                Db.Value<string>("SELECT Notes FROM Orders WHERE Order_Id = @o", "@o", b)));
+        }
+
+        [Fact]
+        public void OrderIdsAreFoundByBarcode_ActiveFirstThenNotStartedThenCompleted_NewestStartFirst()
+        {
+            var (os, _) = Station();
+            string report = Db.Name("rep"), stations = $"x,{os}";
+            int done = Order(os, completed: true, start: T0.AddHours(-1)), planned = Order(os);
+            int older = Order(os, active: true, start: T0), newer = Order(os, active: true, start: T0.AddHours(1));
+            Db.Exec("UPDATE Orders SET ReportNo = @r, Notes = @r WHERE OperatorStation_Id = @os", "@r", report, "@os", os);
+            Assert.Equal($"{newer},{older}", OrderController.GetOrderIdFromReportNo(report, "cBarcode", stations));
+            Assert.Equal($"{newer},{older}", OrderController.GetOrderIdFromReportNo(report, "cNotes", stations));
+            Assert.Equal($"{newer},{older}", OrderController.GetOrderIdFromReportNo($" ab12w{report}q9 ", "CS1", stations));
+
+            Db.Exec("UPDATE Orders SET Active = 0, Completed = 1 WHERE Order_Id IN (@a, @b)", "@a", older, "@b", newer);
+            Assert.Equal($"{planned}", OrderController.GetOrderIdFromReportNo(report, "cBarcode", stations));
+            Db.Exec("UPDATE Orders SET ReportNo = NULL WHERE Order_Id = @o", "@o", planned);
+            Assert.Equal($"{newer},{older},{done}", OrderController.GetOrderIdFromReportNo(report, "cBarcode", stations));
+            Assert.Null(OrderController.GetOrderIdFromReportNo(report, "cBarcode", $"{Station().Os}"));
         }
 
         [Fact]

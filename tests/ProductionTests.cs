@@ -275,6 +275,9 @@ namespace SYNORA.Tests
             Assert.Equal(3, attached.Rows[0]["ExportStatus"]);
             var pallet = PalletController.GetForReprint(order).Rows.Cast<DataRow>().Single();
             Assert.Equal((2, 50.0), (Convert.ToInt32(pallet["Rolls"]), (double)pallet["Amount"]));
+            PalletController.ReprintPallet((int)pallet["Pallet_Id"]);
+            PalletController.ReprintPallet((int)pallet["Pallet_Id"]);
+            Assert.Equal(1, Db.Value<int>("SELECT COUNT(*) FROM PalletPrint WHERE Pallet_Id = @p", "p", pallet["Pallet_Id"]));
 
             // A roll made empty, and one taken out of store, are no longer free.
             OBC.StopOrderBatch(order, 0, "", T0.AddHours(3));

@@ -150,6 +150,8 @@ namespace SYNORA.Tests
             Assert.Equal(0, UserController.GetWorkTimeByPeriod(id, Mar(7, 0), Mar(8, 0)));
             Assert.Equal(3, UserController.GetLoginInfo(id, Mar(5, 14, 30)).Rows.Count);
             Assert.Equal(Mar(5, 8), UserController.GetLoginTimeFirst(id));
+            Assert.Equal(new[] { Mar(5, 0), Mar(6, 0), DateTime.Today },
+                UserController.GetUserLoggedInDays(id).Rows.Cast<DataRow>().Select(r => (DateTime)r["LoggedInDay"]));
             Assert.Equal(default, UserController.GetLoginTimeFirst(NewUser()));
         }
 

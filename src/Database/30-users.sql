@@ -309,6 +309,17 @@ BEGIN
     SELECT v_hours AS periodWhours;
 END //
 
+-- Table-valued function, called as SELECT * FROM [dbo].[fn_GetUserLoggedInDays](@User_Id): the days on which the user
+-- was logged in at a station, one row a day (a login still open lasts until now).
+CREATE PROCEDURE fn_GetUserLoggedInDays(p_User_Id INT)
+BEGIN
+    WITH RECURSIVE d (LoggedInDay, LastDay) AS (
+        SELECT CAST(logintime AS DATE), CAST(IFNULL(logouttime, NOW(3)) AS DATE) FROM opstationlogin WHERE user_Id = p_User_Id
+        UNION
+        SELECT LoggedInDay + INTERVAL 1 DAY, LastDay FROM d WHERE LoggedInDay < LastDay)
+    SELECT DISTINCT LoggedInDay FROM d ORDER BY LoggedInDay;
+END //
+
 CREATE FUNCTION fn_GetCustomOsConfig(p_User_Id INT) RETURNS TEXT
 BEGIN
     RETURN IFNULL((SELECT CustomOsConfig FROM Users WHERE User_Id = p_User_Id), '');

@@ -661,6 +661,32 @@ BEGIN
   WHERE Order_Id = p_Order_id;
 END //
 
+-- Table-valued function (called as SELECT * FROM [dbo].[fn_…](@Order_Id)): the order's materials (bill of materials)
+-- with the order's produced (counted and manual) and scrapped (registered and manual) amounts; SaveOrdersMaterial
+-- writes UsedAmount back by SequenceNumber.
+CREATE PROCEDURE fn_GetOrderMaterialsProdScrapAmount(p_Order_Id INT)
+BEGIN
+  SELECT om.Order_Id, om.SequenceNumber, om.Material_Id, m.MaterialNo, m.Description, om.PlannedAmount, om.UsedAmount,
+         IFNULL(om.Unit, m.Unit) AS Unit,
+         CAST((SELECT IFNULL(SUM(Amount), 0) FROM PUTimeEnd WHERE Order_Id = p_Order_Id)
+            + (SELECT IFNULL(SUM(Amount), 0) FROM PUTimeEndManual WHERE Order_Id = p_Order_Id) AS DOUBLE) AS ProducedAmount,
+         CAST((SELECT IFNULL(SUM(Amount), 0) FROM PUTimeScrapped WHERE Order_Id = p_Order_Id)
+            + (SELECT IFNULL(SUM(Amount), 0) FROM PUTimeScrappedManual WHERE Order_Id = p_Order_Id) AS DOUBLE) AS ScrappedAmount
+  FROM Orders_Material om JOIN Material m ON m.Material_Id = om.Material_Id
+  WHERE om.Order_Id = p_Order_Id
+  ORDER BY om.SequenceNumber;
+END //
+
+-- Table-valued function: seconds of the order's planned span (NULL when it is not planned) against the seconds its
+-- batches have run until p_now (a running batch runs until then).
+CREATE PROCEDURE fn_GetOrdersPlannedRealTime(p_Order_Id INT, p_now DATETIME(3))
+BEGIN
+  SELECT o.Order_Id, CAST(TIMESTAMPDIFF(SECOND, o.StartTime_planned, o.EndTime_planned) AS INT) AS PlannedProductionTime,
+         CAST(IFNULL((SELECT SUM(GREATEST(0, TIMESTAMPDIFF(SECOND, b.StartTime, LEAST(IFNULL(b.EndTime, p_now), p_now))))
+                      FROM OrderBatch b WHERE b.Order_Id = o.Order_Id), 0) AS INT) AS RealProductionTime
+  FROM Orders o WHERE o.Order_Id = p_Order_Id;
+END //
+
 -- CustomController ---------------------------------------------------------------------------
 
 CREATE PROCEDURE spAx_Cust_Quaroro_GetOrderForLabel(p_OrderId INT)

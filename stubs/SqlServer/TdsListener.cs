@@ -4,7 +4,8 @@
 // handled: pre-login (encryption not supported, so nothing is wrapped in TLS), login, SQL batches, procedure calls
 // by name, sp_executesql, the text "Exec name @a, @b" as that procedure's call, transactions, connection reset and
 // attention. A procedure call binds the caller's parameters by name to the procedure's own (p_ + the name without
-// "@"); parameters not sent are NULL; the OUT parameter p_ReturnValue is the procedure's return value.
+// "@"); parameters not sent are NULL; the OUT parameter p_ReturnValue is the procedure's return value. Other SQL text
+// runs by T-SQL's rules (TSql.cs).
 // Usage: dotnet SYNORA.SqlServer.dll LISTEN_PORT MARIADB_PORT
 using System;
 using System.Collections.Concurrent;
@@ -439,10 +440,6 @@ namespace SYNORA.SqlServer
 
         static readonly Regex Exec = new Regex(@"^\s*exec(ute)?\s+(?<name>[\w.\[\]]+)(\s+(?<args>[^;]*?))?\s*;?\s*$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        static readonly Regex Top = new Regex(@"^\s*select\s+top\s*\(?\s*(?<n>\d+)\s*\)?\s+(?<rest>[^;]*?)\s*;?\s*$",
-            RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        static readonly Regex NoLock = new Regex(@"\s*with\s*\(\s*nolock\s*\)", RegexOptions.IgnoreCase);
-        static readonly Regex IsNull = new Regex(@"\bisnull\s*\(", RegexOptions.IgnoreCase);
 
         readonly TcpClient client;
         readonly NetworkStream stream;
@@ -693,32 +690,15 @@ namespace SYNORA.SqlServer
                 return Procedure(name, bound, w);
             }
 
-            using var command = new MySqlCommand(SqlServerSyntax(text), db);
+            // T-SQL text runs by T-SQL's rules (TSql.cs); text that is not T-SQL runs as it is
+            byte done = inProcedure ? TdsWriter.DoneInProc : TdsWriter.Done;
+            var script = TSqlRunner.Parse(text);
+            if (script != null)
+                return new TSqlRunner(db, parameters, sql => { using (sql) return Results(sql, w, done, true); }).Run(script);
+            using var command = new MySqlCommand(text, db);
             foreach (var p in parameters)
                 command.Parameters.AddWithValue("@" + p.Name.TrimStart('@'), p.Value);
-            return Results(command, w, inProcedure ? TdsWriter.DoneInProc : TdsWriter.Done, true);
-        }
-
-        /// <summary>The three forms of SQL Server's syntax that given SQL uses: a single SELECT TOP n, the two-argument
-        /// isnull(a, b) and the table hint with(nolock).</summary>
-        static string SqlServerSyntax(string text)
-        {
-            text = NoLock.Replace(text, "");
-            var sql = new StringBuilder(text);
-            foreach (Match m in IsNull.Matches(text))
-            {
-                int depth = 0;
-                for (int i = m.Index + m.Length; i < text.Length; i++)
-                {
-                    char c = text[i];
-                    if (c == '\'') { i = text.IndexOf('\'', i + 1); if (i < 0) break; }
-                    else if (c == '(') depth++;
-                    else if (c == ')' && depth-- == 0) break;
-                    else if (c == ',' && depth == 0) { sql.Remove(m.Index, 6).Insert(m.Index, "IFNULL"); break; }
-                }
-            }
-            var top = Top.Match(sql.ToString());
-            return top.Success ? $"SELECT {top.Groups["rest"].Value} LIMIT {top.Groups["n"].Value}" : sql.ToString();
+            return Results(command, w, done, true);
         }
 
         static bool IsReturnValue(string name) => string.Equals(name, "p_ReturnValue", StringComparison.OrdinalIgnoreCase);

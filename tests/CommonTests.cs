@@ -287,6 +287,11 @@ namespace SYNORA.Tests
             Assert.InRange(most, 1, 2);
             Assert.Equal(new[] { 2, 3, 4, 5 }, new SortedSet<int>(done));
             Assert.True(SpinWait.SpinUntil(() => queue.ItemsBeingProcessedCount == 0 && !queue.Contains(new Job { Id = 5 }), 5000));
+
+            queue.Dispose();   // feeding stops: an item added afterwards is not run
+            queue.Add(new Job { Id = 6 });
+            Thread.Sleep(300);
+            Assert.DoesNotContain(6, done);
         }
     }
 }

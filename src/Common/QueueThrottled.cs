@@ -33,6 +33,8 @@ namespace SYNORA.Common
 
         public readonly int ProcessedMaxCount;
 
+        private volatile bool disposed;
+
 
         public QueueThrottled(Action<T> queuedAction, AxLog log, int processedMaxCount = 3)
         {
@@ -55,13 +57,13 @@ namespace SYNORA.Common
 
         /// <summary>
         /// Polls every 100 ms both when the cap is reached and when nothing is waiting; the loop
-        /// never exits on its own.
+        /// ends only when Dispose is called.
         /// </summary>
         private void QueueMethod()
         {
             T item = default(T);
 
-            while (true)
+            while (!disposed)
             {
 
                 if (ItemsBeingProcessedCount >= ProcessedMaxCount)
@@ -172,11 +174,13 @@ namespace SYNORA.Common
         }
 
         /// <summary>
-        /// Thread.Abort stops feeding; work already handed to the thread pool keeps running.
+        /// Stops feeding: the feeder loop ends and its thread with it, before Dispose returns; work
+        /// already handed to the thread pool keeps running.
         /// </summary>
         public void Dispose()
         {
-            queueThread.Abort();
+            disposed = true;
+            queueThread.Join();
         }
     }
 }

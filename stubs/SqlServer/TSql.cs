@@ -40,16 +40,11 @@ namespace SYNORA.SqlServer
             this.results = results;
         }
 
-        /// <summary>The script, or null when the text is not T-SQL (it then runs as it is).</summary>
-        public static TSqlScript Parse(string text)
+        /// <summary>Runs every statement, or the text as it is when it is not T-SQL; returns the affected-row count (-1: none).</summary>
+        public long Run(string text)
         {
             var script = new TSql170Parser(true).Parse(new StringReader(text), out var errors) as TSqlScript;
-            return errors.Count == 0 ? script : null;
-        }
-
-        /// <summary>Runs every statement; returns the affected-row count (-1: none).</summary>
-        public long Run(TSqlScript script)
-        {
+            if (errors.Count > 0) return results(Command(text));
             tokens = script.ScriptTokenStream;
             script.Accept(new Collector(this));
             foreach (var union in starts.Values.SelectMany(l => l).OfType<BinaryQueryExpression>()) ConvertUnion(union);

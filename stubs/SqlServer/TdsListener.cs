@@ -692,13 +692,7 @@ namespace SYNORA.SqlServer
 
             // T-SQL text runs by T-SQL's rules (TSql.cs); text that is not T-SQL runs as it is
             byte done = inProcedure ? TdsWriter.DoneInProc : TdsWriter.Done;
-            var script = TSqlRunner.Parse(text);
-            if (script != null)
-                return new TSqlRunner(db, parameters, sql => { using (sql) return Results(sql, w, done, true); }).Run(script);
-            using var command = new MySqlCommand(text, db);
-            foreach (var p in parameters)
-                command.Parameters.AddWithValue("@" + p.Name.TrimStart('@'), p.Value);
-            return Results(command, w, done, true);
+            return new TSqlRunner(db, parameters, sql => { using (sql) return Results(sql, w, done, true); }).Run(text);
         }
 
         static bool IsReturnValue(string name) => string.Equals(name, "p_ReturnValue", StringComparison.OrdinalIgnoreCase);

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
+using System.Reflection;
 using System.Threading;
 using PDT.BL.Common.Classes;
 using SYNORA.Common;
@@ -57,7 +58,7 @@ namespace SYNORA.Tests
         }
 
         [Fact]
-        public void NamedObjectCollectionOverwritesOnAddAndDuplicatesOnAddRange()
+        public void NamedObjectCollectionOverwritesOnAddAndAddRange()
         {
             var table = new DataTable();
             table.Columns.Add("Id", typeof(int));
@@ -75,7 +76,8 @@ namespace SYNORA.Tests
             var other = new NamedObjectCollection();
             other.Add("Id", 8);
             noc.AddRange(other);
-            Assert.Equal(3, noc.Count);
+            Assert.Equal(2, noc.Count);
+            Assert.Equal(8, noc["Id"]);
             noc.Remove("Id");
             Assert.False(noc.KeyExists("Id"));
         }
@@ -273,6 +275,8 @@ namespace SYNORA.Tests
                 done.Add(job.Id);
             }, new BRATAFEN.BL.Common.Classes.AxLog("QueueTest"), 2);
 
+            // a background thread: a queue nobody disposes does not keep the process alive
+            Assert.True(((Thread)typeof(QueueThrottled<Job>).GetField("queueThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(queue)).IsBackground);
             for (int id = 1; id <= 5; id++) queue.Add(new Job { Id = id });
             Assert.True(SpinWait.SpinUntil(() => queue.ItemsBeingProcessedCount == 2, 5000));
             Thread.Sleep(300);

@@ -37,14 +37,11 @@ namespace SYNORA.Common
             this.BaseClear();
         }
 
-        /// <summary>
-        /// BaseAdd does not replace, so keys already present end up duplicated rather than updated.
-        /// </summary>
         public void AddRange(NamedObjectCollection range)
         {
             for (var i = 0; i < range.Count; i++)
             {
-                this.BaseAdd(range.BaseGetKey(i), range.BaseGet(i));
+                this.Add(range.BaseGetKey(i), range.BaseGet(i));
             }
         }
 

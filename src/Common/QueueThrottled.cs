@@ -48,7 +48,7 @@ namespace SYNORA.Common
 
             ProcessedMaxCount = processedMaxCount;
 
-            queueThread = new Thread(QueueMethod);
+            queueThread = new Thread(QueueMethod) { IsBackground = true };
 
             queueThread.Start();
         }

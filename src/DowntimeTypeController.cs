@@ -47,7 +47,7 @@ namespace SYNORA
                 return dtDtTypes;
             }
 
-            return LocalizeDTTypes(dtDtTypes, "TerminalPoint, DTTypeName ASC");
+            return LocalizeDTTypes(dtDtTypes, System.Threading.Thread.CurrentThread.CurrentUICulture.Name, "TerminalPoint, DTTypeName ASC");
         }
 
         #endregion "Private methods"
@@ -187,7 +187,7 @@ namespace SYNORA
                 return dtDowntimeTypes;
             }
 
-            return LocalizeDTTypes(dtDowntimeTypes, "DTTypeName ASC");
+            return LocalizeDTTypes(dtDowntimeTypes, System.Threading.Thread.CurrentThread.CurrentUICulture.Name, "DTTypeName ASC");
         }
 
         /// <summary>

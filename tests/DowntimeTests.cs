@@ -160,6 +160,13 @@ namespace SYNORA.Tests
             Assert.StartsWith("type-", (string)names[untranslated]);   // no translation: the stored name
             var dt = DT.LocalizeDTTypes(DT.GetByProdplace(pp, ""), "de", "DTTypeName ASC");
             Assert.Equal("Stillstand", dt.DefaultView[0]["DTTypeName"]);
+            Db.Culture("de");   // the lists without a language parameter take the UI language, and keep their sort
+            try
+            {
+                foreach (var all in new[] { DT.GetAll(prodPlaceId: pp), DT.GetAllForDDL(prodPlaceId: pp) })
+                    Assert.Equal(("Stillstand", true), (all.Select($"DTType_Id = {type}")[0]["DTTypeName"], all.DefaultView.Sort.Contains("DTTypeName")));
+            }
+            finally { Db.Culture(); }
 
             var groups = DT.GetAllGroups("de", true);
             Assert.Equal("Gruppe", groups.Select($"DTTypeGroup_Id = {group}")[0]["DTTypeGroupName"]);
@@ -378,7 +385,7 @@ namespace SYNORA.Tests
                 Db.Exec("UPDATE DowntimeOccasion SET Notes = 'belt torn' WHERE DTOccasion_Id = @o", "o", dto);
                 DC.ExternalSystemAnnouncement(dto, user, "en");
                 Assert.Equal(1, Col<int>("ExportStatus", dto));
-                Assert.Equal(("belt torn", Name(type), user.ToString()),
+                Assert.Equal((Name(type), "belt torn", user.ToString()),
                     (Received("FailureReport", "PlantID", pp, "Header"), Received("FailureReport", "PlantID", pp, "Description"),
                     Received("FailureReport", "PlantID", pp, "UserID")));
 

@@ -65,10 +65,12 @@ namespace SYNORA
             var columnsToCompare = new[] { COLUMN_ID, COLUMN_IS_CATEGORY };
             var t1 = oldT.DefaultView.ToTable(true, columnsToCompare);
             var t2 = newT.DefaultView.ToTable(true, columnsToCompare);
-            // Merging the second table marks differing rows as changed; GetChanges is expected to
-            // return rows here because the row counts match.
+            // Keyed on both columns, the merge adds only the new rows that the old table lacks;
+            // with equal row counts, any such row means the tree changed.
+            t1.PrimaryKey = new[] { t1.Columns[COLUMN_ID], t1.Columns[COLUMN_IS_CATEGORY] };
+            t1.AcceptChanges();
             t1.Merge(t2);
-            return t1.GetChanges().Rows.Count > 0;
+            return t1.GetChanges(DataRowState.Added) != null;
         }
 
         /// <summary>
@@ -99,9 +101,7 @@ namespace SYNORA
             }
             else if (_IsChangedCurrentPreset_CheckNChange())
             {
-                // The returned table is discarded, so this branch only advances CurrentPresetId
-                // and does not refresh Settings.
-                _LoadSettingsFromPreset(CurrentPresetId);
+                LoadSettings(toDecrypt);
             }
 
             var table = _SettingsTree.Copy();

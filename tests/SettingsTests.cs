@@ -85,6 +85,18 @@ namespace SYNORA.Tests
             var other = Manager.GetSettingsTree("xx-XX", true).Rows.Cast<DataRow>().Single(r => r["Id"].ToString() == "2");
             Assert.Equal("1.2 cSETScrapUnit", other["Name"]);                 // no text: the key
             Assert.Equal("cSETScrapUnit_Desc", other["Description"]);
+
+            // The tree reloads the settings when the current preset changed, not on every read
+            WithNewPreset(id =>
+            {
+                var unit = SettingSubject.Time_Unit_Criteria;
+                SettingsController.SettingValue_Save(id, (int)unit, "2|h|3600");
+                Manager.GetSettingsTree("en-US", true);
+                Assert.Equal("2|h|3600", Manager[unit].StringValue);
+                SettingsController.SettingValue_Save(id, (int)unit, "3|s|1");
+                Manager.GetSettingsTree("en-US", true);
+                Assert.Equal("2|h|3600", Manager[unit].StringValue);
+            });
         }
 
         [Fact]

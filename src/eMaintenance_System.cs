@@ -80,7 +80,7 @@ namespace SYNORA
     /// </summary>
     protected internal object ExecuteExternProcedure(string procedureName, SqlParameter[] parameters = null, CommandType ScriptType = CommandType.StoredProcedure)
     {
-      var cmd = new SqlCommand(procedureName, conExtern);
+      using var cmd = new SqlCommand(procedureName, conExtern);
       try
       {
         cmd.CommandType = ScriptType;

@@ -17,8 +17,8 @@ namespace SYNORA
       new SqlParameter("@PlantID", SqlDbType.Int), 
       new SqlParameter("@UserID", SqlDbType.NVarChar) };
 
-      parArry[0].Value = task_remark;
-      parArry[1].Value = task_name;
+      parArry[0].Value = task_name;
+      parArry[1].Value = task_remark;
       parArry[2].Value = mashine_id;
       parArry[3].Value = employee_id.ToString();
       ExecuteExternProcedure("FailureReport", parArry);

@@ -842,7 +842,7 @@ namespace SYNORA
 
             catch (Exception)
             {
-                return "";
+                throw;
             }
         }
 
@@ -859,7 +859,7 @@ namespace SYNORA
             try
             {
                 // An open connection passed with a null transaction still gets a new connection
-                // here. That temporary connection is closed only when con was null.
+                // here, closed below with the transaction begun on it.
                 if (tmpConn == null || tmpConn.State == ConnectionState.Closed || tmpTrans == null)
                 {
                     tmpConn = new SqlConnection(DbClient.ConnectionString);
@@ -874,12 +874,12 @@ namespace SYNORA
                 cmd.CommandTimeout = DbClient.TimeOut;
                 int result = (int)cmd.ExecuteScalar();
 
-                if (trans == null)
+                if (tmpTrans != trans)
                 {
                     tmpTrans.Rollback();
                 }
 
-                if (con == null)
+                if (tmpConn != con)
                 {
                     tmpConn.Close();
                 }
@@ -888,12 +888,12 @@ namespace SYNORA
             catch (Exception e)
             {
                 Log.Exception(e);
-                if (trans == null)
+                if (tmpTrans != trans)
                 {
                     tmpTrans.Rollback();
                 }
 
-                if (con == null)
+                if (tmpConn != con)
                 {
                     tmpConn.Close();
                 }
@@ -1348,9 +1348,8 @@ namespace SYNORA
         {
             string sqltext ="DECLARE @Note nvarchar(4000) ";
             sqltext +="SET @Note = (SELECT Notes from Orders where Order_Id = @order_Id)";
-            // If the current Notes is NULL, NULL + @Notes stays NULL, so appending to an empty
-            // note stores NULL. The result is limited to 4000 characters.
-            sqltext +="SET @Note = @Note + @Notes ";
+            // A NULL Notes counts as empty. The result is limited to 4000 characters.
+            sqltext +="SET @Note = isnull(@Note, '') + @Notes ";
             sqltext +="UPDATE Orders SET Notes = @Note where Order_ID = @order_Id ";
             var @params = new List<SqlParameter>
             {

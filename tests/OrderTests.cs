@@ -231,11 +231,11 @@ namespace SYNORA.Tests
             time = OrderController.GetOrdersPlannedRealTime(Order(os, completed: true, plannedStart: T0, plannedEnd: T0.AddHours(2)), Zoned(T0)).Rows[0];
             Assert.Equal((7200, 0), (time["PlannedProductionTime"], time["RealProductionTime"]));
 
-            // Notes are appended to; a NULL note stays NULL.
+            // Notes are appended to; a NULL note counts as empty.
             Db.Exec("UPDATE Orders SET Notes = 'first' WHERE Order_Id = @o", "@o", a);
             Assert.True(OrderController.SaveOrdersProdTimeNotes(a, ", second"));
             Assert.True(OrderController.SaveOrdersProdTimeNotes(b, "never"));
-            Assert.Equal(("first, second", null), (Db.Value<string>("SELECT Notes FROM Orders WHERE Order_Id = @o", "@o", a),
+            Assert.Equal(("first, second", "never"), (Db.Value<string>("SELECT Notes FROM Orders WHERE Order_Id = @o", "@o", a),
                 Db.Value<string>("SELECT Notes FROM Orders WHERE Order_Id = @o", "@o", b)));
         }
 

@@ -288,23 +288,26 @@ namespace SYNORA {
         {
             // A downtime type id of 0 is ignored and nothing is changed.
             if (dtTypeId == 0) return;
-            // The shared MdtCeaseManager instance is reconfigured on every call, so its properties
-            // hold the values from the latest call.
+            // The shared MdtCeaseManager instance is reconfigured on every call, so it is locked
+            // from setting its properties until they have been used.
             IMdtCeaseManager mdtCeaseManager = MdtCeaseManager.Instance;
-            mdtCeaseManager.ProdplaceId = prodplaceId;
-            mdtCeaseManager.StartTime = time;
-            mdtCeaseManager.DtTypeId = dtTypeId;
-            // When isStarted is true the cease is stopped. Otherwise a new one is started, and the
-            // notes of the occasion it returns are updated.
-            if (isStarted)
+            lock (mdtCeaseManager)
             {
-                mdtCeaseManager.StopMdt();
-            }
-            else
-            {
-                var dtoId = mdtCeaseManager.StartMdt();
-                DbClient.ExecuteNonQuery("dbo.spAx_Std_PauseCeaseUpdateNotes",
-                    ("dtoId", dtoId).Pass());
+                mdtCeaseManager.ProdplaceId = prodplaceId;
+                mdtCeaseManager.StartTime = time;
+                mdtCeaseManager.DtTypeId = dtTypeId;
+                // When isStarted is true the cease is stopped. Otherwise a new one is started, and the
+                // notes of the occasion it returns are updated.
+                if (isStarted)
+                {
+                    mdtCeaseManager.StopMdt();
+                }
+                else
+                {
+                    var dtoId = mdtCeaseManager.StartMdt();
+                    DbClient.ExecuteNonQuery("dbo.spAx_Std_PauseCeaseUpdateNotes",
+                        ("dtoId", dtoId).Pass());
+                }
             }
         }
 

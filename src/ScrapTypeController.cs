@@ -59,8 +59,8 @@ namespace SYNORA
       Params.Add(new SqlParameter("@Id", ID));
 
       DataTable dt = DbClient.GetDataTable("dbo.spAX_Std_ScrapTypeGetById", Params);
-      // Takes the first row unchecked, so an unknown id throws instead of returning null.
-      return dt.Rows[0];
+      // An unknown id gives null.
+      return dt.Rows.Count > 0 ? dt.Rows[0] : null;
     }
 
     public static DataTable GetCategoriesWithoutChilds(string Departments, int categoryId)

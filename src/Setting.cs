@@ -41,7 +41,7 @@ namespace SYNORA
                     throw new ArgumentException(string.Format("This setting has another type ({0}) than treated (SettingTypeEnum.Number)", Type));
 
                 double v;
-                if (double.TryParse(StringValue, NumberStyles.Number, numberFormatProvider, out v))
+                if (double.TryParse(StringValue, NumberStyles.Number | NumberStyles.AllowExponent, numberFormatProvider, out v))
                     return v;
 
                 return 0;

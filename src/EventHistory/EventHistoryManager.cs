@@ -15,9 +15,8 @@ namespace SYNORA.EventHistory
     {
         public static void HistoryEventInsert(EventHistoryDto eventHistory)
         {
-         // The returned task is not awaited, so the caller continues before the insert finishes
-         // and any failure is not seen here.
-         DbClient.ExecuteNonQueryAsync(
+         // The insert finishes before the caller continues, and a failure reaches the caller.
+         DbClient.ExecuteNonQuery(
                 "[dbo].[spAx_Std_EventHistory_Insert]",
                 (
                     ("Action", $"{eventHistory.Action}").As(),

@@ -9,7 +9,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using System.Threading.Tasks;
 using PDT.BL.Common.Classes;
 
 namespace PDT.BL.Common.DB
@@ -185,10 +184,6 @@ namespace PDT.BL.Common.DB
 
         public int ExecuteNonQuery(SqlText sql, List<SqlParameter> parameters = null, SqlTransaction tran = null) =>
             ExecuteNonQuery(sql.Text, parameters, CommandType.Text, tran);
-
-        /// <summary>Completes before it returns, so a caller that does not await it still sees its rows.</summary>
-        public Task<int> ExecuteNonQueryAsync(string cmd, List<SqlParameter> parameters = null, CommandType? commandType = null, SqlTransaction tran = null) =>
-            Task.FromResult(ExecuteNonQuery(cmd, parameters, commandType, tran));
 
         public DataTable GetDataTable(string cmd, List<SqlParameter> parameters = null, CommandType? commandType = null,
             bool p4 = true, long p5 = 0, SqlTransaction tran = null)

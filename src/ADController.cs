@@ -41,9 +41,8 @@ namespace SYNORA
         public string Email;
         public string Phone;
         /// <summary>
-        /// Unlike the AdService mapping, FullName takes DisplayName and FamilyName takes Surname
-        /// here. Principal values are copied as they are, so they may be null even when valid is
-        /// true.
+        /// Unlike the AdService mapping, FullName takes DisplayName here. Principal values are
+        /// copied as they are, so they may be null even when valid is true.
         /// </summary>
         public ADUser(UserPrincipal up, string domainName)
         {
@@ -137,10 +136,12 @@ namespace SYNORA
         }
 
         /// <summary>
-        /// The context becomes null when the machine is not in a domain.
+        /// The previous context is disposed. The context becomes null when the machine is not in
+        /// a domain.
         /// </summary>
         public static void InitContext()
         {
+            pContext?.Dispose();
             if (isInDomain)
                 pContext = new PrincipalContext(ContextType.Domain, DomainName);
             else
@@ -190,10 +191,12 @@ namespace SYNORA
         }
         /// <summary>
         /// An empty domain name falls back to the default domain context. If GetGroups throws,
-        /// GetAuthorizationGroups is tried once before an empty list is returned.
+        /// GetAuthorizationGroups is tried once. A lookup or read that fails throws, so a failure
+        /// is never taken for a user without groups.
         /// </summary>
         public static List<ADGroup> GetUserGroups(string userName, string domainName)
         {
+            pContext?.Dispose();
             if (!string.IsNullOrEmpty(domainName))
                 pContext = new PrincipalContext(ContextType.Domain, domainName);
             else
@@ -215,7 +218,7 @@ namespace SYNORA
             catch (Exception e)
             {
                 BaseController.Log.Exception(e);
-                return result;
+                throw;
             }
             if (user == null)
             {
@@ -237,7 +240,7 @@ namespace SYNORA
                 {
                     BaseController.Log.Error("AD GetAuthorizationGroups() failed with exception '" + ee.Message + "'");
                     BaseController.Log.Exception(ee);
-                    return result;
+                    throw;
                 }
             }
             try
@@ -246,7 +249,7 @@ namespace SYNORA
                 {
                     // The group's Domain is set from the computer's domain, not from the
                     // domainName argument. A member that is not a GroupPrincipal fails the cast,
-                    // which lands in the catch and returns the groups collected so far.
+                    // which lands in the catch and is thrown on.
                     ADGroup adg = new ADGroup((GroupPrincipal)p, DomainName);
                     if(adg.valid)
                         result.Add(adg);
@@ -263,7 +266,7 @@ namespace SYNORA
             catch (Exception e)
             {
                 BaseController.Log.Exception(e);
-                return result;
+                throw;
             }
             return result;
         }
@@ -293,6 +296,7 @@ namespace SYNORA
         /// </summary>
         public static ADUser GetUser(string userName, string domainName)
         {
+            pContext?.Dispose();
             pContext = new PrincipalContext(ContextType.Domain, domainName);
 
             UserPrincipal user = null;
@@ -318,6 +322,8 @@ namespace SYNORA
             }
             catch
             {
+                // A failed lookup is not a missing user: the sync would delete the user's rights.
+                throw;
             }
 
             return new ADUser(user, DomainName);
@@ -357,7 +363,7 @@ namespace SYNORA
                 foreach (ADGroup g in groups)
                 {
                     di.Rows.Add(g.GUID, g.Name);
-                    GroupsUpdateProgess = 70 + (int)Math.Round((double)240 / (double)groups.Count);
+                    GroupsUpdateProgess = 70 + (int)Math.Round((double)20 * di.Rows.Count / (double)groups.Count);
                     if (GroupsUpdateProgessState == ProgressState.Stopped || GroupsUpdateProgessState == ProgressState.Idle)
                     {
                         GroupsUpdateProgessState = ProgressState.Idle;
@@ -365,6 +371,12 @@ namespace SYNORA
                     }
                 }
 
+                // A stop before the first group was read leaves nothing to check in the loop
+                if (GroupsUpdateProgessState == ProgressState.Stopped || GroupsUpdateProgessState == ProgressState.Idle)
+                {
+                    GroupsUpdateProgessState = ProgressState.Idle;
+                    return result;
+                }
                 GroupsUpdateProgess = 90;
                 result = (UpdateGroupsInDB(di) == 0);
             }
@@ -616,24 +628,27 @@ namespace SYNORA
                 return false;
             }
 
-            isValid = pc.ValidateCredentials(userName, password);
-            Log.Info(string.Format("User: {0}, validated : {1}", userName, isValid));
-
-            if (isValid)
+            using (pc)
             {
-                PrincipalSearcher ps= new PrincipalSearcher(new UserPrincipal(pc) { SamAccountName = userName });
-                UserPrincipal user = ps.FindOne() as UserPrincipal;
-                if (user != null)
+                isValid = pc.ValidateCredentials(userName, password);
+                Log.Info(string.Format("User: {0}, validated : {1}", userName, isValid));
+
+                if (isValid)
                 {
-                    dn = user.DistinguishedName;
-                    return true;
+                    using PrincipalSearcher ps= new PrincipalSearcher(new UserPrincipal(pc) { SamAccountName = userName });
+                    using UserPrincipal user = ps.FindOne() as UserPrincipal;
+                    if (user != null)
+                    {
+                        dn = user.DistinguishedName;
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
-                else
-                {
-                    return false;
-                }
+                return false;
             }
-            return false;
         }
     }
 

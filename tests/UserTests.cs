@@ -345,6 +345,12 @@ namespace SYNORA.Tests
             table.Rows.RemoveAt(1);
             ActiveDirectoryController.UpdateGroupsInDB(table);
             Assert.Equal(0, ActiveDirectoryController.getUserGroupsForADGroups(new List<string> { g2 }).Rows.Count);
+
+            // A directory lookup that fails (there is no directory here) stops the user sync: the user is not deleted as missing.
+            string ext = Guid.NewGuid().ToString();
+            int user = NewUser(out var login, groups: group.ToString(), type: "AD", extId: ext);
+            Assert.ThrowsAny<Exception>(() => ActiveDirectoryController.UsersUpdate(new List<User> { new User { Id = user, Login = login, ExternalUserId = ext } }));
+            Assert.Equal(1, Db.Value<int>("SELECT COUNT(*) FROM Users WHERE User_Id = @u", "u", user));
             UserRightController.DeleteUserGroup(group);
             UserRightController.DeleteUserGroup(group2);
         }

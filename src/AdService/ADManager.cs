@@ -72,11 +72,12 @@ namespace AdService
             UserName = System.Environment.UserName;
         }
         /// <summary>
-        /// Replaces the context on each call. A machine context is used only when no domain is
-        /// found.
+        /// Disposes the previous context and replaces it on each call. A machine context is used
+        /// only when no domain is found.
         /// </summary>
         private void InitContext()
         {
+            principalContext?.Dispose();
             principalContext = InDomain ? 
                 new PrincipalContext(ContextType.Domain, DomainName) : 
                 new PrincipalContext(ContextType.Machine);
@@ -107,7 +108,7 @@ namespace AdService
             AdUser valueResult;
             valueResult = default(AdUser);
             valueResult.Domain = (up == null) ? string.Empty : DomainName;
-            valueResult.FamilyName = up?.DisplayName ?? string.Empty;
+            valueResult.FamilyName = up?.Surname ?? string.Empty;
             valueResult.FullName = up?.Name ?? string.Empty;
             valueResult.GUID = up?.Guid.ToString() ?? string.Empty;
             valueResult.Email = up?.EmailAddress ?? string.Empty;
@@ -161,10 +162,11 @@ namespace AdService
             {
                 try
                 {
-                    var groups = user.GetGroups();
+                    using var groups = user.GetGroups();
                     foreach (GroupPrincipal p in groups)
                     {
                         AdGroup adg = _groupPrincipalToADUser(p);
+                        p.Dispose();
                         // Entries that fail conversion are dropped, so the list can be shorter
                         // than the membership.
                         if(adg.valid)
@@ -175,6 +177,10 @@ namespace AdService
                 {
                     LastError = "GetUserGroups('" + userName + "'): " + e.ToString();
                     return result;
+                }
+                finally
+                {
+                    user.Dispose();
                 }
             }
             else

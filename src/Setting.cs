@@ -56,8 +56,8 @@ namespace SYNORA
         }
 
         /// <summary>
-        /// Shared by DoubleValue and OLEColorValue so writes and reads use the same separator; for
-        /// example 2.5 is stored as "2.5" on any culture.
+        /// Shared by the number and colour values so writes and reads use the same separator and
+        /// minus sign; for example 2.5 is stored as "2.5" and -5 as "-5" on any culture.
         /// </summary>
         private readonly static IFormatProvider numberFormatProvider = new NumberFormatInfo() { NumberDecimalSeparator = "." };
 
@@ -85,7 +85,7 @@ namespace SYNORA
                 if (Type != SettingTypeEnum.Number)
                     throw new ArgumentException(string.Format("This setting has another type ({0}) than treated (SettingTypeEnum.Number)", Type));
 
-                StringValue = value.ToString();
+                StringValue = value.ToString(numberFormatProvider);
             }
         }
 
@@ -130,7 +130,7 @@ namespace SYNORA
                 if (Type != SettingTypeEnum.Color)
                     throw new ArgumentException(string.Format("This setting has another type ({0}) than treated (SettingTypeEnum.Color)", Type));
 
-                StringValue = value.ToString();
+                StringValue = value.ToString(numberFormatProvider);
             }
         }
 
@@ -149,7 +149,7 @@ namespace SYNORA
                 if (Type != SettingTypeEnum.Color)
                     throw new ArgumentException(string.Format("This setting has another type ({0}) than treated (SettingTypeEnum.Color)", Type));
 
-                StringValue = ColorTranslator.ToOle(value).ToString();
+                StringValue = ColorTranslator.ToOle(value).ToString(numberFormatProvider);
             }
         }
 

@@ -121,6 +121,11 @@ namespace SYNORA.Tests
                 lookup.StringValue = "42";
                 Assert.Equal(42, lookup.ObjectValue);
                 Assert.Null(NewSetting(SettingTypeEnum.Group_CSFields).ObjectValue);
+
+                Db.Culture("sv-SE");   // a culture whose minus sign is not "-": negative values still read back
+                number.IntValue = -5;
+                color.ColorValue = SystemColors.Control;
+                Assert.Equal((-5.0, SystemColors.Control), (number.DoubleValue, color.ColorValue));
             }
             finally { Db.Culture(); }
         }

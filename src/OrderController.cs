@@ -657,7 +657,7 @@ namespace SYNORA
                     barcodeField = OrderBarcodeField.ReportNumber;
                     string reportNo = ReportNo.ToUpper().Trim();
                     int BachIndex = reportNo.ToUpper().IndexOf('W') + 1;
-                    int QIndex = reportNo.ToUpper().IndexOf('Q');
+                    int QIndex = reportNo.ToUpper().IndexOf('Q', BachIndex);
                     if (BachIndex > 0 && QIndex > BachIndex)
                     {
                         ReportNo = reportNo.Substring(BachIndex, QIndex - BachIndex);

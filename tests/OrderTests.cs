@@ -249,7 +249,7 @@ namespace SYNORA.Tests
             Db.Exec("UPDATE Orders SET ReportNo = @r, Notes = @r WHERE OperatorStation_Id = @os", "@r", report, "@os", os);
             Assert.Equal($"{newer},{older}", OrderController.GetOrderIdFromReportNo(report, "cBarcode", stations));
             Assert.Equal($"{newer},{older}", OrderController.GetOrderIdFromReportNo(report, "cNotes", stations));
-            Assert.Equal($"{newer},{older}", OrderController.GetOrderIdFromReportNo($" ab12w{report}q9 ", "CS1", stations));
+            Assert.Equal($"{newer},{older}", OrderController.GetOrderIdFromReportNo($" q2w{report}q9 ", "CS1", stations));   // the first Q after the W
 
             Db.Exec("UPDATE Orders SET Active = 0, Completed = 1 WHERE Order_Id IN (@a, @b)", "@a", older, "@b", newer);
             Assert.Equal($"{planned}", OrderController.GetOrderIdFromReportNo(report, "cBarcode", stations));

@@ -363,7 +363,7 @@ namespace SYNORA
                 foreach (ADGroup g in groups)
                 {
                     di.Rows.Add(g.GUID, g.Name);
-                    GroupsUpdateProgess = 70 + (int)Math.Round((double)20 * di.Rows.Count / (double)groups.Count);
+                    GroupsUpdateProgess = 70 + (int)Math.Round(20.0 * di.Rows.Count / groups.Count);
                     if (GroupsUpdateProgessState == ProgressState.Stopped || GroupsUpdateProgessState == ProgressState.Idle)
                     {
                         GroupsUpdateProgessState = ProgressState.Idle;
@@ -395,7 +395,7 @@ namespace SYNORA
         {
             // The stored procedure takes the table as its READONLY @Details parameter, so the
             // column order and types above must match that parameter's table type.
-            return (int)DbClient.ExecuteNonQuery("dbo.spAX_Std_UpdateADGroups", new List<SqlParameter>()
+            return DbClient.ExecuteNonQuery("dbo.spAX_Std_UpdateADGroups", new List<SqlParameter>()
             {
                 {new SqlParameter("@Details", ADGroupsTable) }
             });

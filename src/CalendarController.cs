@@ -17,8 +17,7 @@ namespace SYNORA
     {
         public static DataTable GetAll()
         {
-            var reader = DbClient.GetDataTable("[dbo].[Scheduler_fillCalendar]");
-            return (DataTable)reader;
+            return DbClient.GetDataTable("[dbo].[Scheduler_fillCalendar]");
         }
 
         /// <summary>
@@ -34,8 +33,7 @@ namespace SYNORA
 
         public static DataTable FillTeams()
         {
-            var reader = DbClient.GetDataTable("[dbo].[Scheduler_fillTeam]");
-            return (DataTable)reader;
+            return DbClient.GetDataTable("[dbo].[Scheduler_fillTeam]");
         }
 
         /// <summary>
@@ -49,7 +47,7 @@ namespace SYNORA
                 new SqlParameter("@OperatorStationId", OperatorStationId),
                 new SqlParameter("@CalendarId",CalendarId == null ? DBNull.Value :(object) CalendarId),
             };
-            return (Int32)DbClient.ExecuteNonQuery("[dbo].[spAx_Std_DisconnectScheduleFromOs]", parameters);
+            return DbClient.ExecuteNonQuery("[dbo].[spAx_Std_DisconnectScheduleFromOs]", parameters);
         }
 
 
@@ -112,7 +110,7 @@ namespace SYNORA
                 new SqlParameter("@StartDate",startDate),
                 new SqlParameter("@DateNow", now)
             };
-            return (Int32)DbClient.ExecuteNonQuery("dbo.spAx_Std_SetNextCalendarToOS", parameters);
+            return DbClient.ExecuteNonQuery("dbo.spAx_Std_SetNextCalendarToOS", parameters);
         }
 
         // check if connect OS To Calendar is ok.

@@ -23,7 +23,7 @@ namespace SYNORA {
     public class DTOController : BaseController
     {
         public static int SaveHistoricalDTO(int DTO_ID, long DTType_ID, int ProdPlace_Id, string Notes, string Improvements, DateTime startDate, DateTime? endDate, DateTime? Updated, int User_Id, int CodedBy, DateTime now, bool dtoIsnotConfirmed = false, bool maintSysToBeExported = false) => 
-            Convert.ToInt32(DbClient.ExecuteNonQuery("[dbo].[spSaveCodedDTOccasion]",
+            DbClient.ExecuteNonQuery("[dbo].[spSaveCodedDTOccasion]",
                                                 (("@StartTime", startDate).AsDBNullIfDefault(),
                                                 ("@EndTime", endDate).AsDBNullIfDefault(),
                                                 ("@Notes", Notes).As(),
@@ -37,7 +37,7 @@ namespace SYNORA {
                                                 ("@CodedBy", CodedBy).As(),
                                                 ("@DtoIsNotConfirmed", dtoIsnotConfirmed).As(),
                                                 ("@maintSysToBeExported", maintSysToBeExported).As()).Pass())
-                                                .ToList()));
+                                                .ToList());
 
         public static void ExternalSystemAnnouncement(int DTO_ID, int User_Id, string language)
         {
@@ -50,7 +50,7 @@ namespace SYNORA {
         }
 
         public static int CodeDTO(int DTO_ID, long DTType_ID, int ProdPlace_Id, string Notes, string Improvements, DateTime startDate, DateTime? endDate, DateTime? Updated, int User_Id, int codedBy, DateTime now, bool dtoIsnotConfirmed = false, bool maintSysToBeExported = false) =>  
-            Convert.ToInt32(DbClient.ExecuteNonQuery("[dbo].[spCodeDTOccasion]",
+            DbClient.ExecuteNonQuery("[dbo].[spCodeDTOccasion]",
                                 (("@DTOccasionID", DTO_ID).As(),
                                 ("@StartTime", startDate).As(),
                                 ("@EndTime", endDate).AsDBNullIfDefault(),
@@ -64,7 +64,7 @@ namespace SYNORA {
                                 .Concat((("@CodedBy", codedBy).As(),
                                 ("@DtoIsNotConfirmed", dtoIsnotConfirmed).As(),
                                 ("@maintSysToBeExported", maintSysToBeExported).As()).Pass())
-                                .ToList()));
+                                .ToList());
 
         /// <summary>
         /// Select the downtime type by name
@@ -185,10 +185,10 @@ namespace SYNORA {
         }
 
         /// <summary>
-        /// The return value is the affected-row count reported by ExecuteNonQuery, cast to int.
+        /// The return value is the affected-row count reported by ExecuteNonQuery.
         /// </summary>
         public static int DeleteDTO(int DTO_ID, DateTime Updated) =>
-            (int)DbClient.ExecuteNonQuery("[dbo].[spAx_Std_CheckDTOccasionState]",
+            DbClient.ExecuteNonQuery("[dbo].[spAx_Std_CheckDTOccasionState]",
                      (("@DTOccasion_Id", DTO_ID).As(),
                      ("@Updated", Updated).AsDBNullIfDefault()).Pass());
 

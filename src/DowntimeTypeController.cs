@@ -282,7 +282,7 @@ namespace SYNORA
                 new SqlParameter("@DTTypeGroup_id", SqlDbType.Int) {Direction = ParameterDirection.Output }
             };
 
-            int result = (int)DbClient.ExecuteNonQuery("dbo.spAx_Std_DTTypeGroupInsert", parameters);
+            int result = DbClient.ExecuteNonQuery("dbo.spAx_Std_DTTypeGroupInsert", parameters);
             if(result == 0)
             { 
                 // Index 4 is the output parameter declared last in the list above. Reordering that
@@ -304,7 +304,7 @@ namespace SYNORA
                 new SqlParameter("@DTTypeGroup_id", dttypegroup_id)
             };
 
-            return (int)DbClient.ExecuteNonQuery("dbo.spAx_Std_DTTypeGroupUpdate", parameters);
+            return DbClient.ExecuteNonQuery("dbo.spAx_Std_DTTypeGroupUpdate", parameters);
         }
 
         /// <summary>
@@ -318,7 +318,7 @@ namespace SYNORA
                 new SqlParameter("@DTTypeGroup_id", dttypegroup_id)
             };
 
-            return (int)DbClient.ExecuteNonQuery("dbo.spAx_Std_DTTypeGroupDelete", parameters);
+            return DbClient.ExecuteNonQuery("dbo.spAx_Std_DTTypeGroupDelete", parameters);
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace SYNORA
             };
 
             // True only when at least one row was affected.
-            return (int)DbClient.ExecuteNonQuery("dbo.[spAx_std_PUTimeEndManual_Insert]", pList, CommandType.StoredProcedure, transaction) > 0;
+            return DbClient.ExecuteNonQuery("dbo.[spAx_std_PUTimeEndManual_Insert]", pList, CommandType.StoredProcedure, transaction) > 0;
         }
 
         public static bool InsertToPUTimeScrappedManual(int orderId, double amount, ZonedDateTime time, SqlTransaction transaction = null)
@@ -98,7 +98,7 @@ namespace SYNORA
                 new SqlParameter("time", time.ToDateTimeUnspecified()),
             };
 
-            return (int)DbClient.ExecuteNonQuery("dbo.[spAx_std_PUTimeScrappedManual_Insert]", pList, CommandType.StoredProcedure, transaction) > 0;
+            return DbClient.ExecuteNonQuery("dbo.[spAx_std_PUTimeScrappedManual_Insert]", pList, CommandType.StoredProcedure, transaction) > 0;
         }
     }
 }

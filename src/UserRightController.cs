@@ -153,7 +153,7 @@ namespace SYNORA
             spParams.Add(new SqlParameter("@selectedMenuFavoriteItems", selectedMenuFavoriteItems));
             spParams.Add(new SqlParameter("@ADGroups", ADGroups));
             spParams.Add(new SqlParameter("@DefaultDeps", DefDepartments));
-            return (int)DbClient.ExecuteNonQuery("dbo.spAX_Std_UserGroupUpdate", spParams);
+            return DbClient.ExecuteNonQuery("dbo.spAX_Std_UserGroupUpdate", spParams);
         }
 
         public static int GetAvailableUserId()
@@ -213,7 +213,7 @@ namespace SYNORA
             spParams.Add(new SqlParameter("@ExternalUserId", string.IsNullOrEmpty(ExternalUserId) ? DBNull.Value : (object)ExternalUserId));
             spParams.Add(new SqlParameter("@UserSystemUnit", string.IsNullOrEmpty(UserSystemUnit) ? DBNull.Value : (object)UserSystemUnit));
 
-            return (int)DbClient.ExecuteNonQuery("dbo.spAX_Std_UserUpdate", spParams);
+            return DbClient.ExecuteNonQuery("dbo.spAX_Std_UserUpdate", spParams);
         }
         public static void DeleteUserGroup(int UserGroup_id)
         {
@@ -279,7 +279,7 @@ namespace SYNORA
             var spParams = new List<SqlParameter>();
             spParams.Add(new SqlParameter("@User_Id", userId));
             spParams.Add(new SqlParameter("@NewPassword", newPassword));
-            return (int)DbClient.ExecuteNonQuery("dbo.spAX_Std_UserPasswordUpdate", spParams);
+            return DbClient.ExecuteNonQuery("dbo.spAX_Std_UserPasswordUpdate", spParams);
         }
         #endregion
 
@@ -309,14 +309,14 @@ namespace SYNORA
         {
             var spParams = new List<SqlParameter>();
             spParams.Add(new SqlParameter("@User_Id", UserId));
-            return (int)DbClient.ExecuteNonQuery("dbo.spAX_Std_IsUserAdministrator", spParams) > 0;
+            return DbClient.ExecuteNonQuery("dbo.spAX_Std_IsUserAdministrator", spParams) > 0;
         }
 
         public static int getClosestUserCollegueId(int UserId)
         {
             var spParams = new List<SqlParameter>();
             spParams.Add(new SqlParameter("@User_Id", UserId));
-            return (int)DbClient.ExecuteNonQuery("dbo.spAX_Std_GetClosestUserCollegueId", spParams);
+            return DbClient.ExecuteNonQuery("dbo.spAX_Std_GetClosestUserCollegueId", spParams);
         }
 
         public static DataTable GetUsersAll()

@@ -186,7 +186,7 @@ namespace SYNORA
 
         public static bool ExecuteSQL(string sqlstr)
         {
-            return (int)DbClient.ExecuteNonQuery(sqlstr.AsSqlText(), (List<SqlParameter>)null, (SqlTransaction)null) > 0;
+            return DbClient.ExecuteNonQuery(sqlstr.AsSqlText()) > 0;
         }
 
         public Utils()

@@ -97,9 +97,7 @@ namespace SYNORA
             // Rows come back raw and are post-processed in memory before the caller sees them.
             DataTable articles = DbClient.GetDataTable("dbo.Articles_GetAll", parameters);
 
-            articles = PopulateColumns(articles, rootFolder);
-
-            return articles;
+            return PopulateColumns(articles, rootFolder);
 
         }
 

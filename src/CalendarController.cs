@@ -64,8 +64,7 @@ namespace SYNORA
                 new SqlParameter("@EndTime", timeLimits.EndTime),
                 new SqlParameter("@NowTime", now)
             };
-            var retDt = DbClient.GetDataTable("[dbo].[spAX_Std_PlanedProdTime_GetForTG]", parameters);
-            return retDt;
+            return DbClient.GetDataTable("[dbo].[spAX_Std_PlanedProdTime_GetForTG]", parameters);
         }
 
         /// <summary>
@@ -81,8 +80,7 @@ namespace SYNORA
                 new SqlParameter("@EndTime", timeLimits.EndTime),
                 new SqlParameter("@NowTime", now)
             };
-            var retDt = DbClient.GetDataTable("[dbo].[getPlanedCalendar]", parameters);
-            return retDt;
+            return DbClient.GetDataTable("[dbo].[getPlanedCalendar]", parameters);
         }
 
         public static DataTable GetAllowedWeekDays(int weeksetevent_id, int weekSet_id)
@@ -93,9 +91,7 @@ namespace SYNORA
                 new SqlParameter("WeekSet_Id", weekSet_id)
             };
 
-            var dataTable = DbClient.GetDataTable("[dbo].[spAX_Std_CalendarsAllowedWeekDaysGet]", parameters);
-
-            return dataTable;
+            return DbClient.GetDataTable("[dbo].[spAX_Std_CalendarsAllowedWeekDaysGet]", parameters);
         }
 
         /// <summary>

@@ -42,8 +42,7 @@ namespace SYNORA
         {
             List<SqlParameter> parameters = new List<SqlParameter>();
             parameters.Add(new SqlParameter("ClientLayoutKey", key));
-            var result = (DbClient.GetValueOrDefault<string>("[dbo].[spAX_Std_ClientLayoutGet]", parameters, System.Data.CommandType.StoredProcedure) ?? "").ToString();
-            return result;
+            return DbClient.GetValueOrDefault<string>("[dbo].[spAX_Std_ClientLayoutGet]", parameters, CommandType.StoredProcedure) ?? "";
         }
 
         /// <summary>

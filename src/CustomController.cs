@@ -22,8 +22,7 @@ namespace SYNORA
             {
                 new SqlParameter("OrderId",orderId)
             };
-            var dataTable = SYNORA.BaseController.DbClient.GetDataTable(spOrderForLabelQuaroro, parameters);
-            return dataTable;
+            return DbClient.GetDataTable(spOrderForLabelQuaroro, parameters);
         }
 
         public static System.Data.DataTable GetOrderForLabelCyvinia(int orderId)
@@ -32,8 +31,7 @@ namespace SYNORA
             {
                 new SqlParameter("OrderId",orderId)
             };
-            var dataTable = SYNORA.BaseController.DbClient.GetDataTable(spGetOrderForLabelCyvinia, parameters);
-            return dataTable;
+            return DbClient.GetDataTable(spGetOrderForLabelCyvinia, parameters);
         }
         public static void SetOrderPrintLabel(int orderId, int numberOfLabel, int amountPerPallet)
         {

@@ -372,11 +372,9 @@ namespace SYNORA {
             try
             {
                 var dtModuleid = "select Id,ModuleType from AXS_Module";
-                DataTable dt = new DataTable();
-                dt = DbClient.GetDataTable(dtModuleid.AsSqlText(), null);
+                DataTable dt = DbClient.GetDataTable(dtModuleid.AsSqlText(), null);
                 var prodpalceid = "select ModuleId from AXS_Module_Configuration where ParameterId='1.PRODPLACE_ID' and Value ='" + ppId.ToString() + "'";
-                DataTable dtPpId = new DataTable();
-                dtPpId = DbClient.GetDataTable(prodpalceid.AsSqlText(), null);
+                DataTable dtPpId = DbClient.GetDataTable(prodpalceid.AsSqlText(), null);
                 // Picks the module configured for this production place whose module type is the
                 // downtime module. Only the first match is used.
                 var ppModid = (from r in dtPpId.AsEnumerable()

@@ -405,8 +405,7 @@ namespace SYNORA
 
         public static DataTable GetLosstype()
         {
-            DataTable dtLosstypes = DbClient.GetDataTable("dbo.spAx_Std_LossTypesGetAll");
-            return dtLosstypes;
+            return DbClient.GetDataTable("dbo.spAx_Std_LossTypesGetAll");
         }
 
         /// <summary>
@@ -565,8 +564,7 @@ namespace SYNORA
                 new SqlParameter("@ProdPlace_id", ppId),
                 new SqlParameter("@barcode", barcode)
             };
-            var dt = DbClient.GetDataTable("dbo.spAx_Std_GetDTTypeByBarcode", parameters);
-            return dt;
+            return DbClient.GetDataTable("dbo.spAx_Std_GetDTTypeByBarcode", parameters);
         }
 
         #endregion "Public methods"

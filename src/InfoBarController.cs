@@ -80,9 +80,7 @@ namespace SYNORA
         // hold double.
         if (!Convert.IsDBNull(row["approvedAmount"]) && !Convert.IsDBNull(row["AmountPerUnit"]) && (double)row["AmountPerUnit"] > 0)
         {
-          var aa = (double)row["approvedAmount"];
-          var apu = (double)row["AmountPerUnit"];
-          approvedAmountPieces = aa / apu;
+          approvedAmountPieces = (double)row["approvedAmount"] / (double)row["AmountPerUnit"];
         }
         row["ApprovedAmountPieces"] = approvedAmountPieces;
         double approvedAmount = 0D;

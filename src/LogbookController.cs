@@ -132,14 +132,12 @@ namespace SYNORA
       const string SP_NAME = "dbo.spAx_Std_GetFlaggedNotesCountSplitByOSes";
       var parameters = new List<SqlParameter> { new SqlParameter("@oses", OsIds) };
 
-      var res = DbClient.GetDataTable(SP_NAME, parameters).Select()
+      return DbClient.GetDataTable(SP_NAME, parameters).Select()
         .Select(row => new LogBookCountPerOs
         {
           OperatorStation_Id = row.CastAs<Int32>("OperatorStation_Id"),
           FlaggedNotesCount = row.CastAs<Int32>("FlaggedNotesCount")
         }).ToList();
-
-      return res;
     }
 
     public static DataTable GetNotesByFilter(string OSes, LBNFilterSelection Filter)

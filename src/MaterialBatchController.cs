@@ -226,11 +226,9 @@ namespace SYNORA
             };
             // The procedure must return a Material_Id column; a missing column throws when rows
             // are read.
-            var material_Ids = DbClient.GetDataTable("dbo.spAX_Std_Material_GetListForOrder", sprocParams);
-            var d = material_Ids.Select();
+            var materials = DbClient.GetDataTable("dbo.spAX_Std_Material_GetListForOrder", sprocParams);
             // ToString turns a DBNull Material_Id into an empty string instead of throwing.
-            var returnedValue = d.Select(row => row["Material_Id"].ToString()).ToList();
-            return returnedValue;
+            return materials.Select().Select(row => row["Material_Id"].ToString()).ToList();
         }
 
         /// <summary>
@@ -264,7 +262,7 @@ namespace SYNORA
                 {
                     new SqlParameter("orderId", orderId)
                 };
-                var returnedValue = DbClient.GetDataTable(
+                return DbClient.GetDataTable(
                         "dbo.spAx_Cust_Jaldator_GetWipAreaNamesForOrder",
                         sprocParams,
                         tran: tran)
@@ -273,7 +271,6 @@ namespace SYNORA
                         row => row["WIPAreaName"].ToString())
                     .Distinct()
                     .ToList();
-                return returnedValue;
             }
             catch (Exception ex)
             {

@@ -121,8 +121,7 @@ namespace SYNORA
                 new SqlParameter("@Department_Id", Dep_Id)                
             };
 
-            var dt = DbClient.GetDataTable("dbo.spAX_Std_ScrapType_OperatorStation_Get", parameters);
-            return dt;
+            return DbClient.GetDataTable("dbo.spAX_Std_ScrapType_OperatorStation_Get", parameters);
         }
 
         /// <summary>
@@ -409,8 +408,7 @@ namespace SYNORA
                 new SqlParameter("@ProdPlace_Id", ProdPlace_Id)
             };
 
-            var Os_Id = DbClient.GetValue<int>("dbo.sp_Ax_Std_GetOSIdByPPId", parameters);
-            return Os_Id;
+            return DbClient.GetValue<int>("dbo.sp_Ax_Std_GetOSIdByPPId", parameters);
         }
 
         public static Common.NamedObjectCollection GetOS(int Os_Id)

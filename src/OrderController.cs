@@ -590,11 +590,8 @@ namespace SYNORA
             {
                 new SqlParameter("@OrderId", orderId)
             };
-            var osId =
-                DbClient.GetValueOrDefault<int>(
+            return DbClient.GetValueOrDefault<int>(
                     "select OperatorStation_Id from Orders where Order_ID = @OrderId", @params);
-
-            return osId;
         }
 
 

@@ -31,8 +31,7 @@ namespace SYNORA
       List<SqlParameter> MyParams = new List<SqlParameter>();
       MyParams.Add(new SqlParameter("@OrderId", OrderId));
       MyParams.Add(new SqlParameter("@Coef", Coef));
-      DataTable dt = DbClient.GetDataTable("dbo.spAX_Std_PUTimeScrappedGetForOrder", MyParams);
-      return dt;
+      return DbClient.GetDataTable("dbo.spAX_Std_PUTimeScrappedGetForOrder", MyParams);
     }
 
     public static int Insert(ScrapParameters ScrapParams, SqlTransaction transaction = null, bool useAmountPerUnit = false)
@@ -65,13 +64,10 @@ namespace SYNORA
             )
         ).Pass();
 
-      int newPUTimeScrapped_id;
       DbClient.ExecuteNonQuery("dbo.InsertScrap", MyParams, CommandType.StoredProcedure, transaction);
       // The output value is cast without a null check, so a procedure that leaves the id null
       // throws here.
-      newPUTimeScrapped_id = (int)pIDOutput.Value;
-
-      return newPUTimeScrapped_id;
+      return (int)pIDOutput.Value;
     }
 
     public static bool Update(ScrapParameters ScrapParams, string selectedScraps)

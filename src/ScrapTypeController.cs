@@ -48,9 +48,7 @@ namespace SYNORA
       List<SqlParameter> MyParams = new List<SqlParameter>();
       MyParams.Add(new SqlParameter("@Departments", Departments));
 
-      DataTable dt = DbClient.GetDataTable("dbo.spAX_Std_ScrapTypeGet", MyParams);
-
-      return dt;
+      return DbClient.GetDataTable("dbo.spAX_Std_ScrapTypeGet", MyParams);
     }
 
     public static DataRow GetById(int ID)
@@ -69,9 +67,7 @@ namespace SYNORA
       MyParams.Add(new SqlParameter("@Departments", Departments));
       MyParams.Add(new SqlParameter("@categoryId", categoryId));
 
-      DataTable dt = DbClient.GetDataTable("dbo.spAX_Std_ScrapTypeGetCategoriesWithoutChilds", MyParams);
-
-      return dt;
+      return DbClient.GetDataTable("dbo.spAX_Std_ScrapTypeGetCategoriesWithoutChilds", MyParams);
     }
 
     /// <summary>
@@ -87,9 +83,7 @@ namespace SYNORA
 
       DataTable dt = DbClient.GetDataTable("dbo.spAX_Std_ScrapTypeGet5MostCommon", MyParams);
 
-      DataRow[] array = dt.Select();
-
-      var results = (from r in array
+      return (from r in dt.Select()
                            select new ScrapType
                                   {
                                     Id = r.CastAs<int>("ScrapType_Id"),
@@ -97,8 +91,6 @@ namespace SYNORA
                                     CategoryPath = r["CategoryPath"].ToString(),
                                     MustHaveNotes = Convert.ToBoolean(r["MustHaveNote"])
                                   }).ToList();
-
-      return results;
     }
 
     /// <summary>
@@ -111,9 +103,7 @@ namespace SYNORA
 
       DataTable dt = DbClient.GetDataTable("dbo.spAX_Std_ScrapTypeGetByOrder", MyParams);
 
-      DataRow[] array = dt.Select();
-
-      var results = (from r in array
+      return (from r in dt.Select()
                      select new ScrapType
                      {
                        Id = r.CastAs<int>("ScrapType_Id"),
@@ -123,8 +113,6 @@ namespace SYNORA
                        Parent = r.CastAs<int>("Parent"),
                        SortOrder = r.CastAs<int>("SortOrderNo")
                      }).ToList();
-
-      return results;
     }
 
     /// <summary>
@@ -148,8 +136,7 @@ namespace SYNORA
       MyParams.Add(new SqlParameter("@ScrapCodeERP", Params.ScrapCodeERP));
       MyParams.Add(new SqlParameter("@MustHaveNote", Params.MustHaveNote));
 
-      int result = DbClient.GetValueOrDefault<int>("dbo.spAX_Std_ScrapType_Insert", MyParams, CommandType.StoredProcedure);
-      return result;
+      return DbClient.GetValueOrDefault<int>("dbo.spAX_Std_ScrapType_Insert", MyParams, CommandType.StoredProcedure);
     }
 
     public static int UpdateScrapType(ScrapTypeParameters Params)
@@ -170,8 +157,7 @@ namespace SYNORA
 
       // Unlike the insert, GetValue is used here, so the call has no default to fall back on when
       // the procedure returns no value.
-      int result = DbClient.GetValue<int>("dbo.spAX_Std_ScrapType_Update", MyParams, CommandType.StoredProcedure);
-      return result;
+      return DbClient.GetValue<int>("dbo.spAX_Std_ScrapType_Update", MyParams, CommandType.StoredProcedure);
     }
 
     /// <summary>
@@ -215,8 +201,7 @@ namespace SYNORA
       List<SqlParameter> MyParams = new List<SqlParameter>();
       MyParams.Add(new SqlParameter("@ScrapType_Id", id));
 
-      DataTable dt = DbClient.GetDataTable("dbo.spAX_Std_GetOperatorStationsByScrapTypeId", MyParams);
-      return dt;
+      return DbClient.GetDataTable("dbo.spAX_Std_GetOperatorStationsByScrapTypeId", MyParams);
     }
 
     /// <summary>

@@ -241,9 +241,7 @@ namespace SYNORA
             var groupedUnderId = (SettingSubject)(row.Table.Columns.Contains(cSetGroupedUnderId) && !row.IsNull(cSetGroupedUnderId) ? (int)row[cSetGroupedUnderId] : 0);
             // The name is used as the localization key as well. Valid and default values are
             // filled in by the caller.
-            var setting = new Setting(setId, setName.ToString(), setName.ToString(), setType, null, string.Empty, setMinValue, setMaxValue,groupedUnderId);            
-
-            return setting;
+            return new Setting(setId, setName.ToString(), setName.ToString(), setType, null, string.Empty, setMinValue, setMaxValue,groupedUnderId);
         }
 
         /// <summary>

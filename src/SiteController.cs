@@ -208,8 +208,7 @@ namespace SYNORA
             if (!string.IsNullOrEmpty(osesList)) {
                 _params.Add(new SqlParameter("@OsList", osesList));
             }
-            var dt = DbClient.GetDataTable("dbo.spAX_Std_Site_Dept_OS_PP_GetForTreelist", _params);
-            return dt;
+            return DbClient.GetDataTable("dbo.spAX_Std_Site_Dept_OS_PP_GetForTreelist", _params);
         }
 
         /// <summary>
@@ -224,8 +223,7 @@ namespace SYNORA
                 ("loggedInOses", loggedInOses).As()
             ).Pass();
 
-            var dt = DbClient.GetDataTable("dbo.spAX_Std_Site_Dept_OS_PP_WithUserPermissions", _params);
-            return dt;
+            return DbClient.GetDataTable("dbo.spAX_Std_Site_Dept_OS_PP_WithUserPermissions", _params);
         }
 
         public static List<NamedObjectCollection> GetSiteStructure()

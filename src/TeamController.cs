@@ -113,16 +113,14 @@ namespace SYNORA
 
         public static DataTable GetTeamNames()
         {
-            var dt = DbClient.GetDataTable("[dbo].[spAx_Std_Team_GetByOS]");
-            return dt;
+            return DbClient.GetDataTable("[dbo].[spAx_Std_Team_GetByOS]");
         }
 
         public static DataTable GetAllActive(string LoggedOses)
         {
             var _params = new List<SqlParameter>();
             _params.Add(new SqlParameter("@OSes", LoggedOses));
-            var dt = DbClient.GetDataTable("[dbo].[spAx_Std_Team_GetActiveByOSes]", _params);
-            return dt;
+            return DbClient.GetDataTable("[dbo].[spAx_Std_Team_GetActiveByOSes]", _params);
         }
     }
 }

@@ -17,8 +17,7 @@ namespace SYNORA
                                 new SqlParameter("OsId", int.Parse(osId)),
                     };
 
-            var ret = DbClient.GetValue<bool>("dbo.spAx_Std_HasTempCalendar", _params);
-            return ret;
+            return DbClient.GetValue<bool>("dbo.spAx_Std_HasTempCalendar", _params);
         }
     }
 }

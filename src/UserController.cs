@@ -165,8 +165,7 @@ namespace SYNORA
             // Ascending order with TOP 1 picks the earliest login.
             var selectSql = @"SELECT TOP 1 logintime from opstationlogin where user_Id = @userId ORDER BY logintime ASC";
             // With no login rows this returns the default DateTime rather than failing.
-            var result = DbClient.GetValueOrDefault<DateTime>(selectSql, parameters);
-            return result;
+            return DbClient.GetValueOrDefault<DateTime>(selectSql, parameters);
         }
 
         public static string LoadCustomOSConfig(int User_ID)
@@ -190,9 +189,8 @@ namespace SYNORA
             var parameters = new List<SqlParameter> {new SqlParameter("@User_Id", user_Id)};
             // This is a table-valued function, so it must run as text rather than as a stored
             // procedure.
-            var userLoggedInDays = DbClient.GetDataTable("SELECT * from [dbo].[fn_GetUserLoggedInDays](@User_Id)",
+            return DbClient.GetDataTable("SELECT * from [dbo].[fn_GetUserLoggedInDays](@User_Id)",
                 parameters, CommandType.Text);
-            return userLoggedInDays;
         }
 
 
@@ -306,9 +304,8 @@ namespace SYNORA
         public static string GetUserName(int User_ID)
         {
             var parameters = new List<SqlParameter> {new SqlParameter("User_Id", User_ID)};
-            var description = DbClient.GetValue<string>("SELECT UserName FROM Users WHERE User_Id = @User_Id",
+            return DbClient.GetValue<string>("SELECT UserName FROM Users WHERE User_Id = @User_Id",
                 parameters);
-            return description;
         }
 
         public static List<int> GetUserGroupIdsForUser(int User_Id)

@@ -37,8 +37,7 @@ namespace SYNORA
 
             if (filter.Length == 0)
             {
-                getUsersAllResult = DbClient.SortDataInDataTable(getUsersAllResult, "TerminalPoint", "Name");
-                return getUsersAllResult;
+                return DbClient.SortDataInDataTable(getUsersAllResult, "TerminalPoint", "Name");
             }
 
             var usersRows = getUsersAllResult.AsEnumerable().Where(user =>
@@ -58,10 +57,7 @@ namespace SYNORA
                 return getUsersAllResult;
             }
 
-            var searchTable = results.CopyToDataTable();
-            searchTable = DbClient.SortDataInDataTable(searchTable, "TerminalPoint", "Name");
-
-            return searchTable;
+            return DbClient.SortDataInDataTable(results.CopyToDataTable(), "TerminalPoint", "Name");
         }
 
         public static DataTable GetGroupRights(int UserGroup_Id, bool Admin)
@@ -230,9 +226,7 @@ namespace SYNORA
             spParams.Add(new SqlParameter("@User_Id", User_Id));
             spParams.Add(new SqlParameter("@ReplaceUser_id", replaceUser_id));
 
-            int returnCode = (int)DbClient.ExecuteNonQuery("dbo.spAX_Std_UserDelete", spParams);
-
-            return returnCode;
+            return DbClient.ExecuteNonQuery("dbo.spAX_Std_UserDelete", spParams);
         }
         public static int CheckUserDelete(int User_Id)
         {
@@ -241,9 +235,7 @@ namespace SYNORA
 
             spParams.Add(new SqlParameter("@User_Id", User_Id));
 
-            int returnCode = (int)DbClient.ExecuteNonQuery("dbo.spAX_Std_CheckUserDelete", spParams);
-
-            return returnCode;
+            return DbClient.ExecuteNonQuery("dbo.spAX_Std_CheckUserDelete", spParams);
         }
         #endregion
         #region Menu favorite item
@@ -323,9 +315,7 @@ namespace SYNORA
         {
             var getUsersAllResult = DbClient.GetDataTable("dbo.spAX_Std_UserGetAll");
 
-            getUsersAllResult = DbClient.SortDataInDataTable(getUsersAllResult, "TerminalPoint", "Name");
-
-            return getUsersAllResult;
+            return DbClient.SortDataInDataTable(getUsersAllResult, "TerminalPoint", "Name");
         }
 
         /// <summary>

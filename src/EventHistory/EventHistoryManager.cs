@@ -47,11 +47,9 @@ namespace SYNORA.EventHistory
 
             // Each returned row becomes one EventHistoryDto; an empty table yields an empty list,
             // never null.
-            var events = DbClient.GetDataTable(
+            return DbClient.GetDataTable(
                 "dbo.spAx_Std_GetHistoricalEvents",
                 parameters).Select().Select(r => new EventHistoryDto(r)).ToList();
-
-            return events;
         }
     }
 }

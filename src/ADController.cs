@@ -353,17 +353,17 @@ namespace SYNORA
                 //sync AD groups with databse
                 var groups = ADManager.GetGroups();
                 GroupsUpdateProgess = 70;
-                DataTable di = new DataTable();
+                DataTable groupsTable = new DataTable();
 
                 // The DataTable converts each GUID string into the Guid column. A string that does
                 // not parse throws out of the loop.
-                di.Columns.Add("Guids", typeof(Guid));
-                di.Columns.Add("ADGroupName", typeof(string));
+                groupsTable.Columns.Add("Guids", typeof(Guid));
+                groupsTable.Columns.Add("ADGroupName", typeof(string));
 
                 foreach (ADGroup g in groups)
                 {
-                    di.Rows.Add(g.GUID, g.Name);
-                    GroupsUpdateProgess = 70 + (int)Math.Round(20.0 * di.Rows.Count / groups.Count);
+                    groupsTable.Rows.Add(g.GUID, g.Name);
+                    GroupsUpdateProgess = 70 + (int)Math.Round(20.0 * groupsTable.Rows.Count / groups.Count);
                     if (GroupsUpdateProgessState == ProgressState.Stopped || GroupsUpdateProgessState == ProgressState.Idle)
                     {
                         GroupsUpdateProgessState = ProgressState.Idle;
@@ -378,7 +378,7 @@ namespace SYNORA
                     return result;
                 }
                 GroupsUpdateProgess = 90;
-                result = (UpdateGroupsInDB(di) == 0);
+                result = (UpdateGroupsInDB(groupsTable) == 0);
             }
             GroupsUpdateProgess = 100;
             GroupsUpdateProgessState = ProgressState.Idle;

@@ -371,10 +371,10 @@ namespace SYNORA {
             float delayTime = 0f;
             try
             {
-                var dtModuleid = "select Id,ModuleType from AXS_Module";
-                DataTable dt = DbClient.GetDataTable(dtModuleid.AsSqlText(), null);
-                var prodpalceid = "select ModuleId from AXS_Module_Configuration where ParameterId='1.PRODPLACE_ID' and Value ='" + ppId.ToString() + "'";
-                DataTable dtPpId = DbClient.GetDataTable(prodpalceid.AsSqlText(), null);
+                var modulesSql = "select Id,ModuleType from AXS_Module";
+                DataTable dt = DbClient.GetDataTable(modulesSql.AsSqlText(), null);
+                var ppModulesSql = "select ModuleId from AXS_Module_Configuration where ParameterId='1.PRODPLACE_ID' and Value ='" + ppId.ToString() + "'";
+                DataTable dtPpId = DbClient.GetDataTable(ppModulesSql.AsSqlText(), null);
                 // Picks the module configured for this production place whose module type is the
                 // downtime module. Only the first match is used.
                 var ppModid = (from r in dtPpId.AsEnumerable()
@@ -388,7 +388,7 @@ namespace SYNORA {
                 // nonzero value and neither alarm channel parameter exists. Otherwise the larger
                 // of the alarm-start and short-stop thresholds is used. For example, with 30 and
                 // 10 the delay is 30.
-                string conn = "select case " +
+                string delaySql = "select case " +
                     " when Exists(select* from AXS_Module_Configuration where ModuleId = @ModuleId and ParameterId = '3.PULSE_CHANNEL_ID' and[Value] <> 0 and" +
                     " not exists(select * from AXS_Module_Configuration where ModuleId = @ModuleId and ParameterId = '10.ALARMCODE_CHANNEL_ID')" +
                     " and not exists(select * from AXS_Module_Configuration where ModuleId = @ModuleId and ParameterId like '7.ALARM_1_CHANNEL_ID'))" +
@@ -401,7 +401,7 @@ namespace SYNORA {
 
 
                 // A NULL or missing delay value comes back as the float default, 0.
-                delayTime = DbClient.GetValueOrDefault<float>(conn.AsSqlText(), ("@ModuleId", ppModid[0].ModuleId?.ToString()).Pass());
+                delayTime = DbClient.GetValueOrDefault<float>(delaySql.AsSqlText(), ("@ModuleId", ppModid[0].ModuleId?.ToString()).Pass());
             }
             catch (Exception)
             {

@@ -267,9 +267,9 @@ namespace SYNORA
 
         public static string GetOSNameById(int id)
         {
-            var dt = GetById(id);
+            var row = GetById(id);
             // Inherits GetById's precondition that the station exists.
-            return dt["Name"].ToString();
+            return row["Name"].ToString();
         }
 
         public static bool IsVeryLongByOrder(int orderId)

@@ -653,11 +653,11 @@ namespace SYNORA
                 case "CS1":
                     barcodeField = OrderBarcodeField.ReportNumber;
                     string reportNo = ReportNo.ToUpper().Trim();
-                    int BachIndex = reportNo.ToUpper().IndexOf('W') + 1;
-                    int QIndex = reportNo.ToUpper().IndexOf('Q', BachIndex);
-                    if (BachIndex > 0 && QIndex > BachIndex)
+                    int startIndex = reportNo.ToUpper().IndexOf('W') + 1;
+                    int QIndex = reportNo.ToUpper().IndexOf('Q', startIndex);
+                    if (startIndex > 0 && QIndex > startIndex)
                     {
-                        ReportNo = reportNo.Substring(BachIndex, QIndex - BachIndex);
+                        ReportNo = reportNo.Substring(startIndex, QIndex - startIndex);
                     }
                     break;
             }
@@ -1206,11 +1206,11 @@ namespace SYNORA
         /// <param name="order_Id"></param>
         public static void RunUpdatePUTime(int order_Id)
         {            
-            var threadLocalCopy = new Thread(() =>
+            var thread = new Thread(() =>
             {
                 UpdatePUTime(order_Id);
             });
-            threadLocalCopy.Start();            
+            thread.Start();            
         }
 
         #endregion

@@ -277,9 +277,9 @@ namespace SYNORA
 
         public static string GetProdplaceIds(string LoggedinOS = "")
         {
-            var Tasks = ProdPlaceController.GetAllForDDL(LoggedinOS);
+            var ProdPlaces = GetAllForDDL(LoggedinOS);
             string IDs = "";
-            foreach (DataRow pp in Tasks.Rows)
+            foreach (DataRow pp in ProdPlaces.Rows)
             {
                 // Builds "1,4,9," and then trims the trailing comma; with no rows the result is an
                 // empty string.

@@ -257,11 +257,11 @@ namespace SYNORA
                 CurrentPresetId = Presets.CurrentPresetId();
 
                 // берем из текущего PresetID
-                DataTable temp = _LoadSettingsFromPreset(CurrentPresetId);
+                DataTable presetValues = _LoadSettingsFromPreset(CurrentPresetId);
                 DataTable validData = _LoadSettingValidData();
                 SettingsDictionary res = new SettingsDictionary();
 
-                foreach (DataRow row in temp.Rows)
+                foreach (DataRow row in presetValues.Rows)
                 {
                     var setting = DBRowToSetting(row);
 
@@ -335,12 +335,12 @@ namespace SYNORA
         /// </summary>
         public SettingsDictionary LoadSettingsFromPresetId(int Preset_Id)
         {
-            DataTable temp = _LoadSettingsFromPreset(Preset_Id);
+            DataTable presetValues = _LoadSettingsFromPreset(Preset_Id);
             // мы сейчас не знаем какие значения, какого типа - а нам нужно вернуть Settings
 
             SettingsDictionary res = new SettingsDictionary();
 
-            foreach (DataRow row in temp.Rows)
+            foreach (DataRow row in presetValues.Rows)
             {
                 var setting = DBRowToSetting(row);
                 setting.ValidValues = Settings[setting.Id].ValidValues;

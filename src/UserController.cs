@@ -42,13 +42,13 @@ namespace SYNORA
         public static string GetUserPrinterPath(string User_Id)
         {
             var parameters = new List<SqlParameter> {new SqlParameter("@User_Id", User_Id)};
-            var ScrapDataTable = DbClient.GetDataTable("[dbo].[spAX_Cust_Jaldator_UsersPrinterPathGet]", parameters);
+            var PrinterDataTable = DbClient.GetDataTable("[dbo].[spAX_Cust_Jaldator_UsersPrinterPathGet]", parameters);
             // Null means no row was found, while an empty string means a row with no printer path.
             string PathName = null;
-            if (ScrapDataTable != null && ScrapDataTable.Rows.Count > 0)
-                PathName = (Information.IsDBNull(ScrapDataTable.Rows[0]["PrinterPath"])
+            if (PrinterDataTable != null && PrinterDataTable.Rows.Count > 0)
+                PathName = (Information.IsDBNull(PrinterDataTable.Rows[0]["PrinterPath"])
                     ? ""
-                    : ScrapDataTable.Rows[0]["PrinterPath"]).ToString();
+                    : PrinterDataTable.Rows[0]["PrinterPath"]).ToString();
             return PathName;
         }
 

@@ -105,8 +105,7 @@ namespace AdService
         /// </summary>
         private AdUser _userPrincipalToADUser(UserPrincipal up)
         {
-            AdUser valueResult;
-            valueResult = default(AdUser);
+            AdUser valueResult = default(AdUser);
             valueResult.Domain = (up == null) ? string.Empty : DomainName;
             valueResult.FamilyName = up?.Surname ?? string.Empty;
             valueResult.FullName = up?.Name ?? string.Empty;
@@ -118,17 +117,16 @@ namespace AdService
             valueResult.valid = (up != null);
             return valueResult;
         }
-        private AdGroup _groupPrincipalToADUser(GroupPrincipal up)
+        private AdGroup _groupPrincipalToADGroup(GroupPrincipal gp)
         {
-            AdGroup valueResult;
-            valueResult = default(AdGroup);
-            valueResult.Domain = (up == null) ? string.Empty : DomainName;
-            valueResult.DisplayName = up?.DisplayName ?? string.Empty;
-            valueResult.Name = up?.Name ?? string.Empty;
-            valueResult.GUID = up?.Guid.ToString() ?? string.Empty;
-            valueResult.SystemName = up?.SamAccountName ?? string.Empty;
-            valueResult.Description = up?.Description ?? string.Empty;
-            valueResult.valid = (up != null);
+            AdGroup valueResult = default(AdGroup);
+            valueResult.Domain = (gp == null) ? string.Empty : DomainName;
+            valueResult.DisplayName = gp?.DisplayName ?? string.Empty;
+            valueResult.Name = gp?.Name ?? string.Empty;
+            valueResult.GUID = gp?.Guid.ToString() ?? string.Empty;
+            valueResult.SystemName = gp?.SamAccountName ?? string.Empty;
+            valueResult.Description = gp?.Description ?? string.Empty;
+            valueResult.valid = (gp != null);
             return valueResult;
         }
         /// <summary>
@@ -165,7 +163,7 @@ namespace AdService
                     using var groups = user.GetGroups();
                     foreach (GroupPrincipal p in groups)
                     {
-                        AdGroup adg = _groupPrincipalToADUser(p);
+                        AdGroup adg = _groupPrincipalToADGroup(p);
                         p.Dispose();
                         // Entries that fail conversion are dropped, so the list can be shorter
                         // than the membership.
@@ -212,7 +210,7 @@ namespace AdService
                 {
                     foreach (GroupPrincipal p in ps.FindAll())
                     {
-                        AdGroup adg = _groupPrincipalToADUser(p);
+                        AdGroup adg = _groupPrincipalToADGroup(p);
                         if(adg.valid)
                             result.Add(adg);
                     }

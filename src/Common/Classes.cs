@@ -12,16 +12,16 @@ namespace SYNORA.Common
         /// </summary>
         public static string GetFormatedDecimal(object o, bool oneDecimal = false)
         {
-            var decsedParam = ",00";
-            var decsedTarget = ".00";
-            var decParam = 3;
+            var commaZeroFraction = ",00";
+            var dotZeroFraction = ".00";
+            var zeroFractionLength = 3;
             var format = "N";
 
             if (oneDecimal)
             {
-                decsedParam = ",0";
-                decsedTarget = ".0";
-                decParam = 2;
+                commaZeroFraction = ",0";
+                dotZeroFraction = ".0";
+                zeroFractionLength = 2;
                 format = "N1";
             }
 
@@ -29,15 +29,14 @@ namespace SYNORA.Common
             var val = Convert.IsDBNull(o) ? "0.0" : o.ToString();
             decimal r;
             decimal.TryParse(val, out r);
-            var a = r.ToString(format);
+            var formatted = r.ToString(format);
             // Checks both comma and dot decimal separators so the trim works under either culture.
-            var b = a.IndexOf(decsedParam) > 0 && a.IndexOf(decsedParam) == a.Length - decParam
-                        ? a.Substring(0, a.IndexOf(decsedParam))
-                        : a;
-            var max = b.IndexOf(decsedTarget) > 0 && b.IndexOf(decsedTarget) == b.Length - decParam
-                        ? b.Substring(0, b.IndexOf(decsedTarget))
-                        : b;
-            return max;
+            var withoutCommaFraction = formatted.IndexOf(commaZeroFraction) > 0 && formatted.IndexOf(commaZeroFraction) == formatted.Length - zeroFractionLength
+                        ? formatted.Substring(0, formatted.IndexOf(commaZeroFraction))
+                        : formatted;
+            return withoutCommaFraction.IndexOf(dotZeroFraction) > 0 && withoutCommaFraction.IndexOf(dotZeroFraction) == withoutCommaFraction.Length - zeroFractionLength
+                        ? withoutCommaFraction.Substring(0, withoutCommaFraction.IndexOf(dotZeroFraction))
+                        : withoutCommaFraction;
         }
 
         /// <summary>

@@ -157,14 +157,14 @@ namespace SYNORA.Common
             lock (searchItemLockGuard)
             {
                 // Snapshot copy of the waiting items, O(n) per call.
-                var found1 = waitingItems.ToArray()
+                var isWaiting = waitingItems.ToArray()
                     .Where(i=>i.HasIdUniqueness())                    
                     .Any(i => i.GetUniqueId() == id);
              
 
-                var found2 = inProgressItems.ContainsKey(id);
+                var isInProgress = inProgressItems.ContainsKey(id);
 
-                return found1 || found2;
+                return isWaiting || isInProgress;
             }
         }
 

@@ -658,11 +658,11 @@ namespace SYNORA
         {
             // Only the exact value "1" counts as pending. Anything else, including a missing
             // value, reads as not pending.
-            return PDT.Data.Managers.UserSettingsManager.GetValue("AdUpdatePending") == "1";
+            return UserSettingsManager.GetValue("AdUpdatePending") == "1";
         }
         public static bool IsUpdateRunning()
         {
-            return PDT.Data.Managers.UserSettingsManager.GetValue("AdUpdate") == "1";
+            return UserSettingsManager.GetValue("AdUpdate") == "1";
         }
         public static void StartUpdatePending()
         {

@@ -45,10 +45,7 @@ namespace SYNORA
             return DbClient.GetValueOrDefault<string>("[dbo].[spAX_Std_ClientLayoutGet]", parameters, CommandType.StoredProcedure) ?? "";
         }
 
-        /// <summary>
-        /// The default argument new ControlType() is GridView, the enum's zero value.
-        /// </summary>
-        public static void SetClientLayout(string key, string value, ControlType controlType = new ControlType())
+        public static void SetClientLayout(string key, string value, ControlType controlType = ControlType.GridView)
         {
             List<SqlParameter> parameters = new List<SqlParameter>();
             parameters.Add(new SqlParameter("ClientLayoutKey", key));

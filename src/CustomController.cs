@@ -16,7 +16,7 @@ namespace SYNORA
         public const string spSetOrderPrintLabel = "dbo.spAx_Cust_Cyvinia_SetOrderPrintLabel";
         public const string spAddPrintLabel = "dbo.spAx_Cust_Galnenex_AddPrintLabel";
 
-        public static System.Data.DataTable GetOrderForLabelQuaroro(int orderId)
+        public static DataTable GetOrderForLabelQuaroro(int orderId)
         {
             var parameters = new List<SqlParameter>
             {
@@ -25,7 +25,7 @@ namespace SYNORA
             return DbClient.GetDataTable(spOrderForLabelQuaroro, parameters);
         }
 
-        public static System.Data.DataTable GetOrderForLabelCyvinia(int orderId)
+        public static DataTable GetOrderForLabelCyvinia(int orderId)
         {
             var parameters = new List<SqlParameter>
             {
@@ -42,7 +42,7 @@ namespace SYNORA
                 new SqlParameter("AmountPerPallet", amountPerPallet)
             };
 
-            SYNORA.BaseController.DbClient.ExecuteNonQuery(spSetOrderPrintLabel, parameters);
+            DbClient.ExecuteNonQuery(spSetOrderPrintLabel, parameters);
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace SYNORA
                     new SqlParameter("ToNum",toNum)
                 };
 
-                SYNORA.BaseController.DbClient.ExecuteNonQuery(spAddPrintLabel, parameters);
+                DbClient.ExecuteNonQuery(spAddPrintLabel, parameters);
             }
             if (numberOfLabel != null && amountPerPallet != null)
             {
@@ -71,7 +71,7 @@ namespace SYNORA
                     new SqlParameter("NumberOfLabels", numberOfLabel),
                     new SqlParameter("AmountPerPallet", amountPerPallet)
                 };
-                SYNORA.BaseController.DbClient.ExecuteNonQuery(spAddPrintLabel, parameters);
+                DbClient.ExecuteNonQuery(spAddPrintLabel, parameters);
             }
         }
 
@@ -86,17 +86,17 @@ namespace SYNORA
                 new SqlParameter("@ManHour", newManHour)
             };
 
-            SYNORA.BaseController.DbClient.ExecuteNonQuery("dbo.spAX_Cust_Fendatia_ChangeManHourForOrder", parameters);
+            DbClient.ExecuteNonQuery("dbo.spAX_Cust_Fendatia_ChangeManHourForOrder", parameters);
         }
 
-        public static System.Data.DataTable GetManHoursForOrder_Fendatia(int orderId)
+        public static DataTable GetManHoursForOrder_Fendatia(int orderId)
         {
             var parameters = new List<SqlParameter>
             {
                 new SqlParameter("Order_Id", orderId)
             };
 
-            return SYNORA.BaseController.DbClient.GetDataTable("dbo.spAx_Cust_Fendatia_GetManHoursForOrder", parameters);
+            return DbClient.GetDataTable("dbo.spAx_Cust_Fendatia_GetManHoursForOrder", parameters);
         }
     }
 }

@@ -88,7 +88,7 @@ namespace SYNORA {
             // Either case aborts the announcement.
             if (dto == null)
             {
-                throw new System.Exception("Downtime occasion not found");
+                throw new Exception("Downtime occasion not found");
             }
             // An occasion with no downtime type is passed as type 0, and missing notes are passed
             // as an empty string.

@@ -420,7 +420,7 @@ namespace SYNORA
             DataTable dt = DbClient.GetDataTable("dbo.sp_Ax_Std_GetOS", parameters);
             // The first row is converted to a named collection; no row gives an empty collection
             // rather than null.
-            return dt.Rows.Count == 0 ? new Common.NamedObjectCollection() : (Common.NamedObjectCollection)dt.Rows[0];
+            return dt.Rows.Count == 0 ? new Common.NamedObjectCollection() : dt.Rows[0];
         }
 
         /// <summary>

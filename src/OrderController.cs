@@ -945,7 +945,7 @@ namespace SYNORA
 
             if (string.IsNullOrEmpty(errorMessage) && changeOrderStateCommand == ChangeOrderStateCommand.Complete && gblnDisableOrderCompleteIfUncodedDtoExists && UncodedDtoExists(orderId, connection, transaction)) //Checks if the there are uncoded DTOs that does't allow for completing the order
             {
-                errorMessage = pdtTek.TekText.GetString(System.Threading.Thread.CurrentThread.CurrentUICulture.Name, "cCantStopOrderMDTExists");
+                errorMessage = pdtTek.TekText.GetString(Thread.CurrentThread.CurrentUICulture.Name, "cCantStopOrderMDTExists");
             }
 
             //Get the current order details required for the update and also check how to update the order 
@@ -981,7 +981,7 @@ namespace SYNORA
                             if (!Convert.ToBoolean(dt.Rows[0]["Active"])) //SWEC-82814:Pause: check if order is in paused state, only ACTIVE orders can be paused
                             {
                                 //order was paused by user
-                                errorMessage = pdtTek.TekText.GetString(System.Threading.Thread.CurrentThread.CurrentUICulture.Name, "cOrderPausedAlready");
+                                errorMessage = pdtTek.TekText.GetString(Thread.CurrentThread.CurrentUICulture.Name, "cOrderPausedAlready");
                             }
                             break;
                         case ChangeOrderStateCommand.Complete:
@@ -989,7 +989,7 @@ namespace SYNORA
                             if (Convert.ToBoolean(dt.Rows[0]["Completed"]) && !Convert.ToBoolean(dt.Rows[0]["Active"]))
                             {
                                 //order completed by user
-                                errorMessage = pdtTek.TekText.GetString(System.Threading.Thread.CurrentThread.CurrentUICulture.Name, "cOrderCompletedAlready");
+                                errorMessage = pdtTek.TekText.GetString(Thread.CurrentThread.CurrentUICulture.Name, "cOrderCompletedAlready");
                             }
                             break;
                     }
@@ -1478,7 +1478,7 @@ namespace SYNORA
                 return new NamedObjectCollection();
             }
 
-            return (NamedObjectCollection) dt.Rows[0];
+            return dt.Rows[0];
         }
 
         public struct OrderCountersInfo {
@@ -1494,7 +1494,7 @@ namespace SYNORA
         /// read back from the output parameter. Returns false without calling the database when
         /// there is no station or order number.
         /// </summary>
-        public static bool ChangeOrderCommonFields(ref PDT.BL.Common.Classes.OrderParameters order, ref string errorMessage)
+        public static bool ChangeOrderCommonFields(ref OrderParameters order, ref string errorMessage)
         {
             if (order.OperatorStationId == 0 || string.IsNullOrWhiteSpace(order.OrderNumber))
             {

@@ -101,7 +101,7 @@ namespace SYNORA
             pList.Add(new SqlParameter("@MachineHourCost", MachineHourCost));
             pList.Add(new SqlParameter("@DownTimeHourCost", DownTimeHourCost));
             pList.Add(new SqlParameter("@TechnicalAvailability", TechnicalAvailability));
-            pList.Add(new SqlParameter("@Now", System.DateTime.Now));
+            pList.Add(new SqlParameter("@Now", DateTime.Now));
             // -1 is the "not given" marker for ShowOrder and DtoNumber; those parameters are then
             // omitted so the procedure default applies.
             if (ShowOrder != -1)
@@ -173,7 +173,7 @@ namespace SYNORA
             pList.Add(new SqlParameter("@MachineHourCost", MachineHourCost));
             pList.Add(new SqlParameter("@DownTimeHourCost", DownTimeHourCost));
             pList.Add(new SqlParameter("@TechnicalAvailability", TechnicalAvailability));
-            pList.Add(new SqlParameter("@Now", System.DateTime.Now));
+            pList.Add(new SqlParameter("@Now", DateTime.Now));
             // Unlike Insert, Update always sends ShowOrder and DtoNumber, so -1 is passed through
             // as a real value here.
             pList.Add(new SqlParameter("@ShowOrder", ShowOrder));

@@ -177,7 +177,7 @@ namespace SYNORA
       }
       catch (Exception ex)
       {
-        BaseController.Log.Exception(ex);
+        Log.Exception(ex);
         return false;
       }
     }

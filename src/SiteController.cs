@@ -7,7 +7,6 @@ using System.Linq;
 using Microsoft.VisualBasic;
 using BRATAFEN.BL.Common.Extensions;
 using SYNORA.Common;
-using static SYNORA.SiteController;
 
 namespace SYNORA
 {
@@ -229,8 +228,8 @@ namespace SYNORA
         public static List<NamedObjectCollection> GetSiteStructure()
         {
             var dt = DbClient.GetDataTable("dbo.spAX_Std_GetSiteStructure");
-            // Each row is converted through NamedObjectCollection's explicit cast from DataRow.
-            return dt.Rows.Count <= 0 ? new List<NamedObjectCollection>() : dt.Select().Select<DataRow, NamedObjectCollection>(r => (NamedObjectCollection)r).ToList();
+            // Each row is converted through NamedObjectCollection's conversion from DataRow.
+            return dt.Rows.Count <= 0 ? new List<NamedObjectCollection>() : dt.Select().Select(r => (NamedObjectCollection)r).ToList();
         }
 
         #endregion

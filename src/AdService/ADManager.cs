@@ -69,7 +69,7 @@ namespace AdService
         }
         static AdManager()
         {
-            UserName = System.Environment.UserName;
+            UserName = Environment.UserName;
         }
         /// <summary>
         /// Disposes the previous context and replaces it on each call. A machine context is used

@@ -491,7 +491,7 @@ namespace SYNORA
                             uiuserLogin, adu.Name, adu.FamilyName,  adu.Email, adu.Phone, 
                             "", // Password wouldn't be synchronized
                             u.EmployeeNumber, 
-                            "AD", adu.GUID, 
+                            UserController.SystemTypeAD, adu.GUID, 
                             getDomain());
                         if (UsersUpdateProgessState == ProgressState.Stopped)
                         {

@@ -122,7 +122,7 @@ namespace SYNORA
 
                     // A missing scrap factor defaults to 1, so one pulse counts as one scrap unit.
                     if (c.ColumnName == CASF && Information.IsDBNull(r[c.ColumnName]))
-                        r[c.ColumnName] = 1;
+                        r[c.ColumnName] = DEFAULT_SCRAPPED_AMOUNT_PER_PULSE;
                     // A missing scrap unit falls back to the configured ScrapUnit setting. If that
                     // setting is empty too, the localized "cQuantity" text is used.
                     if (c.ColumnName == CASU && Information.IsDBNull(r[c.ColumnName]))

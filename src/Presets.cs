@@ -42,7 +42,7 @@ namespace SYNORA
             if (_Count() > 0)
             {
                 // The highest preset id is taken as the current one; with no rows, 0 is returned.
-                data.DefaultView.Sort = "SettingPreset_Id desc";
+                data.DefaultView.Sort = cPresetId + " desc";
                 return (int)data.DefaultView[0][cPresetId];
             }
 

@@ -11,7 +11,7 @@ namespace SYNORA
     public class SettingsController : BaseController
     {
         /// <summary>
-        /// This subject id also appears inline in SMTPPassword_Get; keep the two in step.
+        /// The setting subject id of the SMTP password, read by SMTPPassword_Get.
         /// </summary>
         private const string RSPassword = "1039";
 
@@ -53,7 +53,7 @@ namespace SYNORA
         {
             // Reads the raw stored value from the newest preset that has one, with no decryption
             // or masking.
-            return DbClient.GetValueOrDefault<string>("select top 1 SettingValue from SettingValue where SettingSubject_Id = '1039' order by SettingPreset_Id desc".AsSqlText());
+            return DbClient.GetValueOrDefault<string>($"select top 1 SettingValue from SettingValue where SettingSubject_Id = '{RSPassword}' order by SettingPreset_Id desc".AsSqlText());
         }
 
         public static DataTable SettingValidValue_Get()

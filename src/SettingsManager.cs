@@ -118,7 +118,7 @@ namespace SYNORA
             // Strips a leading 'C' from the parent id, but an id that is only "C" stays as it is.
             if (parentRowId.Length > 1 && parentRowId[0] == 'C') parentRowId = parentRowId.Substring(1); //чтоб не генерировалось на клиентах, поддерживающих старый формат
 
-            var rowKey = row["Name"].ToString();
+            var rowKey = row[COLUMN_NAME].ToString();
 
             var categorySortNumber = row.CastAs(COLUMN_CATEGORY_SORT_NO, 0);
             var settingSortNumber = row.CastAs(COLUMN_SETTING_SORT_NO, 0);
@@ -128,7 +128,7 @@ namespace SYNORA
                 , categorySortNumber, //Нумерация с 1
                 settingSortNumber //Нумерация с 1
                 );
-            row["Name"] = string.Format("{0} {1}", sortNoString, TekText.GetString(culture, rowKey));
+            row[COLUMN_NAME] = string.Format("{0} {1}", sortNoString, TekText.GetString(culture, rowKey));
             
             // The description comes from the row's key plus "_Desc".
             row[COLUMN_DESCRIPTION] = TekText.GetString(culture, rowKey + SETTING_LOCALIZATION_KEY_DESC_SUFFIX);

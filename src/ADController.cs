@@ -615,7 +615,6 @@ namespace SYNORA
         /// </summary>
         public static bool ValidateADCredentials(string userName, string password, string domainName, ref bool isServerError)
         {
-            string dn = string.Empty;
             bool isValid;
             PrincipalContext pc;
             try
@@ -639,7 +638,6 @@ namespace SYNORA
                     using UserPrincipal user = ps.FindOne() as UserPrincipal;
                     if (user != null)
                     {
-                        dn = user.DistinguishedName;
                         return true;
                     }
                     else

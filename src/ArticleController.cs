@@ -185,9 +185,9 @@ namespace SYNORA
                     new SqlParameter("@dep_ids", String.Join(",",depIds ?? new List<int>())) 
                 };
 
-                var r = DbClient.GetDataTable("dbo.spAX_Std_GetActiveProducts", parameters);
+                var products = DbClient.GetDataTable("dbo.spAX_Std_GetActiveProducts", parameters);
 
-                return (r.Rows.Count > 0) ? r.Select().Select(p => (NamedObjectCollection)p).ToList() : new List<NamedObjectCollection>();
+                return (products.Rows.Count > 0) ? products.Select().Select(p => (NamedObjectCollection)p).ToList() : new List<NamedObjectCollection>();
             }
             catch (Exception e)
             {

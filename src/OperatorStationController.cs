@@ -18,7 +18,6 @@ namespace SYNORA
             public int SortOrder { get; set; }
         }
 
-        private const string LoggedInSql = @"";
 
         private static (bool hasPermission, OperatorStationEntity) Row2EntityWithPermission(DataRow row)
         {

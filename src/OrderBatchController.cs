@@ -124,29 +124,29 @@ namespace SYNORA
 
         public static ZonedDateTime GetStartTime(int orderId, ZonedDateTime now)
         {
-            var p = ("OrderId", orderId).Pass();
-            var t = DbClient.GetValueOrDefault<DateTime?>("spAX_Std_OrderBatchGetStartTime", p);
+            var parameters = ("OrderId", orderId).Pass();
+            var startTime = DbClient.GetValueOrDefault<DateTime?>("spAX_Std_OrderBatchGetStartTime", parameters);
             // With no stored start time, the current time is returned, so callers always receive a
             // value.
-            return t.GetZoned(now.Zone) ?? now;
+            return startTime.GetZoned(now.Zone) ?? now;
         }
 
         public static ZonedDateTime GetLastEndTime(int orderId, ZonedDateTime now, SqlTransaction transaction = null)
         {
-            var p = ("OrderId", orderId).Pass();
+            var parameters = ("OrderId", orderId).Pass();
             // The optional transaction lets this read see uncommitted changes made earlier in the
             // caller's transaction.
-            var t = DbClient.GetValueOrDefault<DateTime?>("spAX_Std_OrderBatchGetLastEndTime", p, CommandType.StoredProcedure, transaction);
-            return t.GetZoned(now.Zone) ?? now;
+            var lastEndTime = DbClient.GetValueOrDefault<DateTime?>("spAX_Std_OrderBatchGetLastEndTime", parameters, CommandType.StoredProcedure, transaction);
+            return lastEndTime.GetZoned(now.Zone) ?? now;
         }
 
         public static bool IsExportedOrderBatch(int orderBatchId)
         {
             try
             {
-                var p = ("orderBatchId", orderBatchId).Pass();
-                var t = DbClient.GetDataTable("spAx_Cust_OrderBatchGet", p);
-                if (t.Rows.Count == 0)
+                var parameters = ("orderBatchId", orderBatchId).Pass();
+                var batches = DbClient.GetDataTable("spAx_Cust_OrderBatchGet", parameters);
+                if (batches.Rows.Count == 0)
                 {
                     Log.Error($"IsExportedOrderBatch({orderBatchId}) hasn't found any orderbatch");
                     return false;
@@ -154,7 +154,7 @@ namespace SYNORA
 
                 // A batch counts as exported only when ExportStatus070 equals 100; a missing batch
                 // or any error is logged and treated as not exported.
-                return t.Select().First().CastAs<int>("ExportStatus070") == 100;
+                return batches.Select().First().CastAs<int>("ExportStatus070") == 100;
             }
             catch (Exception exc)
             {
